@@ -1,0 +1,603 @@
+namespace VelviRio
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Linq;
+    using System.Security.Cryptography;
+    using System.Text;
+    using System.Xml;
+    using System.Xml.Linq;
+
+    /// <summary> Represents a serializer for the <see cref="AreaConfig2"/> object. </summary>
+    internal static class AreaConfig2Serializer
+    {
+        /// <summary>
+        /// XAttribute rejects a null value, so null strings are written as empty strings. On
+        /// reading, such values come back as empty strings, not null.
+        /// </summary>
+        [DebuggerStepThrough]
+        private static string NormalizeValue(string value)
+        {
+            return value ?? string.Empty;
+        }
+
+        /// <summary>
+        /// Joins the integers with commas and no spaces. For example, [3, 7, 12] becomes "3,7,12",
+        /// and an empty list becomes an empty string.
+        /// </summary>
+        [DebuggerStepThrough]
+        private static string ConvertValue(IList<int> value)
+        {
+            StringBuilder sb = new StringBuilder();
+            for (int i = 0; i < value.Count; i++)
+            {
+                if (i > 0)
+                {
+                    sb.Append(",");
+                }
+                sb.Append(value[i]);
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// Writes the whole configuration as one SIConfig element. The Areas subtree is encrypted
+        /// first, and the signature is computed afterwards, so the signature covers the encrypted
+        /// text and not the plain area data.
+        /// </summary>
+        public static void Serialize(Stream stream, AreaConfig2 source, byte[] aesKey, RSAParameters? privateRsaSignKey)
+        {
+            var areas = new XElement("Areas");
+
+            foreach (var areaItem in source.Areas)
+            {
+                var dlsConfig =
+                    new XElement("DLSConfig",
+                        new XAttribute("TimeZone", areaItem.TimeZone),
+                        new XAttribute("UseDLS", areaItem.UseDls),
+                        new XAttribute("IsCustomDLS", areaItem.IsCustomDls),
+                        new XAttribute("StandardBias", areaItem.StandardBias),
+                        new XAttribute("StandardWeek", areaItem.StandardWeek),
+                        new XAttribute("StandardDayOfWeek", areaItem.StandardDayOfWeek),
+                        new XAttribute("StandardMonth", areaItem.StandardMonth),
+                        new XAttribute("DaylightBias", areaItem.DaylightBias),
+                        new XAttribute("DaylightWeek", areaItem.DaylightWeek),
+                        new XAttribute("DaylightDayOfWeek", areaItem.DaylightDayOfWeek),
+                        new XAttribute("DaylightMonth", areaItem.DaylightMonth));
+
+                var groups = new XElement("Groups");
+                foreach (var groupItem in areaItem.Groups)
+                {
+                    groups.Add(new XElement("Group", new XAttribute("GroupId", groupItem.GroupId), new XAttribute("Name", NormalizeValue(groupItem.Name))));
+                }
+
+                var locks = new XElement("Locks");
+                foreach (var lockItem in areaItem.Locks)
+                {
+                    var tasks = new XElement("Tasks");
+                    foreach (var task in lockItem.Tasks)
+                    {
+                        tasks.Add(
+                            new XElement(
+                                "Task",
+                                new XAttribute("Action", task.Action),
+                                new XAttribute("ExecutionTime", task.ExecutionTime.ToUniversalTime()),
+                                new XAttribute("Result", task.Result)));
+                    }
+
+                    var deviceData = new XElement("DeviceData");
+                    foreach (var deviceItem in lockItem.DeviceData)
+                    {
+                        deviceData.Add(
+                            new XElement(
+                                "DeviceItem",
+                                new XAttribute("PHI", deviceItem.Phi),
+                                new XAttribute("SlaveAddress", deviceItem.SlaveAddress),
+                                new XAttribute("Equipment", NormalizeValue(deviceItem.Equipment)),
+                                new XAttribute("IsProgammedState", (deviceItem.State & 0x01) != 0),
+                                new XAttribute("IsErrorState", (deviceItem.State & 0x02) != 0),
+                                new XAttribute("IsBatteryWarningState", (deviceItem.State & 0x04) != 0),
+                                new XAttribute("IsDeactivatedState", (deviceItem.State & 0x08) != 0),
+                                new XAttribute("IsPermanentOpenState", (deviceItem.State & 0x10) != 0),
+                                new XAttribute("Version", NormalizeValue(deviceItem.Version)),
+                                new XAttribute("VersionCR", NormalizeValue(deviceItem.VersionCR))));
+                    }
+
+                    var accessList = new XElement("AccessList");
+                    foreach (var access in lockItem.AccessList)
+                    {
+                        accessList.Add(
+                            new XElement(
+                                "AccessItem",
+                                new XAttribute("UtcPCTime", access.UtcPcTime.ToUniversalTime()),
+                                new XAttribute("UtcLockTime", access.UtcLockTime.ToUniversalTime()),
+                                new XAttribute("UtcAccessTime", access.UtcAccessTime.ToUniversalTime()),
+                                new XAttribute("CardId", NormalizeValue(access.CardId)),
+                                new XAttribute("Reason", NormalizeValue(access.Reason))));
+                    }
+
+                    var config = new XElement(
+                        "Config",
+                        new XAttribute("CouplingTime", lockItem.Config.CouplingTime),
+                        new XAttribute("CouplingTimeLong", lockItem.Config.CouplingTimeLong),
+                        new XAttribute("OfficeModeEnabled", lockItem.Config.OfficeModeEnabled),
+                        new XAttribute("OfficeModeThreshold", lockItem.Config.OfficeModeThreshold),
+                        new XAttribute("OfficeModeThresholdRelease", lockItem.Config.OfficeModeThresholdRelease),
+                        new XAttribute("LogLevel", lockItem.Config.LogLevel),
+                        new XAttribute("RecordAccessesEnabled", lockItem.Config.RecordAccessesEnabled),
+                        new XAttribute("ToggleDoorStateTimeThreshold", lockItem.Config.ToggleDoorStateTimeThreshold),
+                        new XAttribute("EscapeAndReturnEnabled", lockItem.Config.EscapeAndReturnEnabled),
+                        new XAttribute("EscapeAndReturnSignalling", lockItem.Config.EscapeAndReturnSignalling),
+                        new XAttribute("BeepingEnabled", lockItem.Config.BeepingEnabled),
+                        new XAttribute("BatteryWarningEnabled", lockItem.Config.BatteryWarningEnabled),
+                        new XAttribute("AccessAtAccessListFullEnabled", lockItem.Config.AccessAtAccessListFullEnabled),
+                        new XAttribute("EscapeAndReturnTimeout", lockItem.Config.EscapeAndReturnTimeout));
+
+                    // With an empty group list the attribute would be empty, so it is left out.
+                    // Deserialize treats a missing Groups attribute as an empty list.
+                    var groupsAttribute = new XAttribute("Groups", ConvertValue(lockItem.GroupProfile.Groups));
+                    var groupProfile = !string.IsNullOrWhiteSpace(groupsAttribute.Value)
+                        ? new XElement("GroupProfile", groupsAttribute)
+                        : new XElement("GroupProfile");
+
+                    // A null BlackList writes no element at all, while an empty list writes an
+                    // empty BlackList element. Deserialize keeps this distinction: a missing
+                    // element gives null, and an empty one gives an empty list.
+                    XElement blackList = null;
+                    if (lockItem.BlackList != null)
+                    {
+                        blackList = new XElement("BlackList");
+                        foreach (var item in lockItem.BlackList)
+                        {
+                            blackList.Add(
+                                new XElement(
+                                    "BlackListItem",
+                                    new XAttribute("CardId", Utilities.ConvertToHexString(item.CardId)),
+                                    new XAttribute("ExpiryWeeks", item.ExpiryWeeks)));
+                        }
+                    }
+
+                    locks.Add(
+                        new XElement(
+                            "Lock",
+                            new XAttribute("DoorCode", NormalizeValue(lockItem.DoorCode.Trim())),
+                            new XAttribute("LockId", lockItem.LockId),
+                            new XAttribute("Name", NormalizeValue(lockItem.Name)),
+                            config,
+                            groupProfile,
+                            tasks,
+                            deviceData,
+                            accessList,
+                            blackList));
+                }
+
+                areas.Add(new XElement("Area", new XAttribute("AreaId", areaItem.AreaId), new XAttribute("Name", NormalizeValue(areaItem.Name)), dlsConfig, groups, locks));
+            }
+
+            // encrypt the Areas element, if operator requested
+            if (aesKey != null)
+            {
+                // Assigning Value replaces every child element of Areas with one Base64 text node.
+                // Deserialize relies on this: non-blank text under Areas means the content is
+                // encrypted.
+                areas.Value = Convert.ToBase64String(Encryptor.EncryptWithAes(Encoding.UTF8.GetBytes(areas.ToString(SaveOptions.DisableFormatting)), aesKey));
+            }
+
+            // The attribute is created empty and stays in the tree while the hash is taken.
+            // Deserialize clears it to the same empty string before hashing, so both sides hash
+            // identical bytes.
+            var signature = new XAttribute("Signature", string.Empty);
+            var config2 = new XElement(
+                "SIConfig",
+                new XAttribute("ExportId", source.ExportId),
+                new XAttribute("ExportTime", source.ExportTime.ToUniversalTime()),
+                new XAttribute("ExpiryTime", source.ExpiryTime.ToUniversalTime()),
+                new XAttribute("LastChangedTime", source.LastChangedTime.ToUniversalTime()),
+                new XAttribute("Operator", NormalizeValue(source.Operator)),
+                new XAttribute("Description", NormalizeValue(source.Description)),
+                new XAttribute("SignatureCreator", NormalizeValue(source.SignatureCreator)),
+                signature,
+                areas,
+                new XElement(
+                    "SIProjectFile",
+                    new XAttribute("FileName", NormalizeValue(source.Project.FileName)),
+                    new XAttribute("Version", source.Project.Version),
+                    new XAttribute("LastChangeTime", source.Project.LastChangeTime.ToUniversalTime()),
+                    new XAttribute("Content", source.Project.Content != null ? Convert.ToBase64String(source.Project.Content) : string.Empty)));
+
+            // create signature?
+            if (privateRsaSignKey != null)
+            {
+                using (var ms = new MemoryStream())
+                {
+                    // The hash input is the unformatted serialization of the complete element,
+                    // Signature included as an empty string. Deserialize saves with the same
+                    // option; any change to options or element layout here must be mirrored there,
+                    // or every signature fails to verify.
+                    config2.Save(ms, SaveOptions.DisableFormatting);
+                    var hash = Encryptor.Compute256Hash(ms.ToArray());
+                    // Setting the value after hashing changes only this attribute. The final Save
+                    // below writes the signed value into the output.
+                    signature.Value = Convert.ToBase64String(Encryptor.SignWithRsa(hash, privateRsaSignKey.Value));
+                }
+            }
+            config2.Save(stream);
+        }
+
+        /// <summary>
+        /// Returns the named children. An element with no children at all yields an empty sequence,
+        /// so an empty list is valid. If children exist but none has this name, an exception is
+        /// thrown.
+        /// </summary>
+        [DebuggerStepThrough]
+        private static IEnumerable<XElement> GetElements(XElement element, string name)
+        {
+            // get named child elements
+            var subElements = element.Elements(name);
+            if (!subElements.Any() && element.Elements().Any())
+            {
+                throw new XmlException($"'{name}' elements expected.");
+            }
+            return subElements;
+        }
+
+        [DebuggerStepThrough]
+        private static XElement GetElement(XElement element, string name)
+        {
+            // get named child element
+            var subElement = element.Element(name);
+            if (subElement == null)
+            {
+                throw new XmlException($"'{name}' element expected.");
+            }
+            return subElement;
+        }
+
+        [DebuggerStepThrough]
+        private static XAttribute GetAttribute(XElement element, string name, bool throwIfNotExist)
+        {
+            var attribute = element.Attribute(name);
+            if (attribute == null && throwIfNotExist)
+            {
+                throw new XmlException($"The '{name}' attribute expected.");
+            }
+            return attribute;
+        }
+
+        /// <summary>
+        /// A null default makes the attribute required; a non-null default is used only when the
+        /// attribute is absent. A present attribute that does not parse throws in both cases. The
+        /// same rule applies to the other GetAttributeValueAs helpers.
+        /// </summary>
+        [DebuggerStepThrough]
+        private static bool GetAttributeValueAsBoolean(XElement element, string name, bool? defaultValue)
+        {
+            try
+            {
+                if (defaultValue != null)
+                {
+                    var attribute = GetAttribute(element, name, false);
+                    return attribute != null ? bool.Parse(attribute.Value) : defaultValue.Value;
+                }
+                return bool.Parse(GetAttribute(element, name, true).Value);
+            }
+            catch (Exception ex)
+            {
+                throw new XmlException($"The '{name}' attribute with value of Boolean type expected.", ex);
+            }
+        }
+
+        [DebuggerStepThrough]
+        private static ushort GetAttributeValueAsUInt16(XElement element, string name, ushort? defaultValue)
+        {
+            try
+            {
+                if (defaultValue != null)
+                {
+                    var attribute = GetAttribute(element, name, false);
+                    return attribute != null ? ushort.Parse(attribute.Value) : defaultValue.Value;
+                }
+                return ushort.Parse(GetAttribute(element, name, true).Value);
+            }
+            catch (Exception ex)
+            {
+                throw new XmlException($"The '{name}' attribute with value of UInt16 type expected.", ex);
+            }
+        }
+
+        [DebuggerStepThrough]
+        private static int GetAttributeValueAsInt32(XElement element, string name, int? defaultValue)
+        {
+            try
+            {
+                if (defaultValue != null)
+                {
+                    var attribute = GetAttribute(element, name, false);
+                    return attribute != null ? int.Parse(attribute.Value) : defaultValue.Value;
+                }
+                return int.Parse(GetAttribute(element, name, true).Value);
+            }
+            catch (Exception ex)
+            {
+                throw new XmlException($"The '{name}' attribute with value of Int32 type expected.", ex);
+            }
+        }
+
+        [DebuggerStepThrough]
+        private static DateTime GetAttributeValueAsDateTime(XElement element, string name, DateTime? defaultValue)
+        {
+            try
+            {
+                if (defaultValue != null)
+                {
+                    var attribute = GetAttribute(element, name, false);
+                    return attribute != null ? DateTime.Parse(attribute.Value) : defaultValue.Value;
+                }
+                return DateTime.Parse(GetAttribute(element, name, true).Value);
+            }
+            catch (Exception ex)
+            {
+                throw new XmlException($"The '{name}' attribute with value of DateTime type expected.", ex);
+            }
+        }
+
+        [DebuggerStepThrough]
+        private static IEnumerable<int> GetAttributeValueAsInt32Array(XElement element, string name, IEnumerable<int> defaultValue)
+        {
+            try
+            {
+                if (defaultValue != null)
+                {
+                    var attribute = GetAttribute(element, name, false);
+                    // Empty entries are dropped, so "1,,2" yields 1 and 2, and an empty value
+                    // yields no numbers.
+                    return attribute != null ? attribute.Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse) : defaultValue;
+                }
+                return GetAttribute(element, name, true).Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse);
+            }
+            catch (Exception ex)
+            {
+                throw new XmlException($"The '{name}' attribute with values of Int32 type expected.", ex);
+            }
+        }
+
+        public static AreaConfig2 Deserialize(Stream stream, byte[] aesKey, RSAParameters? publicRsaSignKey)
+        {
+            // Only the root name is checked here. The structure below is validated lazily while
+            // reading, and each missing part raises an XmlException naming the expected element or
+            // attribute.
+            var config = XElement.Load(stream);
+            if (config.Name != "SIConfig")
+            {
+                throw new XmlException("The 'SIConfig' element expected.");
+            }
+
+            // check signature?
+            if (publicRsaSignKey != null)
+            {
+                var signature = GetAttribute(config, "Signature", true).Value;
+                if (string.IsNullOrEmpty(signature))
+                {
+                    throw new XmlException("Signature is empty.");
+                }
+
+                var decodedSignature = Convert.FromBase64String(signature);
+                // The verifier must hash exactly what the signer hashed, which had an empty
+                // Signature attribute. This modifies the loaded tree, so the original signature
+                // text is no longer present in it afterwards.
+                config.Attribute("Signature").Value = string.Empty;
+                using (var ms = new MemoryStream())
+                {
+                    config.Save(ms, SaveOptions.DisableFormatting);
+                    // The check runs on the still-encrypted Areas text, before any decryption,
+                    // matching the order used in Serialize.
+                    if (!Encryptor.VerifyRsaSignature(Encryptor.Compute256Hash(ms.ToArray()), decodedSignature, publicRsaSignKey.Value))
+                    {
+                        throw new CryptographicException("Invalid signature.");
+                    }
+                }
+            }
+
+            var source = new AreaConfig2();
+
+            source.ExportId = GetAttributeValueAsInt32(config, "ExportId", null);
+            source.ExportTime = GetAttributeValueAsDateTime(config, "ExportTime", null);
+            source.ExpiryTime = GetAttributeValueAsDateTime(config, "ExpiryTime", null);
+            source.LastChangedTime = GetAttributeValueAsDateTime(config, "LastChangedTime", null);
+            source.Operator = GetAttribute(config, "Operator", true).Value;
+            source.Description = GetAttribute(config, "Description", true).Value;
+            source.SignatureCreator = GetAttribute(config, "SignatureCreator", true).Value;
+
+            var areas = GetElement(config, "Areas");
+
+            // decrypt the Areas element, if operator requested
+            if (aesKey != null)
+            {
+                try
+                {
+                    // The decrypted text must itself be a complete Areas element, because
+                    // Serialize encrypted the element's own unformatted XML, tags included.
+                    areas = XElement.Parse(Encoding.UTF8.GetString(Encryptor.DecryptWithAes(Convert.FromBase64String(areas.Value), aesKey)));
+                    if (areas.Name != "Areas")
+                    {
+                        throw new XmlException("The 'Areas' element expected.");
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // Any failure in Base64 decoding, AES decryption, UTF-8 decoding or XML
+                    // parsing, and a wrong root name, all end up as this one exception, with the
+                    // cause kept as the inner exception.
+                    throw new XmlException("Cannot decrypt 'Areas' element content, make sure that content is encrypted.", ex);
+                }
+            }
+            else if (!string.IsNullOrWhiteSpace(areas.Value))
+            {
+                throw new XmlException("The content of 'Areas' element is encrypted, please specify 'aesKey' parameter for decryption.");
+            }
+
+            foreach (var element1 in GetElements(areas, "Area"))
+            {
+                var element2 = new AreaItem2();
+
+                element2.AreaId = GetAttributeValueAsInt32(element1, "AreaId", null);
+                element2.Name = GetAttribute(element1, "Name", true).Value;
+
+                var dlsConfig = GetElement(element1, "DLSConfig");
+                if (dlsConfig != null)
+                {
+                    element2.TimeZone = GetAttribute(dlsConfig, "TimeZone", true).Value;
+                    element2.UseDls = GetAttributeValueAsBoolean(dlsConfig, "UseDLS", false);
+                    element2.IsCustomDls = GetAttributeValueAsBoolean(dlsConfig, "IsCustomDLS", false);
+                    element2.StandardBias = GetAttributeValueAsInt32(dlsConfig, "StandardBias", null);
+                    element2.StandardWeek = GetAttributeValueAsUInt16(dlsConfig, "StandardWeek", null);
+                    element2.StandardDayOfWeek = GetAttributeValueAsUInt16(dlsConfig, "StandardDayOfWeek", null);
+                    element2.StandardMonth = GetAttributeValueAsUInt16(dlsConfig, "StandardMonth", null);
+                    element2.DaylightBias = GetAttributeValueAsInt32(dlsConfig, "DaylightBias", null);
+                    element2.DaylightWeek = GetAttributeValueAsUInt16(dlsConfig, "DaylightWeek", null);
+                    element2.DaylightDayOfWeek = GetAttributeValueAsUInt16(dlsConfig, "DaylightDayOfWeek", null);
+                    element2.DaylightMonth = GetAttributeValueAsUInt16(dlsConfig, "DaylightMonth", null);
+                }
+
+                foreach (var element3 in GetElements(GetElement(element1, "Groups"), "Group"))
+                {
+                    var element4 = new GroupItem2();
+
+                    element4.GroupId = GetAttributeValueAsInt32(element3, "GroupId", null);
+                    element4.Name = GetAttribute(element3, "Name", true).Value;
+
+                    element2.Groups.Add(element4);
+                }
+
+                foreach (var lockItem in GetElements(GetElement(element1, "Locks"), "Lock"))
+                {
+                    var config2 = GetElement(lockItem, "Config");
+                    var lockItem2 = new LockItem2();
+
+                    lockItem2.DoorCode = GetAttribute(lockItem, "DoorCode", true).Value.Trim();
+                    lockItem2.LockId = GetAttributeValueAsInt32(lockItem, "LockId", null);
+                    lockItem2.Name = GetAttribute(lockItem, "Name", true).Value;
+
+                    // Config attributes have defaults, so files that lack newer settings still
+                    // load. A missing attribute takes the value given here, for example
+                    // EscapeAndReturnTimeout 120.
+                    lockItem2.Config.CouplingTime = GetAttributeValueAsInt32(config2, "CouplingTime", 5);
+                    lockItem2.Config.CouplingTimeLong = GetAttributeValueAsInt32(config2, "CouplingTimeLong", 10);
+                    lockItem2.Config.OfficeModeEnabled = GetAttributeValueAsBoolean(config2, "OfficeModeEnabled", false);
+                    lockItem2.Config.OfficeModeThreshold = GetAttributeValueAsInt32(config2, "OfficeModeThreshold", 2);
+                    lockItem2.Config.OfficeModeThresholdRelease = GetAttributeValueAsInt32(config2, "OfficeModeThresholdRelease", 2);
+                    lockItem2.Config.LogLevel = GetAttributeValueAsInt32(config2, "LogLevel", 0);
+                    lockItem2.Config.RecordAccessesEnabled = GetAttributeValueAsBoolean(config2, "RecordAccessesEnabled", false);
+                    lockItem2.Config.ToggleDoorStateTimeThreshold = GetAttributeValueAsInt32(config2, "ToggleDoorStateTimeThreshold", 5);
+                    lockItem2.Config.EscapeAndReturnEnabled = GetAttributeValueAsBoolean(config2, "EscapeAndReturnEnabled", false);
+                    lockItem2.Config.EscapeAndReturnSignalling = GetAttributeValueAsBoolean(config2, "EscapeAndReturnSignalling", true);
+                    lockItem2.Config.BeepingEnabled = GetAttributeValueAsBoolean(config2, "BeepingEnabled", true);
+                    lockItem2.Config.BatteryWarningEnabled = GetAttributeValueAsBoolean(config2, "BatteryWarningEnabled", true);
+                    lockItem2.Config.AccessAtAccessListFullEnabled = GetAttributeValueAsBoolean(config2, "AccessAtAccessListFullEnabled", true);
+                    lockItem2.Config.EscapeAndReturnTimeout = GetAttributeValueAsInt32(config2, "EscapeAndReturnTimeout", 120);
+
+                    var groupProfile = GetElement(lockItem, "GroupProfile");
+                    lockItem2.GroupProfile.Groups.AddRange(GetAttributeValueAsInt32Array(groupProfile, "Groups", Array.Empty<int>()));
+
+                    foreach (var task in GetElements(GetElement(lockItem, "Tasks"), "Task"))
+                    {
+                        var task2 = new LockTaskItem2();
+
+                        task2.Action = GetAttributeValueAsInt32(task, "Action", null);
+                        // A task without ExecutionTime loads as DateTime.MinValue.
+                        task2.ExecutionTime = GetAttributeValueAsDateTime(task, "ExecutionTime", DateTime.MinValue);
+                        task2.Result = GetAttributeValueAsInt32(task, "Result", null);
+
+                        lockItem2.Tasks.Add(task2);
+                    }
+
+                    foreach (var deviceDataItem in GetElements(GetElement(lockItem, "DeviceData"), "DeviceItem"))
+                    {
+                        var deviceDataItem2 = new LockDeviceItem2();
+
+                        deviceDataItem2.Phi = GetAttributeValueAsInt32(deviceDataItem, "PHI", null);
+                        deviceDataItem2.SlaveAddress = GetAttributeValueAsInt32(deviceDataItem, "SlaveAddress", null);
+                        deviceDataItem2.Equipment = GetAttribute(deviceDataItem, "Equipment", true).Value;
+                        // Passing default here means null, so these state attributes are required,
+                        // unlike IsPermanentOpenState below.
+                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsProgammedState", default) != false ? 0x01 : 0;
+                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsErrorState", default) ? 0x02 : 0;
+                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsBatteryWarningState", default) ? 0x04 : 0;
+                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsDeactivatedState", default) ? 0x08 : 0;
+                        // Bits match Serialize: 0x01 programmed, 0x02 error, 0x04 battery warning,
+                        // 0x08 deactivated, 0x10 permanent open. For example, error plus battery
+                        // warning gives State 0x06.
+                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsPermanentOpenState", false) ? 0x10 : 0; // default false to be able to read old config
+                        deviceDataItem2.Version = GetAttribute(deviceDataItem, "Version", true).Value;
+                        deviceDataItem2.VersionCR = GetAttribute(deviceDataItem, "VersionCR", true).Value;
+
+                        lockItem2.DeviceData.Add(deviceDataItem2);
+                    }
+
+                    foreach (var accessItem in GetElements(GetElement(lockItem, "AccessList"), "AccessItem"))
+                    {
+                        var accessItem2 = new LockAccessListItem2();
+
+                        accessItem2.UtcPcTime = GetAttributeValueAsDateTime(accessItem, "UtcPCTime", null);
+                        accessItem2.UtcLockTime = GetAttributeValueAsDateTime(accessItem, "UtcLockTime", null);
+                        accessItem2.UtcAccessTime = GetAttributeValueAsDateTime(accessItem, "UtcAccessTime", null);
+                        accessItem2.CardId = GetAttribute(accessItem, "CardId", true).Value;
+
+                        // Reason is optional. When it is absent, the item keeps whatever Reason a
+                        // new LockAccessListItem2 starts with.
+                        var reason = GetAttribute(accessItem, "Reason", false); // != null to be compatible with older config versions
+                        if (reason != null)
+                        {
+                            accessItem2.Reason = reason.Value;
+                        }
+
+                        lockItem2.AccessList.Add(accessItem2);
+                    }
+
+                    // Stays null unless a BlackList element is present, keeping absent and empty
+                    // lists distinct.
+                    lockItem2.BlackList = null;
+                    var blackList = lockItem.Element("BlackList");
+                    if (blackList != null)
+                    {
+                        var items = new List<BlackListItem2>();
+
+                        foreach (var item in GetElements(blackList, "BlackListItem"))
+                        {
+                            var item2 = new BlackListItem2();
+
+                            // The card id is stored as a hex string; it is converted back with the
+                            // matching helper in Utilities.
+                            item2.CardId = Utilities.ConvertFromHexString(GetAttribute(item, "CardId", true).Value);
+                            item2.ExpiryWeeks = GetAttributeValueAsInt32(item, "ExpiryWeeks", 0);
+
+                            items.Add(item2);
+                        }
+
+                        lockItem2.BlackList = items;
+                    }
+
+                    element2.Locks.Add(lockItem2);
+                }
+
+                source.Areas.Add(element2);
+            }
+
+            var projectFile = GetElement(config, "SIProjectFile");
+            var content = GetAttribute(projectFile, "Content", true).Value;
+            // Project details are read only when Content is non-empty. Otherwise FileName, Version
+            // and LastChangeTime are ignored, and the Project object keeps its initial values.
+            if (!string.IsNullOrEmpty(content))
+            {
+                source.Project.FileName = GetAttribute(projectFile, "FileName", true).Value;
+                source.Project.Version = GetAttributeValueAsInt32(projectFile, "Version", null);
+                source.Project.LastChangeTime = GetAttributeValueAsDateTime(projectFile, "LastChangeTime", null);
+                source.Project.Content = Convert.FromBase64String(content);
+            }
+
+            return source;
+        }
+    }
+}

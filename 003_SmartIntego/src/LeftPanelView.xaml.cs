@@ -1,0 +1,101 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+
+namespace SmartIntego 
+{
+    public partial class LeftPanelView
+    {
+        private Point _startPostiion;
+        private bool _isDragging;
+
+        public LeftPanelView()
+        {
+            InitializeComponent();
+
+            treeView.PreviewMouseLeftButtonDown += (sender, args) =>
+            {
+                _startPostiion = args.GetPosition(null);
+            };
+            treeView.PreviewMouseMove += (sender, args) =>
+            {
+                if (!_isDragging && args.LeftButton == MouseButtonState.Pressed)
+                {
+                    var dataContext = DataContext as LeftPanelViewModel;
+                    if (dataContext != null && dataContext.CanMoveNode())
+                    {
+                        var curPosition = args.GetPosition(null);
+                        if (Math.Abs(curPosition.X - _startPostiion.X) > SystemParameters.MinimumHorizontalDragDistance ||
+                            Math.Abs(curPosition.Y - _startPostiion.Y) > SystemParameters.MinimumVerticalDragDistance)
+                        {
+                            _isDragging = true;
+                            var o = new DataObject(DataFormats.StringFormat, "SmartIntego_MoveNode");
+                            DragDrop.DoDragDrop(treeView, o, DragDropEffects.Move);
+                            _isDragging = false;
+                        }
+                    }
+                }
+            };
+
+            treeView.DragOver += (sender, args) =>
+            {
+                if (args.Data.GetDataPresent(DataFormats.StringFormat))
+                {
+                    var dataContext = DataContext as LeftPanelViewModel;
+                    if (dataContext != null)
+                    {
+                        var s = (string)args.Data.GetData(DataFormats.StringFormat);
+                        if (string.Equals(s, "SmartIntego_MoveNode", StringComparison.InvariantCulture))
+                        {
+                            var hit = VisualTreeHelper.HitTest(treeView, args.GetPosition(treeView));
+                            var treeViewItem = Utilities.GetVisualParent<TreeViewItem>(hit.VisualHit);
+                            if (treeViewItem != null && dataContext.CanMoveNodeTo(treeViewItem.Header as TreeNodeViewModel))
+                            {
+                                args.Handled = true;
+                                return;    
+                            }
+                        }
+                    }
+                    args.Effects = DragDropEffects.None;
+                    args.Handled = true;
+                }
+            };
+
+            treeView.Drop += (sender, args) =>
+            {
+                if (args.Data.GetDataPresent(DataFormats.StringFormat))
+                {
+                    var dataContext = DataContext as LeftPanelViewModel;
+                    if (dataContext != null)
+                    {
+                        var s = (string)args.Data.GetData(DataFormats.StringFormat);
+                        if (string.Equals(s, "SmartIntego_MoveNode", StringComparison.InvariantCulture))
+                        {
+                            var hit = VisualTreeHelper.HitTest(treeView, args.GetPosition(treeView));
+                            var treeViewItem = Utilities.GetVisualParent<TreeViewItem>(hit.VisualHit);
+                            if (treeViewItem != null && dataContext.CanMoveNodeTo(treeViewItem.Header as TreeNodeViewModel))
+                            {
+                                dataContext.MoveNodeTo(treeViewItem.Header as TreeNodeViewModel);
+                            }
+                        }
+                    }
+                }
+            };
+
+            treeView.SelectedItemChanged += (sender, args) =>
+            {
+                var viewModel = DataContext as LeftPanelViewModel;
+                if (viewModel != null)
+                {
+                    var lockNodeViewModel = args.NewValue as TreeNodeViewModel;
+                    if (lockNodeViewModel != null)
+                    {
+                        viewModel.OnItemSelected(lockNodeViewModel);
+                    }
+                }
+            };
+        }
+    }
+}

@@ -1,0 +1,102 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace SmartIntego
+{
+    public sealed class MainPanelViewModel : ViewModelBase
+    {
+        private readonly MainWindowModel _mainWindow;
+        private string _messageText;
+        private ViewModelBase _view;
+        private string _messageText2;
+        private ViewModelBase _view2;
+
+        private UIElement[] _w1;
+        private UIElement[] _w2;
+
+        private int _selectedWorkflow;
+
+        public MainPanelViewModel(MainWindowModel mainWindow)
+        {
+            _mainWindow = mainWindow ?? throw new System.ArgumentNullException("mainWindow");
+        }
+
+        public string MessageText
+        {
+            get { return _messageText; }
+            set
+            {
+                if (_messageText != value)
+                {
+                    _messageText = value;
+                    OnPropertyChanged("MessageText");
+                }
+            }
+        }
+
+        public ViewModelBase View
+        {
+            get { return _view; }
+            set
+            {
+                if (_view != value)
+                {
+                    _view = value;
+                    OnPropertyChanged("View");
+                }
+            }
+        }
+
+        public string MessageText2
+        {
+            get { return _messageText2; }
+            set
+            {
+                if (_messageText2 != value)
+                {
+                    _messageText2 = value;
+                    OnPropertyChanged("MessageText2");
+                }
+            }
+        }
+
+        public ViewModelBase View2
+        {
+            get { return _view2; }
+            set
+            {
+                if (_view2 != value)
+                {
+                    _view2 = value;
+                    OnPropertyChanged("View2");    
+                }
+            }
+        }
+
+        internal void OnSetUIElements(UIElement[] w1, UIElement[] w2)
+        {
+            _w1 = w1;
+            _w2 = w2;
+
+            UpdateUIElements();
+        }
+
+        private void UpdateUIElements()
+        {
+            if (_w1 != null)
+            {
+                _w1.ForEach(x => x.Visibility = _selectedWorkflow <= 0 ? Visibility.Visible : Visibility.Collapsed);
+            }
+            if (_w2 != null)
+            {
+                _w2.ForEach(x => x.Visibility = _selectedWorkflow > 0 ? Visibility.Visible : Visibility.Collapsed);
+            }
+        }
+
+        public void SelectWorkflow(int value)
+        {
+            _selectedWorkflow = value;
+            UpdateUIElements();
+        }
+    }
+}

@@ -1,0 +1,50 @@
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Security;
+
+namespace SmartIntego
+{
+    [System.Diagnostics.DebuggerStepThrough]
+    internal static class ProjectSerializer
+    {
+        internal static void Serialize(Stream stream, ProjectContent projectItems, SecureString password)
+        {
+            if (projectItems == null) throw new System.ArgumentNullException("projectItems");
+            using (var encrypted = new MemoryStream())
+            {
+                var packet = System.BitConverter.GetBytes((ushort)115); // 2
+                encrypted.Write(packet, 0, packet.Length);
+
+                packet = System.BitConverter.GetBytes((ushort)3); // 2
+                encrypted.Write(packet, 0, packet.Length);
+
+                var formatter = new BinaryFormatter();
+                formatter.Serialize(encrypted, projectItems);
+
+                encrypted.Position = 0;
+                Encryptor.EncryptWithAes(encrypted, stream, Utilities.ConvertToString(password));
+            }
+        }
+
+        internal static ProjectContent Deserialize(Stream stream, SecureString password)
+        {
+            using (var encrypted = new MemoryStream())
+            {
+                Encryptor.DecryptWithAes(stream, encrypted, Utilities.ConvertToString(password));
+                encrypted.Position = 0;
+
+                var buffer = new byte[2];
+                encrypted.Read(buffer, 0, buffer.Length);
+                var signature = System.BitConverter.ToUInt16(buffer, 0);
+                if (signature != 115) throw new InvalidDataException("Signature does not match.");
+
+                encrypted.Read(buffer, 0, buffer.Length);
+                var version = System.BitConverter.ToUInt16(buffer, 0);
+                if (version > 3) throw new InvalidDataException("Version is higher then current.");
+
+                var formatter = new BinaryFormatter();
+                return ProjectConverter.Convert((ProjectContent)formatter.Deserialize(encrypted), version);
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace SmartIntego
+{
+    public abstract class ServiceBase
+    {
+        protected ServiceBase() { }
+    }
+}
