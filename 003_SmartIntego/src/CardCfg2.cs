@@ -7,6 +7,13 @@ namespace SmartIntego
 	[Serializable]
 	public sealed class CardCfg2
 	{
+		/// <summary>
+		/// Values of Type.
+		/// </summary>
+		public static class CardCfgType
+		{
+			public const int DESFire = 3;
+		}
 		public int Id;
 		public string Name;
 		public int Type;

@@ -387,7 +387,7 @@ namespace SmartIntego
                 return "pack://application:,,,/SmartIntego;component/Resources/Images/Deactivated.png";
             }
 
-            if ((lockDeviceItemState2 & (int) LockDeviceItemState2.Programmed) != 0)
+            if ((lockDeviceItemState2 & (int) LockDeviceItemState2.Progammed) != 0)
             {
                 return "pack://application:,,,/SmartIntego;component/Resources/Images/Ok.png";
             }
@@ -448,7 +448,7 @@ namespace SmartIntego
                 sb.Append(Properties.Resources.Deactivated);
             }
 
-            if ((lockDeviceItemState2 & (int) LockDeviceItemState2.Programmed) != 0)
+            if ((lockDeviceItemState2 & (int) LockDeviceItemState2.Progammed) != 0)
             {
                 if (sb.Length > 0) sb.Append(", ");
                 sb.Append(Properties.Resources.Programmed);

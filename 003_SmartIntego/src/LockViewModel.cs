@@ -1530,9 +1530,9 @@ namespace SmartIntego
                 LockNode lockNode = (LockNode)this._currentNodeView.Tag;
                 int lockFeatures = 0;
                 int lockType = 0;
-                // Lt uses the lock node device and BleStick uses the BLE stick. Any other option
+                // WaveNet uses the lock node device and BleStick uses the BLE stick. Any other option
                 // falls back to SmartCdMp.
-                NativeMethods.DeviceType deviceType = this.ProgramDeviceOptions == ProgramDeviceOptions.Lt ? NativeMethods.DeviceType.LockNode
+                NativeMethods.DeviceType deviceType = this.ProgramDeviceOptions == ProgramDeviceOptions.WaveNet ? NativeMethods.DeviceType.LockNode
                     : (this.ProgramDeviceOptions == ProgramDeviceOptions.BleStick ? NativeMethods.DeviceType.BleStick : NativeMethods.DeviceType.SmartCdMp);
                 bool canCommitLock = true;
                 bool isResetRequired = false;
@@ -1906,7 +1906,7 @@ namespace SmartIntego
                 // Init
                 bool isCancel = false;
 
-                NativeMethods.DeviceType deviceType = this.ProgramDeviceOptions == ProgramDeviceOptions.Lt ? NativeMethods.DeviceType.LockNode
+                NativeMethods.DeviceType deviceType = this.ProgramDeviceOptions == ProgramDeviceOptions.WaveNet ? NativeMethods.DeviceType.LockNode
                     : (this.ProgramDeviceOptions == ProgramDeviceOptions.BleStick ? NativeMethods.DeviceType.BleStick : NativeMethods.DeviceType.SmartCdMp);
                 string name = this.Name;
                 int address = this.WnAddress;
@@ -2312,7 +2312,7 @@ namespace SmartIntego
                 // Init
                 bool isCancel = false;
 
-                NativeMethods.DeviceType deviceType = this.ProgramDeviceOptions == ProgramDeviceOptions.Lt ? NativeMethods.DeviceType.LockNode 
+                NativeMethods.DeviceType deviceType = this.ProgramDeviceOptions == ProgramDeviceOptions.WaveNet ? NativeMethods.DeviceType.LockNode 
                     : (this.ProgramDeviceOptions == ProgramDeviceOptions.BleStick ? NativeMethods.DeviceType.BleStick : NativeMethods.DeviceType.SmartCdMp);
                 string name = this.Name;
                 int address = this.WnAddress;
@@ -2652,7 +2652,7 @@ namespace SmartIntego
             string progressMessage = null;
 
             NativeMethods.Device device;
-            if (this.ProgramDeviceOptions == ProgramDeviceOptions.Lt)
+            if (this.ProgramDeviceOptions == ProgramDeviceOptions.WaveNet)
             {
                 device.DeviceType = NativeMethods.DeviceType.LockNode;
                 device.WnAddress = address;
@@ -2935,7 +2935,7 @@ namespace SmartIntego
 
                 // Init
                 LockNode lockNode = (LockNode)this._currentNodeView.Tag;
-                NativeMethods.DeviceType deviceType = this.ProgramDeviceOptions == ProgramDeviceOptions.Lt ? NativeMethods.DeviceType.LockNode 
+                NativeMethods.DeviceType deviceType = this.ProgramDeviceOptions == ProgramDeviceOptions.WaveNet ? NativeMethods.DeviceType.LockNode 
                     : (this.ProgramDeviceOptions == ProgramDeviceOptions.BleStick ? NativeMethods.DeviceType.BleStick : NativeMethods.DeviceType.SmartCdMp);
 
                 // Init progress window

@@ -447,10 +447,10 @@ namespace SmartIntego
                         {
                             lastLockNode = lockNode;
                             var program = false;
-                            // All programs every lock. OnlyProgrammingDemand takes locks not in
+                            // AllLocks programs every lock. OnlyProgrammingDemand takes locks not in
                             // the Ok state or with Lid 0. WithoutProgrammingDemand takes only Ok
                             // locks. Any other option value programs nothing.
-                            if (ProgramAllOptions == ProgramAllOptions.All)
+                            if (ProgramAllOptions == ProgramAllOptions.AllLocks)
                             {
                                 program = true;
                             }
@@ -954,7 +954,7 @@ namespace SmartIntego
                             var program = false;
                             // The same option filter as in programming, so ProgramAllOptions also
                             // decides which locks get their clock set.
-                            if (ProgramAllOptions == ProgramAllOptions.All)
+                            if (ProgramAllOptions == ProgramAllOptions.AllLocks)
                             {
                                 program = true;
                             }

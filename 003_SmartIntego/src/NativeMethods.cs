@@ -23,7 +23,7 @@ namespace SmartIntego
     /// <summary>
     /// Windows (kernel32, user32) calls.
     /// </summary>
-    internal static partial class NativeMethods
+    public static partial class NativeMethods
     {
         internal const int WM_ACTIVATEAPP = 0x001C;
         internal const uint FLASHW_CAPTION = 0x00000001;

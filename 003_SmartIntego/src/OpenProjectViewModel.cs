@@ -83,7 +83,7 @@ namespace SmartIntego
 
                     this.OnPropertyChanged(nameof(this.ProjectName));
 
-                    this.OnPropertyChanged("ProjectNameText");
+                    this.OnPropertyChanged(nameof(this.ProjectNameTitle));
                 }
             }
         }

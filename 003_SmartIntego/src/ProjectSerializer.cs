@@ -42,7 +42,7 @@ namespace SmartIntego
                 var version = System.BitConverter.ToUInt16(buffer, 0);
                 if (version > 3) throw new InvalidDataException("Version is higher then current.");
 
-                var formatter = new BinaryFormatter();
+                var formatter = new BinaryFormatter { Binder = new ProjectSerializationBinder() };
                 return ProjectConverter.Convert((ProjectContent)formatter.Deserialize(encrypted), version);
             }
         }
