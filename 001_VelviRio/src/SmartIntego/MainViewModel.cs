@@ -1,16 +1,12 @@
 namespace SmartIntego
 {
-    using BraraTo.SmartIntego;
-    using BraraTo.SmartIntego.IntelliKey;
     using SmartIntego.Properties;
     using System;
     using System.Collections.Generic;
-    using System.Collections.Generic.Extensions;
     using System.Collections.ObjectModel;
     using System.Collections.Specialized;
     using System.IO;
     using System.Linq;
-    using System.Linq.Extensions;
     using System.Security.Cryptography;
     using System.Text;
     using System.Windows;
@@ -1059,7 +1055,7 @@ namespace SmartIntego
                 MessageBoxResult = MessageBoxResult.Cancel
             }.Show();
 
-            Logger.Log.Write(Verbosity.Info, "result={1}", messageResult.ToString());
+            Logger.Log.Write(Verbosity.Info, "result={0}", messageResult.ToString());
 
             if(messageResult != true)
                 return;
@@ -1165,7 +1161,7 @@ namespace SmartIntego
                 MessageBoxResult = MessageBoxResult.No
             }.Show();
 
-            Logger.Log.Write(Verbosity.Info, "result={1}", messageResult.ToString());
+            Logger.Log.Write(Verbosity.Info, "result={0}", messageResult.ToString());
 
             if(messageResult != true)
                 return;
@@ -1295,7 +1291,7 @@ namespace SmartIntego
                 MessageBoxResult = MessageBoxResult.Cancel
             }.Show();
 
-            Logger.Log.Write(Verbosity.Info, "result={1}", messageResult.ToString());
+            Logger.Log.Write(Verbosity.Info, "result={0}", messageResult.ToString());
 
             if(messageResult != true)
                 return;

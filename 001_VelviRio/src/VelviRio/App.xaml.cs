@@ -157,7 +157,7 @@ namespace VelviRio
                 // show error message box
                 MessageBox.Show(
                     message,
-                    string.Format("{2} - {0} V{1}", Utilities.GetAssemblyTitle(), Utilities.GetAssemblyVersion(), Resources.Error),
+                    string.Format("{2} - {0} V{1}", Utilities.GetAssemblyTitle(), Utilities.GetAssemblyVersion(), VelviRio.Properties.Resources.Error),
                     MessageBoxButton.OK, MessageBoxImage.Error);
 
                 Logger.Log.Write(Verbosity.Info, "Close error message box");

@@ -1011,7 +1011,7 @@ namespace VelviRio
                 MessageBoxImage = MessageBoxImage.Question,
                 MessageBoxResult = MessageBoxResult.Cancel,
             }.Show();
-            Logger.Log.Write(Verbosity.Info, "result={1}", result.ToString());
+            Logger.Log.Write(Verbosity.Info, "result={0}", result.ToString());
             // The selected index is used for both collections. The view row and the model item at
             // the same position are removed, relying on their orders matching.
             if (result == true)

@@ -9,6 +9,8 @@ namespace VelviRio
 			this.Height = 768;
 
 			this.View = new MainViewModel(this);
+			// The window is bound before View is set, so tell it.
+			this.OnPropertyChanged("View");
 		}
 
 		public MainViewModel View { get; private set; }

@@ -1,0 +1,10 @@
+namespace VelviRio
+{
+    public partial class AreaView
+    {
+        public AreaView()
+        {
+            InitializeComponent();
+        }
+    }
+}

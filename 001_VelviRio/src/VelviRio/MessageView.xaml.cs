@@ -1,0 +1,10 @@
+namespace VelviRio
+{
+    public partial class MessageView
+    {
+        public MessageView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace VelviRio
+{
+    public partial class NewProjectView
+    {
+        public NewProjectView()
+        {
+            InitializeComponent();
+        }
+    }
+}
