@@ -208,7 +208,7 @@ namespace SmartIntego
 						"{2} - {0} V{1}",
 						Utilities.GetAssemblyTitle(),
 						Utilities.GetAssemblyVersion(),
-						Resources.Error),
+						SmartIntego.Properties.Resources.Error),
 					MessageBoxButton.OK,
 					MessageBoxImage.Error);
 

@@ -95,6 +95,13 @@ namespace SmartIntego
                         viewModel.OnItemSelected(lockNodeViewModel);
                     }
                 }
+
+                // The offline tree (workflow 1) uses the same view.
+                var viewModel2 = DataContext as LeftPanelViewModel2;
+                if (viewModel2 != null && args.NewValue is TreeNodeViewModel)
+                {
+                    viewModel2.OnItemSelected((TreeNodeViewModel)args.NewValue);
+                }
             };
         }
     }

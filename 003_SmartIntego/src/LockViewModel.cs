@@ -80,6 +80,8 @@ namespace SmartIntego
             this._mainWindow = mainWindow;
             // DeviceService is resolved once and shared by all commands of this view model.
             this.DeviceService = ServiceProvider.Current.GetService<DeviceService>();
+            // The commands read this entry before any fire mode time is set; null means valid.
+            this.Errors["ScandFireModeTime"] = null;
 
             // OnSetVersionText
             this.OnSetVersionText();
@@ -1483,7 +1485,7 @@ namespace SmartIntego
                         // Mixed mode and "all at empty white list" exclude each other, and the
                         // card configuration view is told to refresh its related flags.
                         this.IsAllAtEmptyWhiteListEnabled = this.IsAlwaysTxUidEnabled && !IsUidMixedMode;
-                        this._mainWindow.View.LeftPanelView._cardCfgView.RefreshIsAlwaysTxUidAndIsUidMixedMode(true);
+                        this._mainWindow.View.LeftPanelView.CardCfgView.RefreshIsAlwaysTxUidAndIsUidMixedMode(true);
 
                         this.CommitProgramDemandState();
                         this.SetAndRefreshModified();

@@ -72,6 +72,7 @@ namespace SmartIntego
 
                 if (DataContext is MainWindowModel mainWindowModel)
                 {
+                    mainWindowModel.View.MainPanelView.OnSetUIElements(new UIElement[] { leftPanelView, mainPanel }, new UIElement[] { leftPanelView2, mainPanel2 });
                     mainWindowModel.View.OnMainWindowLoaded();
                 }
             };

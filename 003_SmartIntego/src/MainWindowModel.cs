@@ -9,6 +9,8 @@ namespace SmartIntego
             Height = 768;
 
             View = new MainViewModel(this);
+            // The window is bound before View is set, so tell it.
+            OnPropertyChanged("View");
         }
 
         public MainViewModel View { get; private set; }

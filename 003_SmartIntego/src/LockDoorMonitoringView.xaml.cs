@@ -1,0 +1,10 @@
+namespace SmartIntego
+{
+    public partial class LockDoorMonitoringView
+    {
+        public LockDoorMonitoringView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace SmartIntego
+{
+    public partial class LockReadView
+    {
+        public LockReadView()
+        {
+            InitializeComponent();
+        }
+    }
+}

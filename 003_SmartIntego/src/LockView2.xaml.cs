@@ -1,0 +1,10 @@
+namespace SmartIntego
+{
+    public partial class LockView2
+    {
+        public LockView2()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace SmartIntego
+{
+    public partial class LocksStatusView
+    {
+        public LocksStatusView()
+        {
+            InitializeComponent();
+        }
+    }
+}

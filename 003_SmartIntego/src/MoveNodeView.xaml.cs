@@ -1,0 +1,10 @@
+namespace SmartIntego
+{
+    public partial class MoveNodeView
+    {
+        public MoveNodeView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace SmartIntego
+{
+    public partial class WhiteListReadView
+    {
+        public WhiteListReadView()
+        {
+            InitializeComponent();
+        }
+    }
+}
