@@ -7,7 +7,6 @@ using System.Linq;
 using System.Security;
 using System.Security.Cryptography;
 using System.Windows;
-using System.Xml.Linq;
 using Resources = SmartIntego.Properties.Resources;
 using Settings = SmartIntego.Properties.Settings;
 
@@ -623,21 +622,7 @@ namespace SmartIntego
             try
             {
                 Logger.Log.Write(Verbosity.Info, "Import key \"{0}\"", fileWindow.FileName);
-                XElement key = XElement.Load(fileWindow.FileName);
-                if (isPublicKey)
-                {
-                    Project.Content.RKey1 = new RSAParameters
-                    {
-                        Exponent = Convert.FromBase64String(GetKeyElement(key, "RsaKey1", "Exponent")),
-                        Modulus = Convert.FromBase64String(GetKeyElement(key, "RsaKey1", "Modulus"))
-                    };
-                }
-                else
-                {
-                    Project.Content.SKey1 = Encryptor.DecryptWithRsa(Project.Content.RKey2.Value,
-                        Convert.FromBase64String(GetKeyElement(key, "SKey1", null)));
-                }
-
+                KeyFiles.Import(Project.Content, fileWindow.FileName, isPublicKey);
                 SetProjectModified();
                 ShowMessage(MessageType.Info, isPublicKey ? Resources.ImportedPublicKey1 : Resources.ImportedSecretKey1);
             }
@@ -668,22 +653,7 @@ namespace SmartIntego
             try
             {
                 Logger.Log.Write(Verbosity.Info, "Export key \"{0}\"", fileWindow.FileName);
-                if (isPublicKey)
-                {
-                    RSAParameters rkey2 = Encryptor.CreatePrivateRsaKey();
-                    new XElement("RsaKey2",
-                        new XElement("Exponent", Convert.ToBase64String(rkey2.Exponent)),
-                        new XElement("Modulus", Convert.ToBase64String(rkey2.Modulus))).Save(fileWindow.FileName);
-                    Project.Content.RKey2 = rkey2;
-                }
-                else
-                {
-                    byte[] skey2 = Encryptor.GenerateRandom(32);
-                    new XElement("SKey2", Convert.ToBase64String(Encryptor.EncryptWithRsa(Project.Content.RKey1.Value, skey2)))
-                        .Save(fileWindow.FileName);
-                    Project.Content.SKey2 = skey2;
-                }
-
+                KeyFiles.Export(Project.Content, fileWindow.FileName, isPublicKey);
                 SetProjectModified();
                 ShowMessage(MessageType.Info, isPublicKey ? Resources.ExportedPublicKey2 : Resources.ExportedSecretKey2);
             }
@@ -691,18 +661,6 @@ namespace SmartIntego
             {
                 ShowError(ex);
             }
-        }
-
-        private static string GetKeyElement(XElement key, string name, string child)
-        {
-            if (key.Name != name)
-                throw new System.Xml.XmlException(string.Format("The '{0}' element expected.", name));
-
-            XElement element = child != null ? key.Element(child) : key;
-            if (element == null)
-                throw new System.Xml.XmlException(string.Format("The '{0}' element expected.", child));
-
-            return element.Value;
         }
 
         #endregion

@@ -56,21 +56,25 @@ namespace SmartIntego.Tests
         }
 
         [Fact]
-        public void PackageOpensWithItsPasswordOnly()
+        public void NewProjectIsSavedAndOpensWithItsPasswordOnly()
         {
-            string tempDirectory = NewDirectory("temp");
+            var service = new ProjectService();
+            Project project = service.Create("Demo", Utilities.ConvertToSecureString("password1"), Encryptor.GenerateRandom(16), null);
+            project.Content.Validate();
+            string tempDirectory = project.TempDirectory;
             File.WriteAllText(Path.Combine(tempDirectory, Names.ProjectFileText), "my hint");
             File.WriteAllText(Path.Combine(tempDirectory, Names.WnmDaiFileName), "header");
             File.WriteAllText(Path.Combine(tempDirectory, Names.ProjectFileDump), "dump");
             string file = Path.Combine(_directory, "Demo.ikp");
-            ProjectContent content = NewContent();
 
-            ProjectPackager.Pack(file, tempDirectory, content, Utilities.ConvertToSecureString("password1"));
+            ProjectPackager.Pack(file, tempDirectory, project.Content, project.Pwd);
+            service.Close(project);
+            Assert.False(Directory.Exists(tempDirectory));
 
             string openDirectory = NewDirectory("open");
             ProjectContent opened = ProjectPackager.Unpack(file, openDirectory, Utilities.ConvertToSecureString("password1"));
-            Assert.Equal(content.Id, opened.Id);
-            Assert.Equal("CHIP-L1", opened.CenNodes[0].LockNodes[0].ChipId);
+            Assert.Equal(project.Content.Id, opened.Id);
+            Assert.Equal(project.Content.Sid, opened.Sid);
             Assert.Equal("header", File.ReadAllText(Path.Combine(openDirectory, Names.WnmDaiFileName)));
             Assert.False(File.Exists(Path.Combine(openDirectory, Names.ProjectFileDump)));
 
