@@ -537,29 +537,7 @@ namespace SmartIntego
                     Project.IsModified = true;
                 }
 
-                AreaConfig2 config = content.AreaConfig2;
-                config.ExportId++;
-                config.ExportTime = DateTime.Now.ToUniversalTime();
-                config.LastChangedTime = config.ExportTime;
-                config.SignatureCreator = "SmartIntego";
-                string projectFileName = Project.Directory != null
-                    ? ProjectService.GetProjectFileName(Project.Directory, Project.Name, Project.IsProjectTemplate)
-                    : null;
-                if (projectFileName != null && File.Exists(projectFileName))
-                {
-                    config.Project.FileName = Path.GetFileName(projectFileName);
-                    config.Project.LastChangeTime = File.GetLastWriteTimeUtc(projectFileName);
-                    config.Project.Content = File.ReadAllBytes(projectFileName);
-                }
-
-                using (var stream = new FileStream(content.PathAutoImportExport2, FileMode.Create))
-                {
-                    if (content.HasAllKeys())
-                        AreaConfig2Serializer.Serialize(stream, config, content.SKey1, content.RKey2);
-                    else
-                        AreaConfig2Serializer.Serialize(stream, config, null, null);
-                }
-
+                ProjectService.ExportAreaConfig2(Project, content.PathAutoImportExport2);
                 Logger.Log.Write(Verbosity.Info, "Exported area configuration \"{0}\"", content.PathAutoImportExport2);
                 ShowMessage(MessageType.Info, Resources.AutomaticallyExportedVcnConfiguration);
                 RefreshCommands();

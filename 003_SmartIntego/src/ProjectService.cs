@@ -564,6 +564,34 @@ namespace SmartIntego
             System.IO.File.WriteAllText(Utilities.FormatPath(project.TempDirectory, "Config.dmp"), project.Dump());
         }
 
+        /// <summary>
+        /// Writes the project's area configuration, with the saved project file embedded, for the
+        /// area configuration tool: encrypted with secret key 1 and signed with key 2 when all keys
+        /// are there, which the tool reads with its secret key 1 and public key 2.
+        /// </summary>
+        internal void ExportAreaConfig2(Project project, string fileName)
+        {
+            AreaConfig2 config = project.Content.AreaConfig2;
+            config.ExportId++;
+            config.ExportTime = DateTime.Now.ToUniversalTime();
+            config.LastChangedTime = config.ExportTime;
+            config.SignatureCreator = "SmartIntego";
+
+            string projectFileName = !string.IsNullOrEmpty(project.Directory) ? GetProjectFileName(project.Directory, project.Name, project.IsProjectTemplate) : null;
+            if (projectFileName != null && File.Exists(projectFileName))
+            {
+                config.Project.FileName = Path.GetFileName(projectFileName);
+                config.Project.LastChangeTime = File.GetLastWriteTimeUtc(projectFileName);
+                config.Project.Content = File.ReadAllBytes(projectFileName);
+            }
+
+            using (var stream = new FileStream(fileName, FileMode.Create))
+            {
+                bool hasAllKeys = project.Content.HasAllKeys();
+                AreaConfig2Serializer.Serialize(stream, config, hasAllKeys ? project.Content.SKey1 : null, hasAllKeys ? project.Content.RKey2 : null);
+            }
+        }
+
         private FileStream EnsureLckFile(string lockFileName)
         {
             try

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
+using VelviRio;
 using Xunit;
 
 namespace SmartIntego.Tests
@@ -82,6 +83,37 @@ namespace SmartIntego.Tests
             string wrongDirectory = NewDirectory("wrong");
             Assert.ThrowsAny<Exception>(() => ProjectPackager.Unpack(file, wrongDirectory, Utilities.ConvertToSecureString("password2")));
             Assert.Equal("my hint", File.ReadAllText(Path.Combine(wrongDirectory, Names.ProjectFileText)));
+        }
+
+        [Fact]
+        public void AreaConfigurationIsExportedForTheAreaTool()
+        {
+            var service = new ProjectService();
+            Project project = service.Create("Demo", Utilities.ConvertToSecureString("password1"), Encryptor.GenerateRandom(16), null);
+            ProjectContent content = project.Content;
+            RSAParameters rkey2 = Encryptor.CreatePrivateRsaKey();
+            RSAParameters rkey1 = Encryptor.CreatePrivateRsaKey();
+            content.RKey2 = rkey2;
+            content.RKey1 = rkey1;
+            content.SKey1 = Encryptor.GenerateRandom(32);
+            content.SKey2 = Encryptor.GenerateRandom(32);
+            content.AreaConfig2.Areas.Add(new AreaItem2 { AreaId = 1, Name = "Hall", TimeZone = "UTC" });
+            string file = Path.Combine(_directory, "Demo-SIVCNConfig.xml");
+
+            service.ExportAreaConfig2(project, file);
+            service.Close(project);
+
+            // the area tool opens it with its secret key 1 and public key 2, not with the other pair
+            using (var stream = File.OpenRead(file))
+            {
+                AreaConfig2 read = AreaConfig2Serializer.Deserialize(stream, content.SKey1, new RSAParameters { Exponent = rkey2.Exponent, Modulus = rkey2.Modulus });
+                Assert.Equal("Hall", read.Areas[0].Name);
+                Assert.Equal(1, read.ExportId);
+            }
+            using (var stream = File.OpenRead(file))
+            {
+                Assert.ThrowsAny<Exception>(() => AreaConfig2Serializer.Deserialize(stream, content.SKey2, new RSAParameters { Exponent = rkey1.Exponent, Modulus = rkey1.Modulus }));
+            }
         }
 
         [Fact]
