@@ -190,6 +190,7 @@ namespace VelviRio.Tests
             Assert.NotNull(view["GroupsText"]);
             ((AreaViewModel)areaNode.Tag).AddGroupCommand.Execute(null);
             Assert.Null(view["GroupsText"]);
+            Assert.Equal(new[] { 1, 2 }, target.GroupProfile.Groups);
             view.GroupsText = "2,1";
             Assert.Equal(new[] { 2, 1 }, target.GroupProfile.Groups);
 

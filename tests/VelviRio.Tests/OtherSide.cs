@@ -42,6 +42,8 @@ namespace VelviRio.Tests
         public void AnswerPublicKey1(string prefix, string answerPrefix)
         {
             var rkey1 = XElement.Load(prefix + "-SIVCNPublicKey1.xml");
+            if (rkey1.Name != "RsaKey1")
+                throw new System.Xml.XmlException("The 'RsaKey1' element expected.");
             RKey1 = new RSAParameters { Exponent = Convert.FromBase64String(rkey1.Element("Exponent").Value), Modulus = Convert.FromBase64String(rkey1.Element("Modulus").Value) };
             new XElement("RsaKey2",
                 new XElement("Exponent", Convert.ToBase64String(RKey2.Exponent)),

@@ -194,7 +194,7 @@ namespace VelviRio
 
         /// <summary>
         /// Writes the fields into the area when all are valid and one differs, then marks the
-        /// node and the project modified and validates the area's locks again, as their group IDs
+        /// node and the project modified and commits the area's locks again, as their group IDs
         /// must stand among the area's groups.
         /// </summary>
         private void Commit()
@@ -215,6 +215,7 @@ namespace VelviRio
             {
                 return;
             }
+            var isIdChanged = target.AreaId != Id;
             target.AreaId = Id;
             target.Name = Name;
             target.TimeZone = TimeZone;
@@ -233,7 +234,11 @@ namespace VelviRio
             _treeNodeView.IsTextBold = true;
             _mainWindow.View.SetAndRefreshModified();
             foreach (var lockView in _treeNodeView.Children.Select(x => x.Tag).OfType<LockViewModel>())
-                lockView.RefreshValidate();
+                lockView.Commit();
+            // Another area held back by the old ID may be unique now.
+            if (isIdChanged)
+                foreach (var areaView in _areasTreeNodeView.Children.Select(x => x.Tag).OfType<AreaViewModel>().Where(x => !ReferenceEquals(x, this)))
+                    areaView.Commit();
         }
 
         private void OnAddGroupCommandExecuted(object parameter)
