@@ -147,6 +147,10 @@ namespace SmartIntego
                     _currentNodeView = value;
                     LoadParams();
                 }
+                else
+                {
+                    Errors[nameof(ReturnTimeout)] = null;
+                }
 
                 _currentNodeView = value;
                 RefreshIsAlwaysTxUidAndIsUidMixedMode(_cardCfg != null);

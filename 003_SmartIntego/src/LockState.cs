@@ -1,11 +1,12 @@
 namespace SmartIntego
 {
     /// <summary>
-    /// The Lock.State values of a programming result.
+    /// The Lock.State values a changed system password or ID leaves as they are: a lock still to
+    /// program (0) and a failed one (101); a programmed lock is set back to 0.
     /// </summary>
     public enum LockState
     {
-        OK = Lock.ProgammedState,
+        OK = Lock.DefaultState,
         Error = Lock.ErrorState
     }
 }

@@ -534,13 +534,13 @@ namespace SmartIntego
                     }
 
                     content.PathAutoImportExport2 = fileWindow.FileName;
-                    Project.IsModified = true;
                 }
 
                 ProjectService.ExportAreaConfig2(Project, content.PathAutoImportExport2);
                 Logger.Log.Write(Verbosity.Info, "Exported area configuration \"{0}\"", content.PathAutoImportExport2);
+                // The export id and time are the project's own: they are saved with it.
+                SetProjectModified();
                 ShowMessage(MessageType.Info, Resources.AutomaticallyExportedVcnConfiguration);
-                RefreshCommands();
             }
             catch (Exception ex)
             {

@@ -10,6 +10,9 @@ namespace SmartIntego
         {
             InitializeComponent();
 
+            // The workflow is chosen only where both are installed (WorkflowMode 2).
+            workflowComboBox.IsEnabled = Properties.Settings.Default.WorkflowMode == 2;
+
             // Disables online tab if WorkflowMode is 1.
             pwdOnlineTabItem.IsEnabled = !(Properties.Settings.Default.WorkflowMode == 1);
 

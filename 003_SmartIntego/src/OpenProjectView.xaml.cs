@@ -10,6 +10,9 @@ namespace SmartIntego
         {
             InitializeComponent();
 
+            // The workflow is chosen only where both are installed (WorkflowMode 2).
+            workflowComboBox.IsEnabled = Properties.Settings.Default.WorkflowMode == 2;
+
             // Indicate Caps Lock when loaded
             Loaded += (sender, args) =>
             {
