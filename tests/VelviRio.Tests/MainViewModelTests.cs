@@ -12,7 +12,7 @@ namespace VelviRio.Tests
     /// Stands in for every window: dialogs are accepted, the folder browser picks FolderPath, and
     /// the text of a shown message is kept.
     /// </summary>
-    internal sealed class FakeWindow : IDialogWindowProxy, IFolderBrowserWindowProxy
+    internal sealed class FakeWindow : IDialogWindowProxy, IFolderBrowserWindowProxy, ISaveFileWindowProxy
     {
         public static string FolderPath;
         public static string Message;
@@ -27,10 +27,14 @@ namespace VelviRio.Tests
         public bool NewFolderButtonVisible { get; set; }
         public Environment.SpecialFolder InitialDirectory { get; set; }
         public string Path { get; set; }
+        public string Filter { get; set; }
+        string ISaveFileWindowProxy.InitialDirectory { get; set; }
+        public string FileName { get; set; }
 
         public bool? Show()
         {
             Path = FolderPath ?? Path;
+            FileName = FileName != null && FolderPath != null ? System.IO.Path.Combine(FolderPath, FileName) : FileName;
             var message = ((DataContext as DialogWindowModel)?.View as MessageViewModel)?.Message;
             Message = message ?? Message;
             return message == null;
@@ -43,7 +47,7 @@ namespace VelviRio.Tests
 
         static MainViewModelTests()
         {
-            foreach (var type in new[] { typeof(MainWindowModel), typeof(DialogWindowModel), typeof(FolderBrowserWindowModel) })
+            foreach (var type in new[] { typeof(MainWindowModel), typeof(DialogWindowModel), typeof(FolderBrowserWindowModel), typeof(SaveFileWindowModel) })
                 WindowModel.Factory.Register(type, () => new FakeWindow());
         }
 
@@ -93,6 +97,22 @@ namespace VelviRio.Tests
             var saved = OtherSide.Open(FileName, other.SKey2, other.RKey1);
             Assert.Equal("Gate", saved.Areas[0].Locks[0].Name);
             Assert.Equal(1, saved.ExportId);
+        }
+
+        [Fact]
+        public void ExportWritesTheProjectFileThatCameWithTheConfiguration()
+        {
+            var project = OtherSide.NewProject();
+            project.Project.FileName = "Demo.ikp";
+            project.Project.Content = new byte[] { 1, 2, 3 };
+            OtherSide.Save(FileName, project, null, null);
+            var main = Open();
+
+            FakeWindow.FolderPath = Settings.Default.ProjectsDirectory = _directory;
+            main.ExportCommand.Execute(null);
+
+            Assert.Null(FakeWindow.Message);
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(_directory, "Demo.ikp")));
         }
 
         [Fact]
