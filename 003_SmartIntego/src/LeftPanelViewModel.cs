@@ -91,7 +91,8 @@ namespace SmartIntego
 
             if (!string.IsNullOrEmpty(_locksView.Error)) return _locksView.Error;
 
-            if (!string.IsNullOrEmpty(_lockView.Error)) return _lockView.Error;
+            // The lock page's only input rule; its SID notice is no input error.
+            if (!string.IsNullOrEmpty(_lockView["ScandFireModeTime"])) return _lockView["ScandFireModeTime"];
 
             return null;
         }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Security;
 using Xunit;
 
@@ -109,6 +111,17 @@ namespace SmartIntego.Tests
             view.AuthPwd = view.AuthPwdConfirm = Pwd("page1234");
             Assert.True(view.CanCommit());
             Assert.True(changes > 0);
+
+            // on the lock page a SID notice is no input error (Save and Program stay open); a bad fire mode time is
+            var leftPanel = new LeftPanelViewModel((MainWindowModel)FormatterServices.GetUninitializedObject(typeof(MainWindowModel)));
+            var lockView = (LockViewModel)typeof(LeftPanelViewModel).GetField("_lockView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(leftPanel);
+            lockView.Sid = 300;
+            lockView.SidActual = 301;
+            typeof(LockViewModel).GetMethod("ValidateSidAndSidExt", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(lockView, null);
+            Assert.NotEmpty(lockView.Error);
+            Assert.Null(leftPanel.GetLastInputError());
+            lockView.ScandFireModeTime = 10;
+            Assert.Equal(lockView["ScandFireModeTime"], leftPanel.GetLastInputError());
         }
 
         [Fact]

@@ -55,6 +55,8 @@ namespace SmartIntego
 
         private DelegateCommand _aboutCommand;
 
+        private DelegateCommand _openRecentFileCommand;
+
         private ViewModelBase _mainPanelView;
 
         private string _statusText;
@@ -186,6 +188,8 @@ namespace SmartIntego
         }
 
         public ObservableCollection<string> RecentFiles => _recentFiles;
+
+        public DelegateCommand OpenRecentFileCommand => _openRecentFileCommand ?? (_openRecentFileCommand = new DelegateCommand(x => OpenProject((string)x)));
 
         public DelegateCommand ExitCommand
         {
