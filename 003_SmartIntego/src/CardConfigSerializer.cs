@@ -19,7 +19,7 @@ namespace SmartIntego
         /// <param name="aesKey">A 32 byte AES encryption key (or null).</param>
         public static void Serialize(Stream stream, CardCfg source, byte[] aesKey)
         {
-            bool customPortion = source.ShortUidSetup != null;
+            bool customPortion = source.IsUniqueId && source.ShortUidSetup != null;
             var setupsElement = new XElement("CardSetups", 
                 new XAttribute("Id", source.Id), 
                 new XAttribute("Name", source.Name), 

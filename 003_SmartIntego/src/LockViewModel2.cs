@@ -1012,27 +1012,25 @@ namespace SmartIntego
                                             int toggleDoorStateTimeThreshold = lock2.Config.ToggleDoorStateTimeThreshold;
                                             int escapeAndReturnTimeout = lock2.Config.EscapeAndReturnTimeout;
 
-                                            // The flag word is assembled bit by bit. The last four
-                                            // settings add their "No..." bit only when the setting
-                                            // is false; the other four add their bit when the
-                                            // setting is true. For example, if every setting is
-                                            // true and the area has UseDls off, the word is
-                                            // OfficeModeDisable | NoAccRecording |
-                                            // NoEscAndRetRelease.
+                                            // The flag word is assembled bit by bit. UseDls adds
+                                            // its bit when the area uses it; every other setting
+                                            // adds its "...Disable" or "No..." bit only when the
+                                            // setting is false. For example, if every setting is
+                                            // true and the area has UseDls off, the word is 0.
                                             NativeMethods.LockCfg lockCfg =
                                                 (NativeMethods.LockCfg)
                                                 ((_areaItem2.UseDls
                                                     ? ((uint)NativeMethods.LockCfg.UseDls)
                                                     : 0) |
                                                 (lock2.Config.OfficeModeEnabled
-                                                    ? ((uint)NativeMethods.LockCfg.OfficeModeDisable)
-                                                    : 0) |
+                                                    ? 0
+                                                    : ((uint)NativeMethods.LockCfg.OfficeModeDisable)) |
                                                 (lock2.Config.RecordAccessesEnabled
-                                                    ? ((uint)NativeMethods.LockCfg.NoAccRecording)
-                                                    : 0) |
+                                                    ? 0
+                                                    : ((uint)NativeMethods.LockCfg.NoAccRecording)) |
                                                 (lock2.Config.EscapeAndReturnEnabled
-                                                    ? ((uint)NativeMethods.LockCfg.NoEscAndRetRelease)
-                                                    : 0) |
+                                                    ? 0
+                                                    : ((uint)NativeMethods.LockCfg.NoEscAndRetRelease)) |
                                                 (lock2.Config.EscapeAndReturnSignalling
                                                     ? 0
                                                     : ((uint)NativeMethods.LockCfg.NoEscAndRetSignalling)) |

@@ -872,15 +872,15 @@ namespace SmartIntego
         }
 
         /// <summary>
-        /// The full node list is searched again for each child, so every level costs one pass over
-        /// the project's nodes.
+        /// The full node list is searched again for each newly collected child, so every level costs
+        /// one pass over the project's nodes.
         /// </summary>
         private void GetRouterSubnet(IEnumerable<CenNode> nodes, IEnumerable<CenNode> childNodes, HashSet<CenNode> result)
         {
             foreach (var childNode in childNodes)
             {
-                result.Add(childNode);
-                GetRouterSubnet(nodes, nodes.Where(x => childNode.SegAddrMaster == x.SegAddrSlave), result);
+                if (result.Add(childNode))
+                    GetRouterSubnet(nodes, nodes.Where(x => childNode.SegAddrMaster == x.SegAddrSlave), result);
             }
         }
 

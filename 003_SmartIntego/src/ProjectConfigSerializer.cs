@@ -20,7 +20,7 @@ namespace SmartIntego
         /// <returns>The resulting ProjectConfig instance.</returns>
         internal static ProjectConfig Deserialize(Stream stream)
         {
-            var binaryFormatter = new BinaryFormatter();
+            var binaryFormatter = new BinaryFormatter { Binder = new ProjectSerializationBinder() };
             return (ProjectConfig)binaryFormatter.Deserialize(stream);
         }
     }

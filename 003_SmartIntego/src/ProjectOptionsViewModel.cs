@@ -172,8 +172,8 @@ namespace SmartIntego
 				if (!ReferenceEquals(_projectPwd, value))
 				{
 					_projectPwd = value;
-					OnChanged();
 					OnSetPwd();
+					OnChanged();
 					OnPropertyChanged("ProjectPwd");
 				}
 			}

@@ -39,7 +39,22 @@ namespace SmartIntego
                 typeName = typeName.Replace(@"1.0.5001.28023", assmVersion);
                 assemblyName = assemblyName.Replace(@"1.0.5001.28023", assmVersion);
             }
-            return Type.GetType(String.Format("{0}, {1}", typeName, assemblyName));
+            var type = Type.GetType(String.Format("{0}, {1}", typeName, assemblyName));
+            // Only the project's own types and the plain values and lists they hold are read back.
+            if (type == null || !IsProjectType(type))
+                throw new SerializationException(String.Format("Type {0} is not part of a project.", typeName));
+            return type;
+        }
+
+        private static bool IsProjectType(Type type)
+        {
+            if (type.IsArray)
+                return IsProjectType(type.GetElementType());
+            if (type.IsGenericType)
+                return (type.GetGenericTypeDefinition() == typeof(List<>) || type.GetGenericTypeDefinition() == typeof(Nullable<>)) &&
+                    IsProjectType(type.GetGenericArguments()[0]);
+            return type.Assembly == typeof(ProjectSerializationBinder).Assembly || type.IsPrimitive || type.IsEnum ||
+                type == typeof(string) || type == typeof(DateTime) || type == typeof(System.Security.Cryptography.RSAParameters);
         }
     }
 }

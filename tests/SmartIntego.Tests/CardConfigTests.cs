@@ -14,7 +14,8 @@ namespace SmartIntego.Tests
         [Fact]
         public void OnlineCardConfigReadsBackPlainAndEncrypted()
         {
-            var source = new CardCfg { Id = 1, Name = "Card 1", ReturnTimeout = 60, IsUniqueId = false, UidIdx = 0 };
+            // a short UID setup left over from the unique ID type is not written
+            var source = new CardCfg { Id = 1, Name = "Card 1", ReturnTimeout = 60, IsUniqueId = false, UidIdx = 0, ShortUidSetup = new CardCfgSetup() };
             source.Setups.Add(new CardCfgSetup { Id = 1, Name = "Setup 1", OffsetLocal = 2, LengthLocal = 4, OffsetRemote = 6, LengthRemote = 8 });
             source.Params.Add(new CardCfgParam { Name = "CardType_1", Value = "MIFARE" });
 

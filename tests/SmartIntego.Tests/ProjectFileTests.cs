@@ -140,6 +140,15 @@ namespace SmartIntego.Tests
             var plain = new MemoryStream(new byte[] { 115, 0, 4, 0 });
             Encryptor.EncryptWithAes(plain, newer, "password1");
             Assert.Throws<InvalidDataException>(() => ProjectSerializer.Deserialize(new MemoryStream(newer.ToArray()), pwd));
+
+            // a file that holds a type of no project is refused before it is made
+            var foreign = new MemoryStream();
+            foreign.Write(new byte[] { 115, 0, 3, 0 }, 0, 4);
+            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(foreign, new System.Collections.ArrayList());
+            foreign.Position = 0;
+            var other = new MemoryStream();
+            Encryptor.EncryptWithAes(foreign, other, "password1");
+            Assert.Throws<System.Runtime.Serialization.SerializationException>(() => ProjectSerializer.Deserialize(new MemoryStream(other.ToArray()), pwd));
         }
 
         [Fact]

@@ -122,6 +122,14 @@ namespace SmartIntego.Tests
             Assert.Null(leftPanel.GetLastInputError());
             lockView.ScandFireModeTime = 10;
             Assert.Equal(lockView["ScandFireModeTime"], leftPanel.GetLastInputError());
+
+            // a router subnet whose node is its own master's slave (both addresses 0) is collected once
+            var locksView = typeof(LeftPanelViewModel).GetField("_locksView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(leftPanel);
+            var nodes = new List<CenNode> { new CenNode { Id = 1 }, new CenNode { Id = 2, SegAddrSlave = 1 } };
+            var subnet = new HashSet<CenNode>();
+            locksView.GetType().GetMethod("GetRouterSubnet", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(IEnumerable<CenNode>), typeof(IEnumerable<CenNode>), typeof(HashSet<CenNode>) }, null)
+                .Invoke(locksView, new object[] { nodes, new[] { nodes[0] }, subnet });
+            Assert.Equal(1, subnet.Count);
         }
 
         [Fact]
