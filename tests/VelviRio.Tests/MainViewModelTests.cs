@@ -9,8 +9,8 @@ using Xunit;
 namespace VelviRio.Tests
 {
     /// <summary>
-    /// Stands in for every window: dialogs are accepted, the folder browser picks FolderPath, and
-    /// the text of a shown message is kept.
+    /// Stands in for every window: dialogs are accepted, a new project is named "Demo", the folder
+    /// browser picks FolderPath, and the text of a shown message is kept.
     /// </summary>
     internal sealed class FakeWindow : IDialogWindowProxy, IFolderBrowserWindowProxy, ISaveFileWindowProxy
     {
@@ -35,6 +35,8 @@ namespace VelviRio.Tests
         {
             Path = FolderPath ?? Path;
             FileName = FileName != null && FolderPath != null ? System.IO.Path.Combine(FolderPath, FileName) : FileName;
+            if ((DataContext as DialogWindowModel)?.View is NewProjectViewModel newProject)
+                newProject.ProjectName = "Demo";
             var message = ((DataContext as DialogWindowModel)?.View as MessageViewModel)?.Message;
             Message = message ?? Message;
             return message == null;
@@ -89,6 +91,12 @@ namespace VelviRio.Tests
             var lockView = (LockViewModel)main.Items[1].Children[0].Children[0].Tag;
             Assert.Equal("Door 1", lockView.Name);
             Assert.False(main.SaveProjectCommand.CanExecute(null));
+
+            // A project that fails to open leaves the open one with its own keys.
+            var broken = Directory.CreateDirectory(Path.Combine(_directory, "broken")).FullName;
+            File.WriteAllText(Path.Combine(broken, "Demo-SIVCNConfig.xml"), "<Broken/>");
+            main.OpenRecentFileCommand.Execute(Path.Combine(broken, "Demo-SIVCNConfig.xml"));
+            Assert.NotNull(FakeWindow.Message);
 
             lockView.Name = "Gate";
             main.SaveProjectCommand.Execute(null);
@@ -168,6 +176,23 @@ namespace VelviRio.Tests
             keys.Load(Prefix);
             Assert.Equal(other.RKey2.Modulus, keys.RKey2.Value.Modulus);
             Assert.Equal(other.SKey2, keys.SKey2);
+        }
+
+        [Fact]
+        public void LoadKeySavesANewProjectFirstSoTheKeyGoesToItsFolder()
+        {
+            new ProjectKeys().GeneratePublicKey1(Prefix);
+            new OtherSide().AnswerPublicKey1(Prefix, Prefix);
+            Settings.Default.NewOrOpenProjectDialogAtStartup = true;
+            Settings.Default.RecentFiles = new StringCollection();
+            var main = new MainWindowModel().View;
+            main.OnMainWindowLoaded();
+            FakeWindow.FolderPath = Settings.Default.ProjectsDirectory = _directory;
+
+            main.LoadKeyCommand.Execute("0");
+
+            Assert.Equal(Resources.LoadedPublicKey2, FakeWindow.Message);
+            Assert.True(File.Exists(FileName));
         }
 
         [Fact]

@@ -596,10 +596,11 @@ namespace SmartIntego
                 SetProjectsDirectory(projectDirectory);
 
                 // Key files are looked up by the same directory\name prefix the project file uses.
-                _projectKeys = new ProjectKeys();
-                _projectKeys.Load(projectDirectory + @"\" + projectName);
+                // They replace the open project's keys only once the project has loaded.
+                var projectKeys = new ProjectKeys();
+                projectKeys.Load(projectDirectory + @"\" + projectName);
                 // Read once, before deserialising; both attempts choose their keys by this value.
-                var hasAllKeys = _projectKeys.HasAllKeys();
+                var hasAllKeys = projectKeys.HasAllKeys();
 
                 projectFileName = projectDirectory + @"\" + projectName + "-SIVCNConfig.xml";
                 Logger.Log.Write(Verbosity.Trace, "projectFileName=\"{0}\"", projectFileName);
@@ -615,7 +616,7 @@ namespace SmartIntego
                     using(var projectFileStream = new FileStream(projectFileName, FileMode.Open))
                     {
                         if(hasAllKeys)
-                            _project = AreaConfig2Serializer.Deserialize(projectFileStream, _projectKeys.SKey1, _projectKeys.RKey2);
+                            _project = AreaConfig2Serializer.Deserialize(projectFileStream, projectKeys.SKey1, projectKeys.RKey2);
                         else
                             _project = AreaConfig2Serializer.Deserialize(projectFileStream, null, null);
                     }
@@ -630,7 +631,7 @@ namespace SmartIntego
                     using(var projectFileStream = new FileStream(projectFileName, FileMode.Open))
                     {
                         if(hasAllKeys)
-                            _project = AreaConfig2Serializer.Deserialize(projectFileStream, _projectKeys.SKey2, _projectKeys.RKey1);
+                            _project = AreaConfig2Serializer.Deserialize(projectFileStream, projectKeys.SKey2, projectKeys.RKey1);
                         else
                             _project = AreaConfig2Serializer.Deserialize(projectFileStream, null, null);
                     }
@@ -641,6 +642,7 @@ namespace SmartIntego
                 _project.ExportTime = DateTime.Now.ToUniversalTime();
                 _project.ExpiryTime = _project.ExportTime.AddDays(Settings.Default.ExpiryDays);
 
+                _projectKeys = projectKeys;
                 _projectDirectory = projectDirectory;
                 _projectName = projectName;
 
@@ -921,6 +923,11 @@ namespace SmartIntego
         private void OnLoadKeyCommandExecuted(object parameter)
         {
             Logger.Log.Write(Verbosity.Info, "Load key 2 {0}", parameter);
+
+            // The key file is copied under _projectDirectory, which a new project only gets on its
+            // first save, so such a project is saved first, as the Save command does.
+            if(string.IsNullOrEmpty(_projectDirectory) && (PromptIfHasInputErrors() || !SaveProject()))
+                return;
 
             var key = int.Parse((string)parameter);
 

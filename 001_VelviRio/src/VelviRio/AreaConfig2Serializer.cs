@@ -353,9 +353,9 @@ namespace VelviRio
                     var attribute = GetAttribute(element, name, false);
                     // Empty entries are dropped, so "1,,2" yields 1 and 2, and an empty value
                     // yields no numbers.
-                    return attribute != null ? attribute.Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse) : defaultValue;
+                    return attribute != null ? attribute.Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray() : defaultValue;
                 }
-                return GetAttribute(element, name, true).Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse);
+                return GetAttribute(element, name, true).Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
             }
             catch (Exception ex)
             {

@@ -150,7 +150,7 @@ namespace VelviRio
 					aes.Key = derivedBytes.GetBytes(aes.KeySize / 8);
 					aes.IV = derivedBytes.GetBytes(aes.BlockSize / 8);
 
-					using (var cs = new CryptoStream(targetStream, aes.CreateEncryptor(), CryptoStreamMode.Write))
+					using (var cs = new CryptoStream(targetStream, aes.CreateEncryptor(), CryptoStreamMode.Write, true))
 					{
 						Utilities.CopyStream(sourceStream, cs);
 						cs.FlushFinalBlock();
@@ -199,7 +199,7 @@ namespace VelviRio
 					aes.Key = derivedBytes.GetBytes(aes.KeySize / 8);
 					aes.IV = derivedBytes.GetBytes(aes.BlockSize / 8);
 
-					using (var cs = new CryptoStream(sourceStream, aes.CreateDecryptor(), CryptoStreamMode.Read))
+					using (var cs = new CryptoStream(sourceStream, aes.CreateDecryptor(), CryptoStreamMode.Read, true))
 					{
 						Utilities.CopyStream(cs, targetStream);
 						cs.Flush();

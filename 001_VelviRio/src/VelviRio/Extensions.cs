@@ -75,26 +75,24 @@ namespace VelviRio
             }
 
             // With items, maximum first available
-            int result = source.Max() + 1;
+            long result = source.Max() + 1L;
 
-            // Max() + 1 overflows to int.MinValue when the maximum is int.MaxValue, which then
-            // fails this check's intent only through min clamping below; e.g. {3,7} with min 1
-            // gives 8.
+            // Counted in long, so a maximum of int.MaxValue goes on to the search below; e.g.
+            // {3,7} with min 1 gives 8.
             if (result <= max)
             {
                 // If every existing id is below min, the next id is min itself, e.g. {2} with min
                 // 10 gives 10.
-                return result < min ? min : result;
+                return result < min ? min : (int)result;
             }
 
             // With items, maximum not available, find first missing within range
-            for (int i = min; i < max; i++)
+            for (long i = min; i <= max; i++)
             {
-                // Gap search is O(n) per candidate, so a full range scan is quadratic; max itself
-                // is never tried here.
-                if (!source.Contains(i))
+                // Gap search is O(n) per candidate, so a full range scan is quadratic.
+                if (!source.Contains((int)i))
                 {
-                    return i;
+                    return (int)i;
                 }
             }
 

@@ -23,11 +23,15 @@ namespace VelviRio
 
 		public void Create(string fileName)
 		{
-			if (this._streamWriter != null)
-				this._streamWriter.Dispose();
-			this._streamWriter = new StreamWriter(fileName, true);
+			lock (this._lockObject)
+			{
+				if (this._streamWriter != null)
+					this._streamWriter.Dispose();
+				this._streamWriter = null;
+				this._streamWriter = new StreamWriter(fileName, true);
 
-			this.FileName = fileName;
+				this.FileName = fileName;
+			}
 		}
 
 		public bool TryCreate(string fileName)
@@ -49,9 +53,12 @@ namespace VelviRio
 
 		public void Dispose()
 		{
-			if (this._streamWriter != null)
-				this._streamWriter.Dispose();
-			this._streamWriter = null;
+			lock (this._lockObject)
+			{
+				if (this._streamWriter != null)
+					this._streamWriter.Dispose();
+				this._streamWriter = null;
+			}
 		}
 
 		private static StackTrace GetCallerStackTrace()

@@ -42,12 +42,12 @@ namespace VelviRio
 
 
         /// <summary>
-        /// Reverses ConvertToHexString; both upper and lower case digits parse, and "0aff" gives
-        /// {0x0A, 0xFF}.
+        /// Reverses ConvertToHexString; both upper and lower case digits parse, "0aff" gives
+        /// {0x0A, 0xFF}, and an empty string gives an empty array.
         /// </summary>
         public static byte[] ConvertFromHexString(string value)
         {
-            if(string.IsNullOrEmpty(value))
+            if(value == null)
             {
                 throw new ArgumentNullException("value");
             }

@@ -25,11 +25,11 @@ namespace VelviRio
 		{
 			if (dataType == null) throw new ArgumentNullException("dataType");
 			
-			if (!this._dictionary.ContainsKey(dataType))
-				throw new ArgumentException("dataType");
-
 			lock (this._lockObject)
 			{
+				if (!this._dictionary.ContainsKey(dataType))
+					throw new ArgumentException("dataType");
+
 				return this._dictionary[dataType]();
 			}
 		}
