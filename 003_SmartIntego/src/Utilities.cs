@@ -30,6 +30,8 @@ namespace SmartIntego
 		private static String _assemblyProduct;
 		private static String _assemblyCopyright;
 		private static String _assemblyCompany;
+		// One generator for all new ids, so ids made in quick succession differ.
+		private static readonly Random _random = new Random();
 
 		public static String ConvertToString(SecureString value)
 		{
@@ -333,12 +335,12 @@ namespace SmartIntego
 		/// <summary>
 		/// The upper bound is exclusive, so results range from 128 to 16383.
 		/// </summary>
-		public static Int32 NewSid() => new Random().Next(128, 16384);
+		public static Int32 NewSid() => _random.Next(128, 16384);
 
 		/// <summary>
 		/// The upper bound is exclusive, so results range from 1 to 16677214.
 		/// </summary>
-		public static Int32 NewSidExt() => new Random().Next(1, 16677215);
+		public static Int32 NewSidExt() => _random.Next(1, 16677215);
 
 		public static String ConvertPhiToString(Int32 phi)
 		{

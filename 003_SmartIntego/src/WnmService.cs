@@ -91,7 +91,7 @@ namespace SmartIntego
                     deviceService.WnmPreProcess();
                     // The net id is formatted as four hex digits without a prefix; for example,
                     // 0x12AB is passed as WaveNetID=12AB.
-                    string arguments = string.Format("APP=SI WaveNetID={0:X4} OutputFile={1} InputFile={2} PWD={3} WNWorkingDir={4}", waveNetId, wnmOutputFileName, wnmInputFileName, wnmPasswd, workingDirectory);
+                    string arguments = string.Format("APP=SI WaveNetID={0:X4} OutputFile=\"{1}\" InputFile=\"{2}\" PWD={3} WNWorkingDir=\"{4}\"", waveNetId, wnmOutputFileName, wnmInputFileName, wnmPasswd, workingDirectory);
 
                     if (File.Exists(wnmInputFileName))
                     {
@@ -505,7 +505,7 @@ namespace SmartIntego
                             mergeStatuses.Add(new Tuple<CenNode, LockNode, string>(leftCenNode, rightLockNode, Properties.Resources.AddedLockNode));
 
                             //// Preserve the used version bytes and battery warning status for chip migration  //// 
-                            var leftDeleteLockNode = leftDeletedLockNodes.FirstOrDefault(x => x.ChipId == rightLockNode.ChipId);
+                            var leftDeleteLockNode = leftDeletedLockNodes.FirstOrDefault(x => x.ChipId == rightLockNode.ChipId) ?? leftDeletedLockNodes2.FirstOrDefault(x => x.ChipId == rightLockNode.ChipId);
                             if (leftDeleteLockNode != null)
                             {
                                 rightLockNode.Version = leftDeleteLockNode.Version;

@@ -69,6 +69,17 @@ namespace SmartIntego.Tests
             Assert.InRange(added.Lock.Id, Lock.LidMin, Lock.LidMax);
             Assert.Equal(0x020A0105, added.Version);
             Assert.Empty(project.LockSectors.Single().Locks);
+
+            // a lock that moves from a removed central node keeps its lock settings
+            project = ProjectFileTests.NewContent();
+            var router = new CenNode { Id = 2, Name = "Router", ChipId = "CHIP-C2", NetId = 1 };
+            router.LockNodes.Add(new LockNode { Id = 2, Name = "Door 2", ChipId = "CHIP-L2" });
+            router.LockNodes[0].Lock.Id = 301;
+            project.CenNodes.Add(router);
+            right = new ProjectContent();
+            Call("LoadLockNodes", right, new List<CenNode>(), new List<LockNode>(), csv);
+            Call("MergeLockNodes", project, right, new List<CenNode>(), new List<LockNode>(), statuses);
+            Assert.Equal(301, project.CenNodes.Single().LockNodes.Single().Lock.Id);
         }
 
         [Fact]

@@ -152,7 +152,7 @@ namespace SmartIntego
                     rijndael.Key = deriveBytes.GetBytes(rijndael.KeySize / 8);
                     rijndael.IV = deriveBytes.GetBytes(rijndael.BlockSize / 8);
                     using (var cryptoStream = new CryptoStream(
-                        targetStream, rijndael.CreateEncryptor(), CryptoStreamMode.Write))
+                        targetStream, rijndael.CreateEncryptor(), CryptoStreamMode.Write, true))
                     {
                         Utilities.CopyStream(sourceStream, cryptoStream);
                         cryptoStream.FlushFinalBlock();
@@ -205,7 +205,7 @@ namespace SmartIntego
                     rijndael.Key = deriveBytes.GetBytes(rijndael.KeySize / 8);
                     rijndael.IV = deriveBytes.GetBytes(rijndael.BlockSize / 8);
                     using (var cryptoStream = new CryptoStream(
-                        sourceStream, rijndael.CreateDecryptor(), CryptoStreamMode.Read))
+                        sourceStream, rijndael.CreateDecryptor(), CryptoStreamMode.Read, true))
                     {
                         Utilities.CopyStream(cryptoStream, targetStream);
                         cryptoStream.Flush();
