@@ -20,7 +20,9 @@ namespace SmartIntego
             };
             paramsDataGrid.GotKeyboardFocus += (s, a) =>
             {
-                CommitNewOrEdit(paramsDataGrid.Items);
+                // Focus that moves within the grid, such as to a cell's editor, commits nothing.
+                if (!(a.OldFocus is System.Windows.Media.Visual oldFocus && paramsDataGrid.IsAncestorOf(oldFocus)))
+                    CommitNewOrEdit(paramsDataGrid.Items);
             };
         }
 

@@ -25,6 +25,9 @@ namespace SmartIntego
 			this._timer.Tick += (sender, args) => this.timeTextBox.Text = string.Format(Properties.Resources.ElapsedTime, DateTime.Now - this._startTime);
 			this._timer.Interval = TimeSpan.FromSeconds(1);
 			this._timer.Start();
+			// The timer ticks only while the view is shown, so a closed dialog is not kept alive.
+			this.Loaded += (sender, args) => this._timer.Start();
+			this.Unloaded += (sender, args) => this._timer.Stop();
 		}
 	}
 

@@ -76,11 +76,11 @@ namespace SmartIntego
                     string pathRoot = Path.GetPathRoot(projectsDirectory);
                     var drives = DriveInfo.GetDrives();
                     // Path.GetPathRoot returns the same form as DriveInfo.Name, for example "D:\"
-                    // for both, so a plain string comparison is enough.
-                    if (!drives.Any(x => x.Name == pathRoot))
+                    // for both, but keeps the letter's case, so "d:\" is compared without case.
+                    if (!drives.Any(x => string.Equals(x.Name, pathRoot, StringComparison.OrdinalIgnoreCase)))
                         return false;
 
-                    if (drives.Any(x => x.Name == pathRoot && x.DriveType == DriveType.Removable))
+                    if (drives.Any(x => string.Equals(x.Name, pathRoot, StringComparison.OrdinalIgnoreCase) && x.DriveType == DriveType.Removable))
                         return false;
                 }
                 else

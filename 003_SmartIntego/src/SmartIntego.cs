@@ -358,6 +358,9 @@ namespace SmartIntego
             };
             _timer.Interval = TimeSpan.FromSeconds(1);
             _timer.Start();
+            // The timer ticks only while the view is shown, so a closed dialog is not kept alive.
+            this.Loaded += (s, a) => _timer.Start();
+            this.Unloaded += (s, a) => _timer.Stop();
         }
 
         void UpdateClockTime(TimeSpan? ts)

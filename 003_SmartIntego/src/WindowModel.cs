@@ -29,11 +29,9 @@ namespace SmartIntego
         public IWindowProxy Create(Type dataType)
         {
             if (dataType == null) throw new ArgumentNullException("dataType");
-            // This check runs outside the lock, so it can race with a concurrent Register.
-            if (!_dictionary.ContainsKey(dataType)) throw new ArgumentException("dataType");
-
             lock (_lockObject)
             {
+                if (!_dictionary.ContainsKey(dataType)) throw new ArgumentException("dataType");
                 // A new proxy is made by the factory on each call.
                 return _dictionary[dataType]();
             }
