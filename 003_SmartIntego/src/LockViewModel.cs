@@ -1913,6 +1913,7 @@ namespace SmartIntego
 
                 // Init
                 bool isCancel = false;
+                bool isReleaseRequired = false;
 
                 NativeMethods.DeviceType deviceType = this.ProgramDeviceOptions == ProgramDeviceOptions.WaveNet ? NativeMethods.DeviceType.LockNode
                     : (this.ProgramDeviceOptions == ProgramDeviceOptions.BleStick ? NativeMethods.DeviceType.BleStick : NativeMethods.DeviceType.SmartCdMp);
@@ -1954,226 +1955,226 @@ namespace SmartIntego
 
                     // Initialize device service
                     this.DeviceService.WnmInitialize(this._mainWindow.View.Project.TempDirectory);
+                    // If the task fails from here on, the failure step ends the device session.
+                    isReleaseRequired = true;
 
-                    try
+                    byte[] spwd = lockNode.Lock.Spwd ?? this._mainWindow.View.Project.Content.Spwd;
+
+                    // No phi read yet?
+                    if (lockNodeVersion == 0 || phi == 0 || string.IsNullOrEmpty(lockEquipment) || lockEquipment == "-")
                     {
-                        byte[] spwd = lockNode.Lock.Spwd ?? this._mainWindow.View.Project.Content.Spwd;
+                        int lockFeatures = 0;
+                        int lockType = 0;
 
-                        // No phi read yet?
-                        if (lockNodeVersion == 0 || phi == 0 || string.IsNullOrEmpty(lockEquipment) || lockEquipment == "-")
+                        if (deviceType == NativeMethods.DeviceType.LockNode)
                         {
-                            int lockFeatures = 0;
-                            int lockType = 0;
+                            this.DeviceService.ReadLockNode(address, out int[] phis, out int[] sids, out int[] lids,
+                                out lockNodeVersionText, out lockNodeVersion, out string[] versions, out string[] equipments, spwd, out lockFeatures, out string[] chrsVersions,
+                                out lockType);
 
-                            if (deviceType == NativeMethods.DeviceType.LockNode)
-                            {
-                                this.DeviceService.ReadLockNode(address, out int[] phis, out int[] sids, out int[] lids,
-                                    out lockNodeVersionText, out lockNodeVersion, out string[] versions, out string[] equipments, spwd, out lockFeatures, out string[] chrsVersions,
-                                    out lockType);
+                            phi = phis != null && phis.Length > 0 ? phis[0] : 0;
+                            sidActual = sids != null && sids.Length > 0 ? sids[0] : 0;
+                            lockVersion = versions != null && versions.Length > 0 ? versions[0] : "-";
+                            lockEquipment = equipments != null && equipments.Length > 0 ? equipments[0] : "-";
 
-                                phi = phis != null && phis.Length > 0 ? phis[0] : 0;
-                                sidActual = sids != null && sids.Length > 0 ? sids[0] : 0;
-                                lockVersion = versions != null && versions.Length > 0 ? versions[0] : "-";
-                                lockEquipment = equipments != null && equipments.Length > 0 ? equipments[0] : "-";
-
-                                lockNode.Version = lockNodeVersion;
-                                lockNode.VersionText = lockNodeVersionText;
-                                lockNode.Lock.Version = lockVersion;
-                                lockNode.Lock.Phi = phi;
-                                lockNode.Lock.Equipment = lockEquipment;
-                                lockNode.Lock.Phis = phis;
-                                lockNode.Lock.Sids = sids;
-                                lockNode.Lock.Lids = lids;
-                                lockNode.Lock.Versions = versions;
-                                lockNode.Lock.Equipments = equipments;
-                                lockNode.Lock.VersionChrs = chrsVersions;
-                                lockNode.Lock.Features = lockFeatures;
-                                lockNode.Lock.LockType = lockType;
-                                // The same feature decoding as CommitLockFeatureAndAccesses, but
-                                // applied to the model only. This runs on a worker thread, so it must
-                                // not touch the view-model properties.
-                                SetLockFeatureAndAccesses(lockNode.Lock, lockFeatures);
-                            }
-                            else
-                            {
-                                this.DeviceService.ReadLockExt(deviceType, out int[] phis, out int[] sids, out int[] lids,
-                                    out string chipId, out string[] versions, out string[] equipments, spwd, out lockFeatures, out string[] chrsVersions,
-                                    out lockType);
-
-                                phi = phis != null && phis.Length > 0 ? phis[0] : 0;
-                                sidActual = sids != null && sids.Length > 0 ? sids[0] : 0;
-                                lockVersion = versions != null && versions.Length > 0 ? versions[0] : "-";
-                                lockEquipment = equipments != null && equipments.Length > 0 ? equipments[0] : "-";
-
-                                // lockNodeVersion and lockNodeVersionText are not returned by
-                                // ReadLockExt, so the values captured from the view model are written
-                                // back unchanged.
-                                lockNode.Version = lockNodeVersion;
-                                lockNode.VersionText = lockNodeVersionText;
-                                lockNode.Lock.Version = lockVersion;
-                                lockNode.Lock.Phi = phi;
-                                lockNode.Lock.Equipment = lockEquipment;
-                                lockNode.Lock.Phis = phis;
-                                lockNode.Lock.Sids = sids;
-                                lockNode.Lock.Lids = lids;
-                                lockNode.Lock.Versions = versions;
-                                lockNode.Lock.Equipments = equipments;
-                                lockNode.Lock.VersionChrs = chrsVersions;
-                                lockNode.Lock.Features = lockFeatures;
-                                lockNode.Lock.LockType = lockType;
-                                SetLockFeatureAndAccesses(lockNode.Lock, lockFeatures);
-                            }
-                        }
-
-                        // Actual not zero and 
-                        if (sidActual != 0 && sidActual != sid || sidExtActual != 0 && sidExtActual != sidExt)
-                        {
-                            // The password dialog has to run on the UI thread. The worker waits for it
-                            // by polling and pumping application events instead of blocking, and then
-                            // rethrows the dialog's own exception.
-                            Task<System.Security.SecureString> promptForPasswordTask = Task.Factory.StartNew(() =>
-                            {
-                                return this._mainWindow.View.PromptForPassword();
-                            }, System.Threading.CancellationToken.None, TaskCreationOptions.None, uiScheduler);
-
-                            try
-                            {
-                                do
-                                {
-                                    Utilities.ProcessAppEvents();
-                                }
-                                while (!promptForPasswordTask.Wait(0));
-                            }
-                            catch (AggregateException ex)
-                            {
-                                throw ex.InnerException;
-                            }
-
-                            var securePassword = promptForPasswordTask.Result;
-                            if (securePassword != null)
-                            {
-                                this.DeviceService.ResetLock(deviceType, address, lockNodeVersion, phi, 
-                                    this.DeviceService.CreateKey(Utilities.ConvertToString(securePassword)));
-                            }
-                            else
-                            {
-                                // Cancelling the password prompt ends the task without a fault.
-                                // isCancel tells the UI step to skip the success handling.
-                                isCancel = true;
-                                return;
-                            }
-                        }
-                        else if (!spwd.SequenceEqual(this._mainWindow.View.Project.Content.Spwd))
-                        {
-                            this.DeviceService.ResetLock(deviceType, address, lockNodeVersion, phi, spwd);
-                            spwd = this._mainWindow.View.Project.Content.Spwd;
-                        }
-
-                        lockNode.Lock.CouplingTime200ms = this._mainWindow.View.Project.Content.CouplingTime;
-                        lockNode.Lock.AdvSupport14443A = cardCfg.Is14443A;
-                        lockNode.Lock.AdvSupport14443B = cardCfg.Is14443B;
-                        bool isUniqueId = cardCfg.IsUniqueId;
-                        // UidIdx 0 always forces the unique-id bit on and switches 14443B support to
-                        // the extended flag, even when IsUniqueId is off.
-                        if (cardCfg.UidIdx == 0)
-                        {
-                            isUniqueId = true;
-                            lockNode.Lock.AdvSupport14443B = cardCfg.Is14443BExt;
-                        }
-
-                        // BasicCfg packs one bit per flag. Bit 1 is always set. For example, office
-                        // mode and no-beep with nothing else gives 1 | 4 | 512 = 517. Adding unique id
-                        // gives 519.
-                        NativeMethods.LockParam lockParams = new NativeMethods.LockParam() {
-                            SidExt = (uint)sidExt,
-                            ReturnTimeout = (uint)cardCfg.ReturnTimeout,
-                            BasicCfg = (uint)((isUniqueId ? 2 : 0) |
-                                        (lockNode.Lock.IsOfficeMode ? 4 : 0) |
-                                        (lockNode.Lock.IsScandFireMode ? 16 : 0) |
-                                        (lockNode.Lock.IsSuppScanFireModeSign ? 1024 : 0) |
-                                        1 |
-                                        (lockNode.Lock.IsAllAtEmptyWhiteList ? 256 : 0) |
-                                        (lockNode.Lock.IsNoBeep ? 512 : 0) |
-                                        (lockNode.Lock.IsAlwaysTxUid ? 2048 : 0) |
-                                        (lockNode.Lock.AdvDataAndUidMixedMode ? 4096 : 0) |
-                                        (lockNode.Lock.AdvSupport14443A ? 8192 : 0) |
-                                        (lockNode.Lock.AdvSupport14443B ? 16384 : 0)),
-                            ScanFiremodeTime = lockNode.Lock.ScandFiremodeTime,
-                            CouplingTime200ms = lockNode.Lock.CouplingTime200ms
-                        };
-
-                        NativeMethods.SDoorMonCfg? doorMonCfg = null;
-                        NativeMethods.SDoorMonCfgExt? doorMonCfgExt = null;
-                        // Locks with the advanced-config feature get zeroed door-monitor structures.
-                        // Locks with the door-monitor feature then have them replaced by the stored
-                        // settings. When neither feature is present, both stay null.
-                        if (lockNode.Lock.IsAdvCfgFeature)
-                        {
-                            doorMonCfg = new NativeMethods.SDoorMonCfg();
-                            doorMonCfgExt = new NativeMethods.SDoorMonCfgExt();
-                        }
-
-                        if (lockNode.Lock.IsDoorMonFeature)
-                        {
-                            doorMonCfg = new NativeMethods.SDoorMonCfg() {
-                                ScanCycleMS = lockNode.Lock.ScanCycleMS,
-                                DoorOpenAlarmS = lockNode.Lock.DoorOpenAlarmS,
-                                MaxBoltPos = lockNode.Lock.MaxBoltPos,
-                                SecureBoltPos = lockNode.Lock.SecureBoltPos,
-                                IsRightDoorHinge = lockNode.Lock.IsRightDoorHinge,
-                                IsOnDoorOpenEventLog = lockNode.Lock.IsOnDoorOpenEventLog,
-                                IsOnDoorOpenEventWN = lockNode.Lock.IsOnDoorOpenEventWN,
-                                IsOnBoltEventLog = lockNode.Lock.IsOnBoltEventLog,
-                                IsOnBoltEventWN = lockNode.Lock.IsOnBoltEventWN,
-                                IsOnAlarm = lockNode.Lock.IsOnAlarm,
-                                DmEventQueueingDisabled = lockNode.Lock.DmEventQueueingDisabled,
-                                AccessEventQueueingEnabled = lockNode.Lock.AccessEventQueueingEnabled
-                            };
-
-                            doorMonCfgExt = new NativeMethods.SDoorMonCfgExt() {
-                                ScandFireMode = lockNode.Lock.ScandFireMode,
-                                OnDoorHandleLog = lockNode.Lock.OnDoorHandleLog,
-                                OnDoorHandleWN = lockNode.Lock.OnDoorHandleWN,
-                                DoorOpenSensInv = lockNode.Lock.DoorOpenSensInv,
-                                BoltSensInv = lockNode.Lock.BoltSensInv,
-                                ExternalSensorType = lockNode.Lock.ExternalSensorType
-                            };
-                        }
-
-                        // When unique ids are used and a short-uid setup exists, only that setup is
-                        // sent. Otherwise all card setups are sent.
-                        CardCfgSetup[] setups = cardCfg.IsUniqueId && cardCfg.ShortUidSetup != null ?
-                            new CardCfgSetup[] { cardCfg.ShortUidSetup } : cardCfg.Setups.ToArray();
-                        int uidTableIdx = CardCfg.Uids[cardCfg.UidIdx];
-                        byte[] cardBlock = cardCfg.CardBlock != null ? cardCfg.CardBlock : new byte[0];
-
-                        // Program lock
-                        this.DeviceService.ProgramLock(deviceType, address, lockNodeVersion, phi, sid, lid, uidTableIdx,
-                            cardCfg.Params.ToArray(), lockParams, setups, white, spwd, doorMonCfg, doorMonCfgExt, ref cardBlock);
-
-                        // The node's key becomes the key used for programming. After the branch above,
-                        // that is the project key unless a password reset took place.
-                        lockNode.Lock.Spwd = spwd;
-                        lockNode.Lock.Sid = sid;
-                        lockNode.Lock.SidExt = sidExt;
-                        lockNode.Lock.Lid = lid;
-
-                        // The white-list timestamp is only set when a non-empty list was sent. An
-                        // empty list clears it.
-                        if (white.Count > 0)
-                        {
-                            lockNode.Lock.WhiteListProgTime = DateTime.Now;
+                            lockNode.Version = lockNodeVersion;
+                            lockNode.VersionText = lockNodeVersionText;
+                            lockNode.Lock.Version = lockVersion;
+                            lockNode.Lock.Phi = phi;
+                            lockNode.Lock.Equipment = lockEquipment;
+                            lockNode.Lock.Phis = phis;
+                            lockNode.Lock.Sids = sids;
+                            lockNode.Lock.Lids = lids;
+                            lockNode.Lock.Versions = versions;
+                            lockNode.Lock.Equipments = equipments;
+                            lockNode.Lock.VersionChrs = chrsVersions;
+                            lockNode.Lock.Features = lockFeatures;
+                            lockNode.Lock.LockType = lockType;
+                            // The same feature decoding as CommitLockFeatureAndAccesses, but
+                            // applied to the model only. This runs on a worker thread, so it must
+                            // not touch the view-model properties.
+                            SetLockFeatureAndAccesses(lockNode.Lock, lockFeatures);
                         }
                         else
                         {
-                            lockNode.Lock.WhiteListProgTime = null;
+                            this.DeviceService.ReadLockExt(deviceType, out int[] phis, out int[] sids, out int[] lids,
+                                out string chipId, out string[] versions, out string[] equipments, spwd, out lockFeatures, out string[] chrsVersions,
+                                out lockType);
+
+                            phi = phis != null && phis.Length > 0 ? phis[0] : 0;
+                            sidActual = sids != null && sids.Length > 0 ? sids[0] : 0;
+                            lockVersion = versions != null && versions.Length > 0 ? versions[0] : "-";
+                            lockEquipment = equipments != null && equipments.Length > 0 ? equipments[0] : "-";
+
+                            // lockNodeVersion and lockNodeVersionText are not returned by
+                            // ReadLockExt, so the values captured from the view model are written
+                            // back unchanged.
+                            lockNode.Version = lockNodeVersion;
+                            lockNode.VersionText = lockNodeVersionText;
+                            lockNode.Lock.Version = lockVersion;
+                            lockNode.Lock.Phi = phi;
+                            lockNode.Lock.Equipment = lockEquipment;
+                            lockNode.Lock.Phis = phis;
+                            lockNode.Lock.Sids = sids;
+                            lockNode.Lock.Lids = lids;
+                            lockNode.Lock.Versions = versions;
+                            lockNode.Lock.Equipments = equipments;
+                            lockNode.Lock.VersionChrs = chrsVersions;
+                            lockNode.Lock.Features = lockFeatures;
+                            lockNode.Lock.LockType = lockType;
+                            SetLockFeatureAndAccesses(lockNode.Lock, lockFeatures);
                         }
-                        cardCfg.CardBlock = cardBlock;
                     }
-                    finally
+
+                    // Actual not zero and 
+                    if (sidActual != 0 && sidActual != sid || sidExtActual != 0 && sidExtActual != sidExt)
                     {
-                        this.DeviceService.WnmRelease();
+                        // The password dialog has to run on the UI thread. The worker waits for it
+                        // by polling and pumping application events instead of blocking, and then
+                        // rethrows the dialog's own exception.
+                        Task<System.Security.SecureString> promptForPasswordTask = Task.Factory.StartNew(() =>
+                        {
+                            return this._mainWindow.View.PromptForPassword();
+                        }, System.Threading.CancellationToken.None, TaskCreationOptions.None, uiScheduler);
+
+                        try
+                        {
+                            do
+                            {
+                                Utilities.ProcessAppEvents();
+                            }
+                            while (!promptForPasswordTask.Wait(0));
+                        }
+                        catch (AggregateException ex)
+                        {
+                            throw ex.InnerException;
+                        }
+
+                        var securePassword = promptForPasswordTask.Result;
+                        if (securePassword != null)
+                        {
+                            this.DeviceService.ResetLock(deviceType, address, lockNodeVersion, phi, 
+                                this.DeviceService.CreateKey(Utilities.ConvertToString(securePassword)));
+                        }
+                        else
+                        {
+                            isReleaseRequired = false;
+                            this.DeviceService.WnmRelease();
+                            // Cancelling the password prompt ends the task without a fault.
+                            // isCancel tells the UI step to skip the success handling.
+                            isCancel = true;
+                            return;
+                        }
                     }
+                    else if (!spwd.SequenceEqual(this._mainWindow.View.Project.Content.Spwd))
+                    {
+                        this.DeviceService.ResetLock(deviceType, address, lockNodeVersion, phi, spwd);
+                        spwd = this._mainWindow.View.Project.Content.Spwd;
+                    }
+
+                    lockNode.Lock.CouplingTime200ms = this._mainWindow.View.Project.Content.CouplingTime;
+                    lockNode.Lock.AdvSupport14443A = cardCfg.Is14443A;
+                    lockNode.Lock.AdvSupport14443B = cardCfg.Is14443B;
+                    bool isUniqueId = cardCfg.IsUniqueId;
+                    // UidIdx 0 always forces the unique-id bit on and switches 14443B support to
+                    // the extended flag, even when IsUniqueId is off.
+                    if (cardCfg.UidIdx == 0)
+                    {
+                        isUniqueId = true;
+                        lockNode.Lock.AdvSupport14443B = cardCfg.Is14443BExt;
+                    }
+
+                    // BasicCfg packs one bit per flag. Bit 1 is always set. For example, office
+                    // mode and no-beep with nothing else gives 1 | 4 | 512 = 517. Adding unique id
+                    // gives 519.
+                    NativeMethods.LockParam lockParams = new NativeMethods.LockParam() {
+                        SidExt = (uint)sidExt,
+                        ReturnTimeout = (uint)cardCfg.ReturnTimeout,
+                        BasicCfg = (uint)((isUniqueId ? 2 : 0) |
+                                    (lockNode.Lock.IsOfficeMode ? 4 : 0) |
+                                    (lockNode.Lock.IsScandFireMode ? 16 : 0) |
+                                    (lockNode.Lock.IsSuppScanFireModeSign ? 1024 : 0) |
+                                    1 |
+                                    (lockNode.Lock.IsAllAtEmptyWhiteList ? 256 : 0) |
+                                    (lockNode.Lock.IsNoBeep ? 512 : 0) |
+                                    (lockNode.Lock.IsAlwaysTxUid ? 2048 : 0) |
+                                    (lockNode.Lock.AdvDataAndUidMixedMode ? 4096 : 0) |
+                                    (lockNode.Lock.AdvSupport14443A ? 8192 : 0) |
+                                    (lockNode.Lock.AdvSupport14443B ? 16384 : 0)),
+                        ScanFiremodeTime = lockNode.Lock.ScandFiremodeTime,
+                        CouplingTime200ms = lockNode.Lock.CouplingTime200ms
+                    };
+
+                    NativeMethods.SDoorMonCfg? doorMonCfg = null;
+                    NativeMethods.SDoorMonCfgExt? doorMonCfgExt = null;
+                    // Locks with the advanced-config feature get zeroed door-monitor structures.
+                    // Locks with the door-monitor feature then have them replaced by the stored
+                    // settings. When neither feature is present, both stay null.
+                    if (lockNode.Lock.IsAdvCfgFeature)
+                    {
+                        doorMonCfg = new NativeMethods.SDoorMonCfg();
+                        doorMonCfgExt = new NativeMethods.SDoorMonCfgExt();
+                    }
+
+                    if (lockNode.Lock.IsDoorMonFeature)
+                    {
+                        doorMonCfg = new NativeMethods.SDoorMonCfg() {
+                            ScanCycleMS = lockNode.Lock.ScanCycleMS,
+                            DoorOpenAlarmS = lockNode.Lock.DoorOpenAlarmS,
+                            MaxBoltPos = lockNode.Lock.MaxBoltPos,
+                            SecureBoltPos = lockNode.Lock.SecureBoltPos,
+                            IsRightDoorHinge = lockNode.Lock.IsRightDoorHinge,
+                            IsOnDoorOpenEventLog = lockNode.Lock.IsOnDoorOpenEventLog,
+                            IsOnDoorOpenEventWN = lockNode.Lock.IsOnDoorOpenEventWN,
+                            IsOnBoltEventLog = lockNode.Lock.IsOnBoltEventLog,
+                            IsOnBoltEventWN = lockNode.Lock.IsOnBoltEventWN,
+                            IsOnAlarm = lockNode.Lock.IsOnAlarm,
+                            DmEventQueueingDisabled = lockNode.Lock.DmEventQueueingDisabled,
+                            AccessEventQueueingEnabled = lockNode.Lock.AccessEventQueueingEnabled
+                        };
+
+                        doorMonCfgExt = new NativeMethods.SDoorMonCfgExt() {
+                            ScandFireMode = lockNode.Lock.ScandFireMode,
+                            OnDoorHandleLog = lockNode.Lock.OnDoorHandleLog,
+                            OnDoorHandleWN = lockNode.Lock.OnDoorHandleWN,
+                            DoorOpenSensInv = lockNode.Lock.DoorOpenSensInv,
+                            BoltSensInv = lockNode.Lock.BoltSensInv,
+                            ExternalSensorType = lockNode.Lock.ExternalSensorType
+                        };
+                    }
+
+                    // When unique ids are used and a short-uid setup exists, only that setup is
+                    // sent. Otherwise all card setups are sent.
+                    CardCfgSetup[] setups = cardCfg.IsUniqueId && cardCfg.ShortUidSetup != null ?
+                        new CardCfgSetup[] { cardCfg.ShortUidSetup } : cardCfg.Setups.ToArray();
+                    int uidTableIdx = CardCfg.Uids[cardCfg.UidIdx];
+                    byte[] cardBlock = cardCfg.CardBlock != null ? cardCfg.CardBlock : new byte[0];
+
+                    // Program lock
+                    this.DeviceService.ProgramLock(deviceType, address, lockNodeVersion, phi, sid, lid, uidTableIdx,
+                        cardCfg.Params.ToArray(), lockParams, setups, white, spwd, doorMonCfg, doorMonCfgExt, ref cardBlock);
+
+                    // The node's key becomes the key used for programming. After the branch above,
+                    // that is the project key unless a password reset took place.
+                    lockNode.Lock.Spwd = spwd;
+                    lockNode.Lock.Sid = sid;
+                    lockNode.Lock.SidExt = sidExt;
+                    lockNode.Lock.Lid = lid;
+
+                    // The white-list timestamp is only set when a non-empty list was sent. An
+                    // empty list clears it.
+                    if (white.Count > 0)
+                    {
+                        lockNode.Lock.WhiteListProgTime = DateTime.Now;
+                    }
+                    else
+                    {
+                        lockNode.Lock.WhiteListProgTime = null;
+                    }
+                    cardCfg.CardBlock = cardBlock;
+
+                    isReleaseRequired = false;
+                    this.DeviceService.WnmRelease();
                 }), (Task x) =>
                 {
                     // Close dialog
@@ -2276,6 +2277,11 @@ namespace SmartIntego
                         };
                         errorWindow.Show();
                         Logger.Log.Write(Verbosity.Info, "Close error window");
+
+                        if (isReleaseRequired)
+                        {
+                            this.DeviceService.WnmRelease();
+                        }
                     }
                 }, uiScheduler);
             }
