@@ -213,7 +213,7 @@ namespace SmartIntego
 
                     // Nodes in state 4 go to the deleted list and are not added, so the merge can
                     // remove them from the project.
-                    if (cenNode.State == 4)
+                    if (cenNode.State == LockNode.DeletedState)
                     {
                         deletedCenNodes.Add(cenNode);
                     }
@@ -260,7 +260,7 @@ namespace SmartIntego
 
                     // A lock with no matching parent is treated like a deleted one rather than
                     // dropped without a trace.
-                    if (cenNode == null || lockNode.State == 4)
+                    if (cenNode == null || lockNode.State == LockNode.DeletedState)
                     {
                         deletedLockNodes.Add(lockNode);
                     }
@@ -293,7 +293,7 @@ namespace SmartIntego
                     cells[8] = lockNode.Name;
                     // Lock state 100 sets flag 64 in the state column. Other state bits are kept
                     // because the flag is OR-ed in.
-                    if (lockNode.Lock.State == 100)
+                    if (lockNode.Lock.State == Lock.ProgammedState)
                     {
                         int nodeStateBits = int.Parse(cells[15]);
                         nodeStateBits |= 64;
@@ -330,7 +330,7 @@ namespace SmartIntego
                 string[] cells = line.Split(';');
                 int nodeState = 0;
                 // A row whose state cell is not a number is kept rather than removed.
-                return int.TryParse(cells[15], out nodeState) && (nodeState & 7) == 4;
+                return int.TryParse(cells[15], out nodeState) && (nodeState & 7) == LockNode.DeletedState;
             });
 
             // clear chip battery warning bit
@@ -588,7 +588,7 @@ namespace SmartIntego
                 {
                     // Lock ids are drawn from the range passed here, and, unlike node ids, they
                     // are unique across the locks of all central nodes.
-                    lockNode.Lock.Id = lockNodes.Select(x => x.Lock.Id).NewId(128, 65408);
+                    lockNode.Lock.Id = lockNodes.Select(x => x.Lock.Id).NewId(Lock.LidMin, Lock.LidMax);
 
                     Logger.Log.Write(Verbosity.Trace, "New lock ID for LockNode={{ {0} }}", lockNode.ToString());
                 }
@@ -776,7 +776,7 @@ namespace SmartIntego
                         {
                             insertCells[29] = "4";
                         }
-                        else if (lockNode.Lock.State == 0)
+                        else if (lockNode.Lock.State == Lock.DefaultState)
                         {
                             if (lockNode.Lock.Lid == 0)
                             {
@@ -787,11 +787,11 @@ namespace SmartIntego
                                 insertCells[29] = "1"; // Missing login = Open
                             }
                         }
-                        else if (lockNode.Lock.State == 100)
+                        else if (lockNode.Lock.State == Lock.ProgammedState)
                         {
                             insertCells[29] = "2"; // Unbolt ready normal
                         }
-                        else if (lockNode.Lock.State == 101)
+                        else if (lockNode.Lock.State == Lock.ErrorState)
                         {
                             insertCells[29] = "3"; // Hygienic Unbolt ready
                         }
