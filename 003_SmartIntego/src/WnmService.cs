@@ -376,7 +376,7 @@ namespace SmartIntego
             var leftDeletedLockNodes = new List<LockNode>();
 
             // remove deleted cen nodes
-            var leftDeletedLockNodes2 = new List<LockNode>();
+            var leftRemovedCenNodeLockNodes = new List<LockNode>();
 
             leftProjectContent.CenNodes
                 .Where(leftCenNode => rightProjectContent.CenNodes.All(rightCenNode => leftCenNode.ChipId != rightCenNode.ChipId))
@@ -389,7 +389,7 @@ namespace SmartIntego
                     leftProjectContent.CenNodes.Remove(leftCenNode);
                     leftProjectContent.IsModified = true;
 
-                    leftDeletedLockNodes2.AddRange(leftCenNode.LockNodes);
+                    leftRemovedCenNodeLockNodes.AddRange(leftCenNode.LockNodes);
                 });
 
             // remove deleted lock nodes
@@ -505,7 +505,7 @@ namespace SmartIntego
                             mergeStatuses.Add(new Tuple<CenNode, LockNode, string>(leftCenNode, rightLockNode, Properties.Resources.AddedLockNode));
 
                             //// Preserve the used version bytes and battery warning status for chip migration  //// 
-                            var leftDeleteLockNode = leftDeletedLockNodes.FirstOrDefault(x => x.ChipId == rightLockNode.ChipId) ?? leftDeletedLockNodes2.FirstOrDefault(x => x.ChipId == rightLockNode.ChipId);
+                            var leftDeleteLockNode = leftDeletedLockNodes.FirstOrDefault(x => x.ChipId == rightLockNode.ChipId) ?? leftRemovedCenNodeLockNodes.FirstOrDefault(x => x.ChipId == rightLockNode.ChipId);
                             if (leftDeleteLockNode != null)
                             {
                                 rightLockNode.Version = leftDeleteLockNode.Version;
@@ -528,7 +528,7 @@ namespace SmartIntego
                     foreach (var rightLockNode in rightCenNode.LockNodes)
                     {
                         // Preserve the used version bytes and battery warning status for chip migration //
-                        var leftDeleteLockNode = leftDeletedLockNodes.FirstOrDefault(x => x.ChipId == rightLockNode.ChipId) ?? leftDeletedLockNodes2.FirstOrDefault(x => x.ChipId == rightLockNode.ChipId);
+                        var leftDeleteLockNode = leftDeletedLockNodes.FirstOrDefault(x => x.ChipId == rightLockNode.ChipId) ?? leftRemovedCenNodeLockNodes.FirstOrDefault(x => x.ChipId == rightLockNode.ChipId);
                         if (leftDeleteLockNode != null)
                         {
                             rightLockNode.Version = leftDeleteLockNode.Version;
@@ -640,8 +640,7 @@ namespace SmartIntego
                 // the device address in hex.
                 for (int i = 1; i < lines.Length; i++)
                 {
-                    string line = lines[i];
-                    string[] cells = line.Split(';');
+                    string[] cells = lines[i].Split(';');
                     var lockNode = project.Content.CenNodes.SelectMany(x => x.LockNodes).FirstOrDefault(x => x.ChipId == cells[4]);
                     if (lockNode != null)
                     {
