@@ -519,7 +519,7 @@ namespace SmartIntego
 
                 for (var i = 0; i < accessItems.Length; i++)
                 {
-                    var item = (NativeMethods.SAccessItem)accessItems[i];
+                    var item = accessItems[i];
                     lockAccessItems.Add(new LockAccess
                     {
                         Id = item.Id,
