@@ -289,14 +289,14 @@ namespace SmartIntego
                 // belongs only to the other workflow is rejected instead of opened.
                 if (Settings.Default.WorkflowMode < 2)
                 {
-                    bool isCenipProj = project.Content.CenNodes != null && project.Content.CenNodes.Any();
-                    bool isCenipProj2 = project.Content.AreaConfig2 != null && project.Content.AreaConfig2.Areas.Any();
+                    bool hasOnlineContent = project.Content.CenNodes != null && project.Content.CenNodes.Any();
+                    bool hasVcnContent = project.Content.AreaConfig2 != null && project.Content.AreaConfig2.Areas.Any();
 
-                    if (Settings.Default.SelectedWorkflow == 0 && !isCenipProj && isCenipProj2)
+                    if (Settings.Default.SelectedWorkflow == 0 && !hasOnlineContent && hasVcnContent)
                     {
                         throw new Exception(Resources.TheProjectFileContainsVcnContent);
                     }
-                    else if (Settings.Default.SelectedWorkflow == 1 && isCenipProj && !isCenipProj2)
+                    else if (Settings.Default.SelectedWorkflow == 1 && hasOnlineContent && !hasVcnContent)
                     {
                         throw new Exception(Resources.TheProjectFileContainsOnlineContent);
                     }
