@@ -288,17 +288,17 @@ namespace SmartIntego
                     // LOCKS
                     //
 
-                    foreach (AreaItem2 t in _mainWindow.View.Project.Content.AreaConfig2.Areas)
+                    foreach (AreaItem2 area in _mainWindow.View.Project.Content.AreaConfig2.Areas)
                     {
                         TreeNodeViewModel areaTreeNodeView = new TreeNodeViewModel
                         {
                             ImageUri = "pack://application:,,,/SmartIntego;component/Resources/Images/LockSectorNode.png",
-                            Text = string.Format(Properties.Resources.AreaItem, t.Name),
-                            Tag = t
+                            Text = string.Format(Properties.Resources.AreaItem, area.Name),
+                            Tag = area
                         };
                         _locksTreeNodeView.Children.Add(areaTreeNodeView);
 
-                        foreach (LockItem2 lockItem in t.Locks)
+                        foreach (LockItem2 lockItem in area.Locks)
                         {
                             areaTreeNodeView.Children.Add(new TreeNodeViewModel
                             {
@@ -501,8 +501,8 @@ namespace SmartIntego
         /// </summary>
         public void SelectFirstLockNode()
         {
-            TreeNodeViewModel t = _locksTreeNodeView.Children.FirstOrDefault();
-            if (t != null) t.IsSelected = true;
+            TreeNodeViewModel firstArea = _locksTreeNodeView.Children.FirstOrDefault();
+            if (firstArea != null) firstArea.IsSelected = true;
             else _locksTreeNodeView.IsSelected = true;
         }
 
@@ -513,34 +513,34 @@ namespace SmartIntego
 
             // Without match case, both sides are lowered with the current culture. Whole word here
             // means the full name must be equal; otherwise a substring match is enough.
-            Func<string, bool?, bool?, bool> compareText = (t, mc, mhw) =>
+            Func<string, bool?, bool?, bool> compareText = (name, mc, mhw) =>
             {
-                string text1 = mc.HasValue && mc.Value ? t : t.ToLower();
-                string text2 = mc.HasValue && mc.Value ? text : text.ToLower();
-                return mhw.HasValue && mhw.Value ? text1 == text2 : text1.Contains(text2);
+                string comparedName = mc.HasValue && mc.Value ? name : name.ToLower();
+                string comparedText = mc.HasValue && mc.Value ? text : text.ToLower();
+                return mhw.HasValue && mhw.Value ? comparedName == comparedText : comparedName.Contains(comparedText);
             };
 
             // Only lock nodes are searched; area and card setting names never match. The lambda
             // ignores its mc and mhw parameters and uses the outer ones.
-            Func<TreeNodeViewModel, bool?, bool?, bool> compareTreeNode = (tn, mc, mhw) =>
+            Func<TreeNodeViewModel, bool?, bool?, bool> compareTreeNode = (node, mc, mhw) =>
             {
-                LockItem2 li = tn.Tag as LockItem2;
-                return li != null && compareText(li.Name, isMatchCase, isMatchWholeWord);
+                LockItem2 lockItem = node.Tag as LockItem2;
+                return lockItem != null && compareText(lockItem.Name, isMatchCase, isMatchWholeWord);
             };
 
-            TreeNodeViewModel tnv;
+            TreeNodeViewModel match;
             IEnumerable<TreeNodeViewModel> descendants = TreeNodeViewModel.Descendants(Items);
 
             // Searching up takes the last match in tree order and down takes the first, always
             // starting from the ends, not from the current selection.
             if (isSearchUp.HasValue && isSearchUp.Value)
-                tnv = descendants.LastOrDefault(x => compareTreeNode(x, isMatchCase, isMatchWholeWord));
+                match = descendants.LastOrDefault(x => compareTreeNode(x, isMatchCase, isMatchWholeWord));
             else
-                tnv = descendants.FirstOrDefault(x => compareTreeNode(x, isMatchCase, isMatchWholeWord));
+                match = descendants.FirstOrDefault(x => compareTreeNode(x, isMatchCase, isMatchWholeWord));
 
-            if (tnv != null)
+            if (match != null)
             {
-                tnv.IsSelected = true;
+                match.IsSelected = true;
                 return true;
             }
 
