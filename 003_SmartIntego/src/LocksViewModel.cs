@@ -491,14 +491,14 @@ namespace SmartIntego
                                     var oldSidExt = lockNode.Lock.SidExt;
                                     var lid = lockNode.Lock.Id;
                                     var phi = lockNode.Lock.Phi;
-                                    var versionChr = lockNode.Lock.Equipment;
+                                    var equipment = lockNode.Lock.Equipment;
                                     var spwd = lockNode.Lock.Spwd ?? _mainWindow.View.Project.Content.Spwd;
 
                                     // Hardware data is read from the device only when it is
                                     // missing: Version 0, Phi 0 or an empty equipment string. A
                                     // read stores everything on the lock, so later runs skip this
                                     // call.
-                                    if (lockNodeVersion == 0 || phi == 0 || string.IsNullOrEmpty(versionChr))
+                                    if (lockNodeVersion == 0 || phi == 0 || string.IsNullOrEmpty(equipment))
                                     {
                                         var lockFeatures = 0;
                                         var lockType = 0;
@@ -523,13 +523,13 @@ namespace SmartIntego
                                         phi = phis != null && phis.Length > 0 ? phis[0] : 0;
                                         oldSid = sids != null && sids.Length > 0 ? sids[0] : 0;
                                         var lockVersion = versions != null && versions.Length > 0 ? versions[0] : "-";
-                                        versionChr = equipments != null && equipments.Length > 0 ? equipments[0] : "-";
+                                        equipment = equipments != null && equipments.Length > 0 ? equipments[0] : "-";
 
                                         lockNode.Version = lockNodeVersion;
                                         lockNode.VersionText = version;
                                         lockNode.Lock.Version = lockVersion;
                                         lockNode.Lock.Phi = phi;
-                                        lockNode.Lock.Equipment = versionChr;
+                                        lockNode.Lock.Equipment = equipment;
 
                                         lockNode.Lock.Phis = phis;
                                         lockNode.Lock.Sids = sids;
@@ -823,11 +823,11 @@ namespace SmartIntego
                         {
                             try
                             {
-                                foreach (string s in lastLockNode.Lock.VersionChrs)
+                                foreach (string chrsVersion in lastLockNode.Lock.VersionChrs)
                                 {
-                                    if (s != null)
+                                    if (chrsVersion != null)
                                     {
-                                        string[] parts = s.Split(new char[] { '.', ' ' });
+                                        string[] parts = chrsVersion.Split(new char[] { '.', ' ' });
                                         Version version = new Version(Int32.Parse(parts[0]), Int32.Parse(parts[1]), Int32.Parse(parts[2]));
                                         if (version == new Version(1, 2, 4))
                                         {
@@ -893,9 +893,9 @@ namespace SmartIntego
             Logger.Log.Write(Verbosity.Info, "Prompt for password");
             var passwordWindow = new DialogWindowModel();
             var passwordView = new PasswordViewModel(passwordWindow);
-            var r = passwordWindow.Show();
-            Logger.Log.Write(Verbosity.Info, "Prompt for password result={0}", r);
-            return (r == true) ? passwordView.Pwd : null;
+            var dialogResult = passwordWindow.Show();
+            Logger.Log.Write(Verbosity.Info, "Prompt for password result={0}", dialogResult);
+            return (dialogResult == true) ? passwordView.Pwd : null;
         }
 
         private bool OnTimeSyncCommandCanExecute(object parameter)
@@ -1081,11 +1081,11 @@ namespace SmartIntego
                         {
                             try
                             {
-                                foreach (string s in lastLockNode.Lock.VersionChrs)
+                                foreach (string chrsVersion in lastLockNode.Lock.VersionChrs)
                                 {
-                                    if (s != null)
+                                    if (chrsVersion != null)
                                     {
-                                        string[] parts = s.Split(new char[] { '.', ' ' });
+                                        string[] parts = chrsVersion.Split(new char[] { '.', ' ' });
                                         Version version = new Version(Int32.Parse(parts[0]), Int32.Parse(parts[1]), Int32.Parse(parts[2]));
                                         if (version == new Version(1, 2, 4))
                                         {
