@@ -503,8 +503,8 @@ namespace SmartIntego
 		{
 			// The valid range is 128 to 16384 inclusive. The same bounds appear in IsSidValid,
 			// OnSetSid2 and IsSidValid2 and must stay in step.
-			Errors["Sid"] = value < 128 || value > 16384
-				? string.Format(Properties.Resources.ValueMustBeBetween, 128, 16384)
+			Errors["Sid"] = value < ProjectContent.SidMin || value > ProjectContent.SidMax
+				? string.Format(Properties.Resources.ValueMustBeBetween, ProjectContent.SidMin, ProjectContent.SidMax)
 				: null;
 
 			OnChanged();
@@ -515,8 +515,8 @@ namespace SmartIntego
 		{
 			// The valid range is 1 to 16677215 inclusive. The same bounds appear in IsSidExtValid,
 			// OnSetSidExt2 and IsSidExtValid2.
-			Errors["SidExt"] = value < 1 || value > 16677215
-				? string.Format(Properties.Resources.ValueMustBeBetween, 1, 16677215)
+			Errors["SidExt"] = value < ProjectContent.SidExtMin || value > ProjectContent.SidExtMax
+				? string.Format(Properties.Resources.ValueMustBeBetween, ProjectContent.SidExtMin, ProjectContent.SidExtMax)
 				: null;
 
 			OnChanged();
@@ -526,8 +526,8 @@ namespace SmartIntego
 		{
 			// The valid range is 1 to 0xFFFE (65534), so both 0 and 0xFFFF are rejected. The
 			// bounds must match IsNetIdValid.
-			Errors["NetId"] = value < 1 || value > 0xFFFE
-				? string.Format(Properties.Resources.HexValueMustBeBetween, 0x00000001, 0x0000FFFE)
+			Errors["NetId"] = value < ProjectContent.NetMin || value > ProjectContent.NetMax
+				? string.Format(Properties.Resources.HexValueMustBeBetween, ProjectContent.NetMin, ProjectContent.NetMax)
 				: null;
 
 			OnChanged();
@@ -594,7 +594,7 @@ namespace SmartIntego
 
 		private bool IsSidValid()
 		{
-			return _sid >= 128 && _sid <= 16384;
+			return _sid >= ProjectContent.SidMin && _sid <= ProjectContent.SidMax;
 		}
 
 		private bool IsSidExtChanged()
@@ -604,7 +604,7 @@ namespace SmartIntego
 
 		private bool IsSidExtValid()
 		{
-			return _sidExt >= 1 && _sidExt <= 16677215;
+			return _sidExt >= ProjectContent.SidExtMin && _sidExt <= ProjectContent.SidExtMax;
 		}
 
 		private bool IsNetIdChanged()
@@ -614,7 +614,7 @@ namespace SmartIntego
 
 		private bool IsNetIdValid()
 		{
-			return _netId >= 1 && _netId <= 0xFFFE;
+			return _netId >= ProjectContent.NetMin && _netId <= ProjectContent.NetMax;
 		}
 
 		/// <summary>
@@ -1340,8 +1340,8 @@ namespace SmartIntego
 
 		private void OnSetSid2(int value)
 		{
-			Errors["Sid2"] = value < 128 || value > 16384
-				? string.Format(Properties.Resources.ValueMustBeBetween, 128, 16384)
+			Errors["Sid2"] = value < ProjectContent.SidMin || value > ProjectContent.SidMax
+				? string.Format(Properties.Resources.ValueMustBeBetween, ProjectContent.SidMin, ProjectContent.SidMax)
 				: null;
 
 			OnChanged();
@@ -1349,8 +1349,8 @@ namespace SmartIntego
 
 		private void OnSetSidExt2(int value)
 		{
-			Errors["SidExt2"] = value < 1 || value > 16677215
-				? string.Format(Properties.Resources.ValueMustBeBetween, 1, 16677215)
+			Errors["SidExt2"] = value < ProjectContent.SidExtMin || value > ProjectContent.SidExtMax
+				? string.Format(Properties.Resources.ValueMustBeBetween, ProjectContent.SidExtMin, ProjectContent.SidExtMax)
 				: null;
 
 			OnChanged();
@@ -1363,7 +1363,7 @@ namespace SmartIntego
 
 		private bool IsSidValid2()
 		{
-			return _sid2 >= 128 && _sid2 <= 16384;
+			return _sid2 >= ProjectContent.SidMin && _sid2 <= ProjectContent.SidMax;
 		}
 
 		private bool IsSidExtChanged2()
@@ -1373,7 +1373,7 @@ namespace SmartIntego
 
 		private bool IsSidExtValid2()
 		{
-			return _sidExt2 >= 1 && _sidExt2 <= 16677215;
+			return _sidExt2 >= ProjectContent.SidExtMin && _sidExt2 <= ProjectContent.SidExtMax;
 		}
 
 		/// <summary>
