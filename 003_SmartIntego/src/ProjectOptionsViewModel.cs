@@ -981,7 +981,7 @@ namespace SmartIntego
 
 			if (IsProjectPwdChanged() && IsProjectPwdValid())
 			{
-				var rs = new MessageWindowModel
+				var answer = new MessageWindowModel
 				{
 					Title = string.Format("{2} - {0} V{1}", Utilities.GetAssemblyTitle(), Utilities.GetAssemblyVersion(), Properties.Resources.Options),
 					Message = string.Format(Properties.Resources.PasswordWillBeChanged, Properties.Resources.Project),
@@ -990,7 +990,7 @@ namespace SmartIntego
 					MessageBoxResult = MessageBoxResult.No
 				}.Show();
 
-				if (rs == false)
+				if (answer == false)
 					return false;
 
 				Logger.Log.Write(Verbosity.Info, "Changed project pwd");
@@ -998,11 +998,11 @@ namespace SmartIntego
 				result = true;
 			}
 
-			var isSysPwdChanged = false;
+			var hasLockProgramDemand = false;
 
 			if (IsSysPwdChanged() && IsSysPwdValid())
 			{
-				var rs = new MessageWindowModel
+				var answer = new MessageWindowModel
 				{
 					Title = string.Format("{2} - {0} V{1}", Utilities.GetAssemblyTitle(), Utilities.GetAssemblyVersion(), Properties.Resources.Options),
 					Message = string.Format(Properties.Resources.PasswordWillBeChanged, Properties.Resources.System),
@@ -1011,19 +1011,19 @@ namespace SmartIntego
 					MessageBoxResult = MessageBoxResult.No
 				}.Show();
 
-				if (rs == false)
+				if (answer == false)
 					return false;
 
 				Logger.Log.Write(Verbosity.Info, "Changed system pwd");
 				_project.Content.Spwd = DeviceService.CreateKey(Utilities.ConvertToString(SysPwd));
-				isSysPwdChanged = true;
+				hasLockProgramDemand = true;
 				result = true;
 
 			}
 
 			if (IsSysPwdChanged2() && IsSysPwdValid2())
 			{
-				var rs = new MessageWindowModel
+				var answer = new MessageWindowModel
 				{
 					Title = string.Format("{2} - {0} V{1}", Utilities.GetAssemblyTitle(), Utilities.GetAssemblyVersion(), Properties.Resources.Options),
 					Message = string.Format(Properties.Resources.PasswordWillBeChanged, Properties.Resources.SystemOffline),
@@ -1032,7 +1032,7 @@ namespace SmartIntego
 					MessageBoxResult = MessageBoxResult.No
 				}.Show();
 
-				if (rs == false)
+				if (answer == false)
 					return false;
 
 				Logger.Log.Write(Verbosity.Info, "Changed system pwd2");
@@ -1042,7 +1042,7 @@ namespace SmartIntego
 
 			if (IsAuthPwdChanged() && IsAuthPwdValid())
 			{
-				var rs = new MessageWindowModel
+				var answer = new MessageWindowModel
 				{
 					Title = string.Format("{2} - {0} V{1}", Utilities.GetAssemblyTitle(), Utilities.GetAssemblyVersion(), Properties.Resources.Options),
 					Message = string.Format(Properties.Resources.PasswordWillBeChanged, Properties.Resources.PageAuthorization),
@@ -1051,7 +1051,7 @@ namespace SmartIntego
 					MessageBoxResult = MessageBoxResult.No
 				}.Show();
 
-				if (rs == false)
+				if (answer == false)
 					return false;
 
 				Logger.Log.Write(Verbosity.Info, "Changed page authorization pwd");
@@ -1065,7 +1065,7 @@ namespace SmartIntego
 			{
 				Logger.Log.Write(Verbosity.Info, "Changed Sid from {0} to {1}", _project.Content.Sid, Sid);
 				_project.Content.Sid = Sid;
-				isSysPwdChanged = true;
+				hasLockProgramDemand = true;
 				result = true;
 
 			}
@@ -1074,7 +1074,7 @@ namespace SmartIntego
 			{
 				Logger.Log.Write(Verbosity.Info, "Changed SidExt from {0} to {1}", _project.Content.SidExt, SidExt);
 				_project.Content.SidExt = SidExt;
-				isSysPwdChanged = true;
+				hasLockProgramDemand = true;
 				result = true;
 			}
 
@@ -1082,7 +1082,7 @@ namespace SmartIntego
 			{
 				Logger.Log.Write(Verbosity.Info, "Changed NetId from {0} to {1}", _project.Content.NetId, NetId);
 				_project.Content.NetId = NetId;
-				isSysPwdChanged = true;
+				hasLockProgramDemand = true;
 				result = true;
 			}
 
@@ -1121,7 +1121,7 @@ namespace SmartIntego
 			// This flag is set only by a system password change or by a change to Sid, SidExt or
 			// NetId. The offline password, Sid2, SidExt2 and the export flags never set it. Locks
 			// are flagged once, after every value has been written.
-			if (isSysPwdChanged)
+			if (hasLockProgramDemand)
 				CommitLocksProgramDemandState();
 			return result;
 		}
@@ -1134,15 +1134,15 @@ namespace SmartIntego
 		private void CommitLocksProgramDemandState()
 		{
 			// Walks every lock node of every CenNode.
-			foreach (var cenNode in _mainWindow.View.Project.Content.CenNodes.SelectMany(x => x.LockNodes))
+			foreach (var lockNode in _mainWindow.View.Project.Content.CenNodes.SelectMany(x => x.LockNodes))
 			{
-				if (cenNode.Lock.State != (int)LockState.Error && cenNode.Lock.State != (int)LockState.OK)
+				if (lockNode.Lock.State != (int)LockState.Error && lockNode.Lock.State != (int)LockState.OK)
 				{
-					Logger.Log.Write(Verbosity.Trace, "LockNode={{ {0} }}", cenNode);
-					Logger.Log.Write(Verbosity.Trace, "Lock={{ {0} }}", cenNode.Lock);
-					cenNode.Lock.State = 0;
-					cenNode.Lock.IsModified = true;
-					cenNode.IsModified = true;
+					Logger.Log.Write(Verbosity.Trace, "LockNode={{ {0} }}", lockNode);
+					Logger.Log.Write(Verbosity.Trace, "Lock={{ {0} }}", lockNode.Lock);
+					lockNode.Lock.State = Lock.DefaultState;
+					lockNode.Lock.IsModified = true;
+					lockNode.IsModified = true;
 				}
 			}
 		}
@@ -1312,8 +1312,6 @@ namespace SmartIntego
 			}
 		}
 
-		#region #0049.006
-
 		/// <summary>
 		/// Must use the same CreateKey2 derivation that Commit uses to store Spwd2.
 		/// </summary>
@@ -1425,8 +1423,5 @@ namespace SmartIntego
 		{
 			return _project != null && _project.Content.IsAutoImportExport2 != _autoImportExport2;
 		}
-
-		#endregion #0049.006
-
 	}
 }
