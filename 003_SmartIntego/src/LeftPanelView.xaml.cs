@@ -31,8 +31,8 @@ namespace SmartIntego
                             Math.Abs(curPosition.Y - _startPostiion.Y) > SystemParameters.MinimumVerticalDragDistance)
                         {
                             _isDragging = true;
-                            var o = new DataObject(DataFormats.StringFormat, "SmartIntego_MoveNode");
-                            DragDrop.DoDragDrop(treeView, o, DragDropEffects.Move);
+                            var dataObject = new DataObject(DataFormats.StringFormat, "SmartIntego_MoveNode");
+                            DragDrop.DoDragDrop(treeView, dataObject, DragDropEffects.Move);
                             _isDragging = false;
                         }
                     }
@@ -89,10 +89,10 @@ namespace SmartIntego
                 var viewModel = DataContext as LeftPanelViewModel;
                 if (viewModel != null)
                 {
-                    var lockNodeViewModel = args.NewValue as TreeNodeViewModel;
-                    if (lockNodeViewModel != null)
+                    var treeNodeView = args.NewValue as TreeNodeViewModel;
+                    if (treeNodeView != null)
                     {
-                        viewModel.OnItemSelected(lockNodeViewModel);
+                        viewModel.OnItemSelected(treeNodeView);
                     }
                 }
 
