@@ -503,8 +503,8 @@ namespace SmartIntego
 		{
 			// The valid range is 128 to 16384 inclusive. The same bounds appear in IsSidValid,
 			// OnSetSid2 and IsSidValid2 and must stay in step.
-			Errors["Sid"] = value < 128 || value > 16384
-				? string.Format(Properties.Resources.ValueMustBeBetween, 128, 16384)
+			Errors["Sid"] = value < ProjectContent.SidMin || value > ProjectContent.SidMax
+				? string.Format(Properties.Resources.ValueMustBeBetween, ProjectContent.SidMin, ProjectContent.SidMax)
 				: null;
 
 			OnChanged();
@@ -515,8 +515,8 @@ namespace SmartIntego
 		{
 			// The valid range is 1 to 16677215 inclusive. The same bounds appear in IsSidExtValid,
 			// OnSetSidExt2 and IsSidExtValid2.
-			Errors["SidExt"] = value < 1 || value > 16677215
-				? string.Format(Properties.Resources.ValueMustBeBetween, 1, 16677215)
+			Errors["SidExt"] = value < ProjectContent.SidExtMin || value > ProjectContent.SidExtMax
+				? string.Format(Properties.Resources.ValueMustBeBetween, ProjectContent.SidExtMin, ProjectContent.SidExtMax)
 				: null;
 
 			OnChanged();
@@ -526,8 +526,8 @@ namespace SmartIntego
 		{
 			// The valid range is 1 to 0xFFFE (65534), so both 0 and 0xFFFF are rejected. The
 			// bounds must match IsNetIdValid.
-			Errors["NetId"] = value < 1 || value > 0xFFFE
-				? string.Format(Properties.Resources.HexValueMustBeBetween, 0x00000001, 0x0000FFFE)
+			Errors["NetId"] = value < ProjectContent.NetMin || value > ProjectContent.NetMax
+				? string.Format(Properties.Resources.HexValueMustBeBetween, ProjectContent.NetMin, ProjectContent.NetMax)
 				: null;
 
 			OnChanged();
@@ -594,7 +594,7 @@ namespace SmartIntego
 
 		private bool IsSidValid()
 		{
-			return _sid >= 128 && _sid <= 16384;
+			return _sid >= ProjectContent.SidMin && _sid <= ProjectContent.SidMax;
 		}
 
 		private bool IsSidExtChanged()
@@ -604,7 +604,7 @@ namespace SmartIntego
 
 		private bool IsSidExtValid()
 		{
-			return _sidExt >= 1 && _sidExt <= 16677215;
+			return _sidExt >= ProjectContent.SidExtMin && _sidExt <= ProjectContent.SidExtMax;
 		}
 
 		private bool IsNetIdChanged()
@@ -614,7 +614,7 @@ namespace SmartIntego
 
 		private bool IsNetIdValid()
 		{
-			return _netId >= 1 && _netId <= 0xFFFE;
+			return _netId >= ProjectContent.NetMin && _netId <= ProjectContent.NetMax;
 		}
 
 		/// <summary>
@@ -981,7 +981,7 @@ namespace SmartIntego
 
 			if (IsProjectPwdChanged() && IsProjectPwdValid())
 			{
-				var rs = new MessageWindowModel
+				var answer = new MessageWindowModel
 				{
 					Title = string.Format("{2} - {0} V{1}", Utilities.GetAssemblyTitle(), Utilities.GetAssemblyVersion(), Properties.Resources.Options),
 					Message = string.Format(Properties.Resources.PasswordWillBeChanged, Properties.Resources.Project),
@@ -990,7 +990,7 @@ namespace SmartIntego
 					MessageBoxResult = MessageBoxResult.No
 				}.Show();
 
-				if (rs == false)
+				if (answer == false)
 					return false;
 
 				Logger.Log.Write(Verbosity.Info, "Changed project pwd");
@@ -998,11 +998,11 @@ namespace SmartIntego
 				result = true;
 			}
 
-			var isSysPwdChanged = false;
+			var hasLockProgramDemand = false;
 
 			if (IsSysPwdChanged() && IsSysPwdValid())
 			{
-				var rs = new MessageWindowModel
+				var answer = new MessageWindowModel
 				{
 					Title = string.Format("{2} - {0} V{1}", Utilities.GetAssemblyTitle(), Utilities.GetAssemblyVersion(), Properties.Resources.Options),
 					Message = string.Format(Properties.Resources.PasswordWillBeChanged, Properties.Resources.System),
@@ -1011,19 +1011,19 @@ namespace SmartIntego
 					MessageBoxResult = MessageBoxResult.No
 				}.Show();
 
-				if (rs == false)
+				if (answer == false)
 					return false;
 
 				Logger.Log.Write(Verbosity.Info, "Changed system pwd");
 				_project.Content.Spwd = DeviceService.CreateKey(Utilities.ConvertToString(SysPwd));
-				isSysPwdChanged = true;
+				hasLockProgramDemand = true;
 				result = true;
 
 			}
 
 			if (IsSysPwdChanged2() && IsSysPwdValid2())
 			{
-				var rs = new MessageWindowModel
+				var answer = new MessageWindowModel
 				{
 					Title = string.Format("{2} - {0} V{1}", Utilities.GetAssemblyTitle(), Utilities.GetAssemblyVersion(), Properties.Resources.Options),
 					Message = string.Format(Properties.Resources.PasswordWillBeChanged, Properties.Resources.SystemOffline),
@@ -1032,7 +1032,7 @@ namespace SmartIntego
 					MessageBoxResult = MessageBoxResult.No
 				}.Show();
 
-				if (rs == false)
+				if (answer == false)
 					return false;
 
 				Logger.Log.Write(Verbosity.Info, "Changed system pwd2");
@@ -1042,7 +1042,7 @@ namespace SmartIntego
 
 			if (IsAuthPwdChanged() && IsAuthPwdValid())
 			{
-				var rs = new MessageWindowModel
+				var answer = new MessageWindowModel
 				{
 					Title = string.Format("{2} - {0} V{1}", Utilities.GetAssemblyTitle(), Utilities.GetAssemblyVersion(), Properties.Resources.Options),
 					Message = string.Format(Properties.Resources.PasswordWillBeChanged, Properties.Resources.PageAuthorization),
@@ -1051,7 +1051,7 @@ namespace SmartIntego
 					MessageBoxResult = MessageBoxResult.No
 				}.Show();
 
-				if (rs == false)
+				if (answer == false)
 					return false;
 
 				Logger.Log.Write(Verbosity.Info, "Changed page authorization pwd");
@@ -1065,7 +1065,7 @@ namespace SmartIntego
 			{
 				Logger.Log.Write(Verbosity.Info, "Changed Sid from {0} to {1}", _project.Content.Sid, Sid);
 				_project.Content.Sid = Sid;
-				isSysPwdChanged = true;
+				hasLockProgramDemand = true;
 				result = true;
 
 			}
@@ -1074,7 +1074,7 @@ namespace SmartIntego
 			{
 				Logger.Log.Write(Verbosity.Info, "Changed SidExt from {0} to {1}", _project.Content.SidExt, SidExt);
 				_project.Content.SidExt = SidExt;
-				isSysPwdChanged = true;
+				hasLockProgramDemand = true;
 				result = true;
 			}
 
@@ -1082,7 +1082,7 @@ namespace SmartIntego
 			{
 				Logger.Log.Write(Verbosity.Info, "Changed NetId from {0} to {1}", _project.Content.NetId, NetId);
 				_project.Content.NetId = NetId;
-				isSysPwdChanged = true;
+				hasLockProgramDemand = true;
 				result = true;
 			}
 
@@ -1121,7 +1121,7 @@ namespace SmartIntego
 			// This flag is set only by a system password change or by a change to Sid, SidExt or
 			// NetId. The offline password, Sid2, SidExt2 and the export flags never set it. Locks
 			// are flagged once, after every value has been written.
-			if (isSysPwdChanged)
+			if (hasLockProgramDemand)
 				CommitLocksProgramDemandState();
 			return result;
 		}
@@ -1134,15 +1134,15 @@ namespace SmartIntego
 		private void CommitLocksProgramDemandState()
 		{
 			// Walks every lock node of every CenNode.
-			foreach (var cenNode in _mainWindow.View.Project.Content.CenNodes.SelectMany(x => x.LockNodes))
+			foreach (var lockNode in _mainWindow.View.Project.Content.CenNodes.SelectMany(x => x.LockNodes))
 			{
-				if (cenNode.Lock.State != (int)LockState.Error && cenNode.Lock.State != (int)LockState.OK)
+				if (lockNode.Lock.State != (int)LockState.Error && lockNode.Lock.State != (int)LockState.OK)
 				{
-					Logger.Log.Write(Verbosity.Trace, "LockNode={{ {0} }}", cenNode);
-					Logger.Log.Write(Verbosity.Trace, "Lock={{ {0} }}", cenNode.Lock);
-					cenNode.Lock.State = 0;
-					cenNode.Lock.IsModified = true;
-					cenNode.IsModified = true;
+					Logger.Log.Write(Verbosity.Trace, "LockNode={{ {0} }}", lockNode);
+					Logger.Log.Write(Verbosity.Trace, "Lock={{ {0} }}", lockNode.Lock);
+					lockNode.Lock.State = Lock.DefaultState;
+					lockNode.Lock.IsModified = true;
+					lockNode.IsModified = true;
 				}
 			}
 		}
@@ -1312,8 +1312,6 @@ namespace SmartIntego
 			}
 		}
 
-		#region #0049.006
-
 		/// <summary>
 		/// Must use the same CreateKey2 derivation that Commit uses to store Spwd2.
 		/// </summary>
@@ -1340,8 +1338,8 @@ namespace SmartIntego
 
 		private void OnSetSid2(int value)
 		{
-			Errors["Sid2"] = value < 128 || value > 16384
-				? string.Format(Properties.Resources.ValueMustBeBetween, 128, 16384)
+			Errors["Sid2"] = value < ProjectContent.SidMin || value > ProjectContent.SidMax
+				? string.Format(Properties.Resources.ValueMustBeBetween, ProjectContent.SidMin, ProjectContent.SidMax)
 				: null;
 
 			OnChanged();
@@ -1349,8 +1347,8 @@ namespace SmartIntego
 
 		private void OnSetSidExt2(int value)
 		{
-			Errors["SidExt2"] = value < 1 || value > 16677215
-				? string.Format(Properties.Resources.ValueMustBeBetween, 1, 16677215)
+			Errors["SidExt2"] = value < ProjectContent.SidExtMin || value > ProjectContent.SidExtMax
+				? string.Format(Properties.Resources.ValueMustBeBetween, ProjectContent.SidExtMin, ProjectContent.SidExtMax)
 				: null;
 
 			OnChanged();
@@ -1363,7 +1361,7 @@ namespace SmartIntego
 
 		private bool IsSidValid2()
 		{
-			return _sid2 >= 128 && _sid2 <= 16384;
+			return _sid2 >= ProjectContent.SidMin && _sid2 <= ProjectContent.SidMax;
 		}
 
 		private bool IsSidExtChanged2()
@@ -1373,7 +1371,7 @@ namespace SmartIntego
 
 		private bool IsSidExtValid2()
 		{
-			return _sidExt2 >= 1 && _sidExt2 <= 16677215;
+			return _sidExt2 >= ProjectContent.SidExtMin && _sidExt2 <= ProjectContent.SidExtMax;
 		}
 
 		/// <summary>
@@ -1425,8 +1423,5 @@ namespace SmartIntego
 		{
 			return _project != null && _project.Content.IsAutoImportExport2 != _autoImportExport2;
 		}
-
-		#endregion #0049.006
-
 	}
 }
