@@ -12,10 +12,10 @@ namespace SmartIntego
             if (projectItems == null) throw new System.ArgumentNullException("projectItems");
             using (var encrypted = new MemoryStream())
             {
-                var packet = System.BitConverter.GetBytes((ushort)115); // 2
+                var packet = System.BitConverter.GetBytes(ProjectContent.Signature); // 2
                 encrypted.Write(packet, 0, packet.Length);
 
-                packet = System.BitConverter.GetBytes((ushort)3); // 2
+                packet = System.BitConverter.GetBytes(ProjectContent.Version); // 2
                 encrypted.Write(packet, 0, packet.Length);
 
                 var formatter = new BinaryFormatter();
@@ -36,11 +36,11 @@ namespace SmartIntego
                 var buffer = new byte[2];
                 encrypted.Read(buffer, 0, buffer.Length);
                 var signature = System.BitConverter.ToUInt16(buffer, 0);
-                if (signature != 115) throw new InvalidDataException("Signature does not match.");
+                if (signature != ProjectContent.Signature) throw new InvalidDataException("Signature does not match.");
 
                 encrypted.Read(buffer, 0, buffer.Length);
                 var version = System.BitConverter.ToUInt16(buffer, 0);
-                if (version > 3) throw new InvalidDataException("Version is higher then current.");
+                if (version > ProjectContent.Version) throw new InvalidDataException("Version is higher then current.");
 
                 var formatter = new BinaryFormatter { Binder = new ProjectSerializationBinder() };
                 return ProjectConverter.Convert((ProjectContent)formatter.Deserialize(encrypted), version);
