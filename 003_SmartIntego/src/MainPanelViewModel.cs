@@ -11,8 +11,8 @@ namespace SmartIntego
         private string _messageText2;
         private ViewModelBase _view2;
 
-        private UIElement[] _w1;
-        private UIElement[] _w2;
+        private UIElement[] _onlineElements;
+        private UIElement[] _offlineElements;
 
         private int _selectedWorkflow;
 
@@ -73,23 +73,23 @@ namespace SmartIntego
             }
         }
 
-        internal void OnSetUIElements(UIElement[] w1, UIElement[] w2)
+        internal void OnSetUIElements(UIElement[] onlineElements, UIElement[] offlineElements)
         {
-            _w1 = w1;
-            _w2 = w2;
+            _onlineElements = onlineElements;
+            _offlineElements = offlineElements;
 
             UpdateUIElements();
         }
 
         private void UpdateUIElements()
         {
-            if (_w1 != null)
+            if (_onlineElements != null)
             {
-                _w1.ForEach(x => x.Visibility = _selectedWorkflow <= 0 ? Visibility.Visible : Visibility.Collapsed);
+                _onlineElements.ForEach(x => x.Visibility = _selectedWorkflow <= 0 ? Visibility.Visible : Visibility.Collapsed);
             }
-            if (_w2 != null)
+            if (_offlineElements != null)
             {
-                _w2.ForEach(x => x.Visibility = _selectedWorkflow > 0 ? Visibility.Visible : Visibility.Collapsed);
+                _offlineElements.ForEach(x => x.Visibility = _selectedWorkflow > 0 ? Visibility.Visible : Visibility.Collapsed);
             }
         }
 
