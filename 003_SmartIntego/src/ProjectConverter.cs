@@ -17,41 +17,41 @@ namespace SmartIntego
                 {
                     var sector = new LockSector { Id = 1, Name = string.Format(Properties.Resources.SectorItemName, 1) };
                     source.LockSectors.Add(sector);
-                    foreach (var item in source.CenNodes)
+                    foreach (var cenNode in source.CenNodes)
                     {
-                        foreach (var x in item.LockNodes)
+                        foreach (var lockNode in cenNode.LockNodes)
                         {
-                            sector.Locks.Add(x.Lock.Id);
+                            sector.Locks.Add(lockNode.Lock.Id);
                         }
                     }
                 }
 
-                foreach (var x in source.CenNodes.SelectMany(x => x.LockNodes))
+                foreach (var lockNode in source.CenNodes.SelectMany(x => x.LockNodes))
                 {
-                    if (x.Lock.ScandFiremodeTime == 0) x.Lock.ScandFiremodeTime = 120;
-                    if (x.Lock.CouplingTime200ms == 0) x.Lock.CouplingTime200ms = 5;
-                    if (version < 3 && !string.IsNullOrEmpty(x.Lock.Equipment))
-                        x.Lock.LockType = NativeMethods.GetLockTypeByEquipStr(x.Lock.Equipment);
+                    if (lockNode.Lock.ScandFiremodeTime == 0) lockNode.Lock.ScandFiremodeTime = 120;
+                    if (lockNode.Lock.CouplingTime200ms == 0) lockNode.Lock.CouplingTime200ms = 5;
+                    if (version < 3 && !string.IsNullOrEmpty(lockNode.Lock.Equipment))
+                        lockNode.Lock.LockType = NativeMethods.GetLockTypeByEquipStr(lockNode.Lock.Equipment);
                 }
 
                 if (source.CardCfgs != null)
                 {
-                    foreach (var x in source.CardCfgs)
+                    foreach (var cardCfg in source.CardCfgs)
                     {
-                        if (!x.Is14443A && !x.Is14443B)
+                        if (!cardCfg.Is14443A && !cardCfg.Is14443B)
                         {
-                            x.Is14443A = true;
-                            x.Is14443B = true;
+                            cardCfg.Is14443A = true;
+                            cardCfg.Is14443B = true;
                         }
-                        if (x.Params != null)
+                        if (cardCfg.Params != null)
                         {
-                            for (var i = 0; i < x.Setups.Count; i++)
+                            for (var i = 0; i < cardCfg.Setups.Count; i++)
                             {
                                 var setupIdx = i + 1;
-                                if (x.Params.Any(y => y.Name == "CardType_" + setupIdx && y.Value == "MIFARE"))
+                                if (cardCfg.Params.Any(y => y.Name == "CardType_" + setupIdx && y.Value == "MIFARE"))
                                 {
-                                    if (x.Params.All(y => y.Name != "IsMad_" + setupIdx)) x.Params.Add(new CardCfgParam { Name = "IsMad_" + setupIdx, Value = "0" });
-                                    if (x.Params.All(y => y.Name != "MadAid_" + setupIdx)) x.Params.Add(new CardCfgParam { Name = "MadAid_" + setupIdx, Value = "0" });
+                                    if (cardCfg.Params.All(y => y.Name != "IsMad_" + setupIdx)) cardCfg.Params.Add(new CardCfgParam { Name = "IsMad_" + setupIdx, Value = "0" });
+                                    if (cardCfg.Params.All(y => y.Name != "MadAid_" + setupIdx)) cardCfg.Params.Add(new CardCfgParam { Name = "MadAid_" + setupIdx, Value = "0" });
                                 }
                             }
                         }
@@ -81,9 +81,9 @@ namespace SmartIntego
                         source.CardCfgDesfireOld2.Id = 2;
                         source.CardCfgDesfireOld2.Name = string.Format(Properties.Resources.CardCfgItemName, 2);
                         source.CardCfgDesfireOld2.Type = CardCfg2.CardCfgType.DESFire;
-                        foreach (var x in firstDesfireCfg.Params)
+                        foreach (var param in firstDesfireCfg.Params)
                         {
-                            source.CardCfgDesfireOld2.Params.Add(new CardCfgParam { Name = string.Copy(x.Name), Value = string.Copy(x.Value) });    
+                            source.CardCfgDesfireOld2.Params.Add(new CardCfgParam { Name = string.Copy(param.Name), Value = string.Copy(param.Value) });    
                         }
                     }
                 }
@@ -96,12 +96,12 @@ namespace SmartIntego
                 {
                     var hasGroups = area.Groups != null;
                     if (!hasGroups) area.Groups = new List<GroupItem2>();
-                    foreach (var x in area.Locks)
+                    foreach (var lockItem in area.Locks)
                     {
-                        if (!hasGroups) x.GroupProfile.Groups.Clear();
-                        if (x.Config.EscapeAndReturnTimeout < 1)
+                        if (!hasGroups) lockItem.GroupProfile.Groups.Clear();
+                        if (lockItem.Config.EscapeAndReturnTimeout < 1)
                         {
-                            x.Config.EscapeAndReturnTimeout = 1;
+                            lockItem.Config.EscapeAndReturnTimeout = 1;
                         }
                     }
 
