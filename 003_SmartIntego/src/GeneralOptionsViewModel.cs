@@ -167,11 +167,11 @@ namespace SmartIntego
 			}
 
 			// CreateOrOpenProjectAtStartup
-			var val = NewOrOpenProjectDialogAtStartup;
-			if (Properties.Settings.Default.NewOrOpenProjectDialogAtStartup != val)
+			var newOrOpenProjectDialogAtStartup = NewOrOpenProjectDialogAtStartup;
+			if (Properties.Settings.Default.NewOrOpenProjectDialogAtStartup != newOrOpenProjectDialogAtStartup)
 			{
-				Logger.Log.Write(Verbosity.Info, "Changed CreateOrOpenProjectAtStartup from {0} to {1}", Properties.Settings.Default.NewOrOpenProjectDialogAtStartup, val);
-				Properties.Settings.Default.NewOrOpenProjectDialogAtStartup = val;
+				Logger.Log.Write(Verbosity.Info, "Changed CreateOrOpenProjectAtStartup from {0} to {1}", Properties.Settings.Default.NewOrOpenProjectDialogAtStartup, newOrOpenProjectDialogAtStartup);
+				Properties.Settings.Default.NewOrOpenProjectDialogAtStartup = newOrOpenProjectDialogAtStartup;
 				result = true;
 			}
 
