@@ -135,7 +135,7 @@ namespace SmartIntego
         }
 
         /// <summary>
-        /// Gets or sets a value indicating whether to launch Windows Network Manager
+        /// Gets or sets a value indicating whether to launch the WaveNet Manager
         /// </summary>
         public bool IsLaunchWnm
         {
@@ -152,7 +152,7 @@ namespace SmartIntego
         }
 
         /// <summary>
-        /// Gets or sets a value indicating whether to launch Windows Network Manager is available
+        /// Gets or sets a value indicating whether launching the WaveNet Manager is available
         /// </summary>
         public bool IsLaunchWnmEnabled
         {
