@@ -1193,13 +1193,13 @@ namespace SmartIntego
             // A changed setting pushes the lock back to state 0 so it shows as needing
             // programming. This is skipped when it is already 0 and when it is 101, so an earlier
             // failure stays visible.
-            if (lockNode != null && lockNode.Lock.State != 101 && lockNode.Lock.State != 0)
+            if (lockNode != null && lockNode.Lock.State != Lock.ErrorState && lockNode.Lock.State != Lock.DefaultState)
             {
                 Logger.Log.Write(Verbosity.Trace, "LockNode={{ {0} }}", lockNode.ToString());
                 Logger.Log.Write(Verbosity.Trace, "Lock={{ {0} }}", lockNode.Lock.ToString());
 
                 // Emulate CommitState...
-                lockNode.Lock.State = 0;
+                lockNode.Lock.State = Lock.DefaultState;
                 lockNode.Lock.IsModified = true;
                 lockNode.IsModified = true;
                 this.RefreshState(lockNode);
@@ -1652,7 +1652,7 @@ namespace SmartIntego
                             // counted as a change.
                             if (this.LidActual != 0 && lid != 0 && this.LidActual != lid)
                             {
-                                lockNode.Lock.State = 0;
+                                lockNode.Lock.State = Lock.DefaultState;
                                 this.RefreshState(lockNode);
                             }
 
@@ -1889,7 +1889,7 @@ namespace SmartIntego
                 // State 100 is what a successful program stores. Programming is offered again only
                 // if the state is different, the node has unsaved edits, or the first card
                 // configuration is modified.
-                if (lockNode.Lock.State != 100
+                if (lockNode.Lock.State != Lock.ProgammedState
                     || lockNode.IsModified
                     || (cardCfg != null && cardCfg.IsModified))
                 {
@@ -2210,7 +2210,7 @@ namespace SmartIntego
 
                         // 100 marks a successful program and 101 a failed one. Both are saved to
                         // the project file immediately.
-                        this.CommitState(100, true);
+                        this.CommitState(Lock.ProgammedState, true);
                         this.ValidateSidAndSidExt();
                         Logger.Log.Write(Verbosity.Info, "Lock successfully programmed");
 
@@ -2229,7 +2229,7 @@ namespace SmartIntego
                     {
                         // A failed program is recorded as state 101. This also blocks emergency
                         // opening for the lock.
-                        this.CommitState(101, true);
+                        this.CommitState(Lock.ErrorState, true);
                         this.ValidateSidAndSidExt();
 
                         string errorMessage = Utilities.FormatErrorMessage(x.Exception);
@@ -2487,7 +2487,7 @@ namespace SmartIntego
 
                         // A successful reset leaves the lock in state 0, which makes programming
                         // possible again.
-                        this.CommitState(0, true);
+                        this.CommitState(Lock.DefaultState, true);
                         this.ValidateSidAndSidExt();
                         Logger.Log.Write(Verbosity.Info, "Lock successfully reset");
 
@@ -2534,7 +2534,7 @@ namespace SmartIntego
                             }
                         }
 
-                        this.CommitState(101, true);
+                        this.CommitState(Lock.ErrorState, true);
                         this.ValidateSidAndSidExt();
 
                         // Show error
@@ -2605,7 +2605,7 @@ namespace SmartIntego
                         this.OnSetVersionText();
                         this.LockEquipment = null;
 
-                        this.CommitState(0, true);
+                        this.CommitState(Lock.DefaultState, true);
                         this.ValidateSidAndSidExt();
                         Logger.Log.Write(Verbosity.Info, "Lock successfully reset");
 
@@ -2622,7 +2622,7 @@ namespace SmartIntego
                     }
                     else
                     {
-                        this.CommitState(101, true);
+                        this.CommitState(Lock.ErrorState, true);
                         this.ValidateSidAndSidExt();
 
                         string errorMessage = Utilities.FormatErrorMessage(x.Exception);
@@ -2865,7 +2865,7 @@ namespace SmartIntego
                 && this.LockNodeVersion != 0
                 && (this.ProgramDeviceOptions == ProgramDeviceOptions.SmartCdMp || this.ProgramDeviceOptions == ProgramDeviceOptions.BleStick))
             {
-                return lockNode.State < 2 && lockNode.Lock.State < 101;
+                return lockNode.State < 2 && lockNode.Lock.State < Lock.ErrorState;
             }
 
             return false;
