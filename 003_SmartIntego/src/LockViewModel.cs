@@ -1279,10 +1279,10 @@ namespace SmartIntego
             // The fire mode time must be between 30 and 240 inclusive. An invalid value is kept in
             // the view, with an error, but is never committed to the lock. Every device command
             // checks this error before it can run.
-            bool validationState = value >= 30 && value <= 240;
-            this.Errors["ScandFireModeTime"] = !validationState ? string.Format(Properties.Resources.ValueMustBeBetween, 30, 240) : null;
+            bool isValid = value >= 30 && value <= 240;
+            this.Errors["ScandFireModeTime"] = !isValid ? string.Format(Properties.Resources.ValueMustBeBetween, 30, 240) : null;
 
-            if (validationState)
+            if (isValid)
             {
                 this.CommitScandFireModeTime();
             }
@@ -1455,11 +1455,11 @@ namespace SmartIntego
                 return false;
             }
 
-            // TryParse leaves v null on failure. Comparing null with a Version gives false, so
+            // TryParse leaves lockVersion null on failure. Comparing null with a Version gives false, so
             // such locks are rejected.
-            Version.TryParse(!string.IsNullOrEmpty(lockNode.Lock.Version) ? lockNode.Lock.Version : "0.0.0", out var v);
-            var bestVersion = Version.Parse("1.1.539");
-            return v >= bestVersion;
+            Version.TryParse(!string.IsNullOrEmpty(lockNode.Lock.Version) ? lockNode.Lock.Version : "0.0.0", out var lockVersion);
+            var minimumVersion = Version.Parse("1.1.539");
+            return lockVersion >= minimumVersion;
         }
 
         private void CommitUidMixedMode()
@@ -1699,19 +1699,19 @@ namespace SmartIntego
                             string lockNodeChipId = null;
                             if (lockNodeView != null)
                             {
-                                var lockNode2 = lockNodeView.Tag as LockNode;
-                                if (lockNode2 != null)
+                                var matchedLockNode = lockNodeView.Tag as LockNode;
+                                if (matchedLockNode != null)
                                 {
-                                    lockNodeId = lockNode2.Id;
-                                    lockNodeName = lockNode2.Name;
-                                    lockNodeWnAddress = lockNode2.InstAddrSlave;
-                                    lockNodeDeviceAddress = lockNode2.Lock.DevAddr != 0 ? string.Format("{0:X8}", lockNode2.Lock.DevAddr) : "-";
-                                    lockNodeChipId = lockNode2.ChipId;
+                                    lockNodeId = matchedLockNode.Id;
+                                    lockNodeName = matchedLockNode.Name;
+                                    lockNodeWnAddress = matchedLockNode.InstAddrSlave;
+                                    lockNodeDeviceAddress = matchedLockNode.Lock.DevAddr != 0 ? string.Format("{0:X8}", matchedLockNode.Lock.DevAddr) : "-";
+                                    lockNodeChipId = matchedLockNode.ChipId;
                                     // This overwrites the captured lockNodeVersionText with the
                                     // matched node's own text, so the dialog shows the stored
                                     // version of that node together with the version that was just
                                     // read.
-                                    lockNodeVersionText = lockNode2.VersionText;
+                                    lockNodeVersionText = matchedLockNode.VersionText;
                                 }
                             }
 
@@ -1951,7 +1951,7 @@ namespace SmartIntego
                         System.Threading.CancellationToken.None, TaskCreationOptions.None, uiScheduler);
 
                     // Loads the white list UIDs before the reset.
-                    List<byte[]> white = this._mainWindow.View.Project.Content.WhiteList;
+                    List<byte[]> whiteList = this._mainWindow.View.Project.Content.WhiteList;
 
                     // Initialize device service
                     this.DeviceService.WnmInitialize(this._mainWindow.View.Project.TempDirectory);
@@ -2152,7 +2152,7 @@ namespace SmartIntego
 
                     // Program lock
                     this.DeviceService.ProgramLock(deviceType, address, lockNodeVersion, phi, sid, lid, uidTableIdx,
-                        cardCfg.Params.ToArray(), lockParams, setups, white, spwd, doorMonCfg, doorMonCfgExt, ref cardBlock);
+                        cardCfg.Params.ToArray(), lockParams, setups, whiteList, spwd, doorMonCfg, doorMonCfgExt, ref cardBlock);
 
                     // The node's key becomes the key used for programming. After the branch above,
                     // that is the project key unless a password reset took place.
@@ -2163,7 +2163,7 @@ namespace SmartIntego
 
                     // The white-list timestamp is only set when a non-empty list was sent. An
                     // empty list clears it.
-                    if (white.Count > 0)
+                    if (whiteList.Count > 0)
                     {
                         lockNode.Lock.WhiteListProgTime = DateTime.Now;
                     }
@@ -2253,8 +2253,8 @@ namespace SmartIntego
                                     // and its first three numbers are compared with 1.2.4. A
                                     // string with fewer parts, or with non-numeric parts, throws,
                                     // and the catch below keeps the generic message.
-                                    var temp = chrsVersion.Split(new[] { '.', ' ' });
-                                    var version = new Version(int.Parse(temp[0]), int.Parse(temp[1]), int.Parse(temp[2]));
+                                    var parts = chrsVersion.Split(new[] { '.', ' ' });
+                                    var version = new Version(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2]));
                                     if (version == new Version(1, 2, 4))
                                     {
                                         errorMessage = "Diese Schließung wird aufgrund einer nicht freigegeben Version der CardReader FW mit dieser Version des SI Tools nicht unterstützt. Bitte melden Sie sich bei support@lockvendor.example für einen kostenlosen Austausch.";
@@ -2636,8 +2636,8 @@ namespace SmartIntego
                                 {
                                     if (chrsVersion == null)
                                         continue;
-                                    var temp = chrsVersion.Split(new[] { '.', ' ' });
-                                    var version = new Version(int.Parse(temp[0]), int.Parse(temp[1]), int.Parse(temp[2]));
+                                    var parts = chrsVersion.Split(new[] { '.', ' ' });
+                                    var version = new Version(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2]));
                                     if (version == new Version(1, 2, 4))
                                     {
                                         errorMessage = "Diese Schließung wird aufgrund einer nicht freigegeben Version der CardReader FW mit dieser Version des SI Tools nicht unterstützt. Ein Zurücksetzen ist möglich, ein erneutes Programmieren, jedoch nicht! Bitte melden Sie sich bei support@lockvendor.example für einen kostenlosen Austausch.";
@@ -2799,8 +2799,8 @@ namespace SmartIntego
             bool isCustomSensorsEnabled = !lockNode.Lock.IsDmErConfigFeature && lockNode.Lock.IsCustomSensorsFeature;
 
             // Window
-            var messageWindow = new DialogWindowModel();
-            var messageView = new LockDoorMonitoringViewModel(messageWindow) {
+            var doorMonitoringWindow = new DialogWindowModel();
+            var doorMonitoringView = new LockDoorMonitoringViewModel(doorMonitoringWindow) {
                 IsDmErConfFeature = lockNode.Lock.IsDmErConfigFeature,
                 IsCustomSensorsFeature = isCustomSensorsEnabled,
                 ScanPeriode = lockNode.Lock.ScanCycleMS,
@@ -2813,7 +2813,7 @@ namespace SmartIntego
                 IsHandleSensorLog = lockNode.Lock.OnDoorHandleLog
             };
 
-            if (messageWindow.Show() == true)
+            if (doorMonitoringWindow.Show() == true)
             {
                 // Emulate CommitDoorMonitoring
 
@@ -2823,18 +2823,18 @@ namespace SmartIntego
                 }
 
                 this._currentNodeView.IsTextBold = lockNode.IsModified;
-                lockNode.Lock.ScanCycleMS = messageView.ScanPeriode;
-                lockNode.Lock.DoorOpenAlarmS = messageView.DoorOpenLog;
-                lockNode.Lock.DoorOpenSensInv = messageView.IsDoorOpenExtInv;
-                lockNode.Lock.BoltSensInv = messageView.IsBoltExtInv;
-                lockNode.Lock.IsOnAlarm = messageView.IsAlarm;
-                lockNode.Lock.IsOnDoorOpenEventLog = messageView.IsDoorOpenLog;
+                lockNode.Lock.ScanCycleMS = doorMonitoringView.ScanPeriode;
+                lockNode.Lock.DoorOpenAlarmS = doorMonitoringView.DoorOpenLog;
+                lockNode.Lock.DoorOpenSensInv = doorMonitoringView.IsDoorOpenExtInv;
+                lockNode.Lock.BoltSensInv = doorMonitoringView.IsBoltExtInv;
+                lockNode.Lock.IsOnAlarm = doorMonitoringView.IsAlarm;
+                lockNode.Lock.IsOnDoorOpenEventLog = doorMonitoringView.IsDoorOpenLog;
                 // Each WN event flag is kept equal to its log flag, because the dialog edits only
                 // the log variants.
                 lockNode.Lock.IsOnDoorOpenEventWN = lockNode.Lock.IsOnDoorOpenEventLog;
-                lockNode.Lock.IsOnBoltEventLog = messageView.IsBoltEventLog;
+                lockNode.Lock.IsOnBoltEventLog = doorMonitoringView.IsBoltEventLog;
                 lockNode.Lock.IsOnBoltEventWN = lockNode.Lock.IsOnBoltEventLog;
-                lockNode.Lock.OnDoorHandleLog = messageView.IsHandleSensorLog;
+                lockNode.Lock.OnDoorHandleLog = doorMonitoringView.IsHandleSensorLog;
                 lockNode.Lock.OnDoorHandleWN = lockNode.Lock.OnDoorHandleLog;
                 Logger.Log.Write(Verbosity.Trace, "Lock={{ {0} }}", lockNode.Lock.ToString());
 
@@ -3061,8 +3061,8 @@ namespace SmartIntego
                                 {
                                     if (chrsVersion == null)
                                         continue;
-                                    var temp = chrsVersion.Split(new[] { '.', ' ' });
-                                    var version = new Version(int.Parse(temp[0]), int.Parse(temp[1]), int.Parse(temp[2]));
+                                    var parts = chrsVersion.Split(new[] { '.', ' ' });
+                                    var version = new Version(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2]));
                                     if (version == new Version(1, 2, 4))
                                     {
                                         errorMessage = "Diese Schließung wird aufgrund einer nicht freigegeben Version der CardReader FW mit dieser Version des SI Tools nicht unterstützt. Bitte melden Sie sich bei support@lockvendor.example für einen kostenlosen Austausch.";
