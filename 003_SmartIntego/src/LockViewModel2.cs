@@ -472,31 +472,30 @@ namespace SmartIntego
                         LogLevel = lock2.Config.LogLevel;
                         ToggleDoorStateTimeThreshold = lock2.Config.ToggleDoorStateTimeThreshold;
 
-                        StringBuilder sb = new StringBuilder();
-                        StringBuilder sb2 = new StringBuilder();
+                        StringBuilder groupsText = new StringBuilder();
+                        StringBuilder groupsDescText = new StringBuilder();
 
-                        // i holds the count and j is the index. For groups 3 and 7 the text
-                        // becomes "3,7", and GroupsDesc lists only ids found in the area, one per
-                        // line.
-                        for (int i = lock2.GroupProfile.Groups.Count, j = 0; j < i; j++)
+                        // For groups 3 and 7 the text becomes "3,7", and GroupsDesc lists only ids
+                        // found in the area, one per line.
+                        for (int count = lock2.GroupProfile.Groups.Count, j = 0; j < count; j++)
                         {
                             int id = lock2.GroupProfile.Groups[j];
-                            sb.Append(id);
-                            if (j < i - 1) { sb.Append(','); }
+                            groupsText.Append(id);
+                            if (j < count - 1) { groupsText.Append(','); }
 
                             GroupItem2 groupItem2 = _areaItem2.Groups.FirstOrDefault(x => x.GroupId == id);
                             if (groupItem2 != null)
                             {
-                                if (sb2.Length > 0) { sb2.AppendLine(); }
-                                sb2.AppendFormat(
+                                if (groupsDescText.Length > 0) { groupsDescText.AppendLine(); }
+                                groupsDescText.AppendFormat(
                                     "{0}-'{1}'", groupItem2.GroupId,
                                     groupItem2.Name);
                             }
                         }
 
-                        Groups = sb.ToString();
+                        Groups = groupsText.ToString();
                         // Null rather than an empty string when no group matched the area.
-                        GroupsDesc = sb2.Length > 0 ? sb2.ToString() : null;
+                        GroupsDesc = groupsDescText.Length > 0 ? groupsDescText.ToString() : null;
 
                         RecordAccessesEnabled =
                             lock2.Config.RecordAccessesEnabled;
@@ -718,8 +717,8 @@ namespace SmartIntego
                         }
                         else
                         {
-                            HashSet<int> hash2 = new HashSet<int>(ids);
-                            if (ids.Length != hash2.Count)
+                            HashSet<int> uniqueIds = new HashSet<int>(ids);
+                            if (ids.Length != uniqueIds.Count)
                             {
                                 message = Properties.Resources.ValuesMustBeUnique;
                             }
@@ -761,24 +760,24 @@ namespace SmartIntego
                     return false;
                 }
 
-                // e1 is true when any task is not yet successful. e2 is true when the selected row
-                // is in range and is not yet successful. An index of -1 (no selection) gives
-                // false.
-                bool e1 = lock2.Tasks.Any(x => x.Result != 0);
-                bool e2 = _selectedTaskViewsIndex >= 0 &&
+                // hasPendingTask is true when any task is not yet successful. isSelectedTaskPending
+                // is true when the selected row is in range and is not yet successful. An index of
+                // -1 (no selection) gives false.
+                bool hasPendingTask = lock2.Tasks.Any(x => x.Result != 0);
+                bool isSelectedTaskPending = _selectedTaskViewsIndex >= 0 &&
                     _selectedTaskViewsIndex < lock2.Tasks.Count
                     ? lock2.Tasks[_selectedTaskViewsIndex].Result != 0
                     : false;
 
                 // IsPlayEnabled reflects either mode, whatever the parameter is. Parameters other
                 // than "0" or "1" fall through and return false.
-                IsPlayEnabled = e1 || e2;
+                IsPlayEnabled = hasPendingTask || isSelectedTaskPending;
                 // The command parameter must be a numeric string. A null or non-numeric value
                 // throws here.
                 switch (Int32.Parse((string)parameter))
                 {
-                    case 0: return e1;
-                    case 1: return e2;
+                    case 0: return hasPendingTask;
+                    case 1: return isSelectedTaskPending;
                 }
             }
 
@@ -845,7 +844,7 @@ namespace SmartIntego
                 bool hasResetTask = false;
                 bool hasProgramTask = false;
                 bool hasAccessListTask = false;
-                bool hasEmergeyncyOpenTask = false;
+                bool hasEmergencyOpenTask = false;
                 bool hasSetTimeTask = false;
 
                 DialogWindowModel progressWindow = new DialogWindowModel();
@@ -964,14 +963,14 @@ namespace SmartIntego
                                                     "OFLockReset doorCode='{0}', exportId={1}",
                                                     doorCode, exportId);
 
-                                                StringBuilder sb2 = new StringBuilder();
+                                                StringBuilder sb = new StringBuilder();
                                                 phis.ForEach(x =>
                                                 {
-                                                    sb2.AppendFormat(" {0}", x);
+                                                    sb.AppendFormat(" {0}", x);
                                                 });
 
                                                 Logger.Log.Write(Verbosity.Trace,
-                                                    "OFLockReset phis={0}, spwd2=*", sb2.ToString());
+                                                    "OFLockReset phis={0}, spwd2=*", sb.ToString());
                                             }
 
                                             retValue = NativeMethods.OFLockReset(
@@ -1108,19 +1107,19 @@ namespace SmartIntego
                                                     cardTemplId,
                                                     cardDevVariantId, lockCfg);
 
-                                                StringBuilder sb2 = new StringBuilder();
+                                                StringBuilder sb = new StringBuilder();
                                                 grpAccsIds.ForEach(x =>
                                                 {
-                                                    sb2.AppendFormat(" {0}", x);
+                                                    sb.AppendFormat(" {0}", x);
                                                 });
 
                                                 Logger.Log.Write(Verbosity.Trace,
-                                                    "OFLockProgExt grpAccsId={0}", sb2.ToString());
+                                                    "OFLockProgExt grpAccsId={0}", sb.ToString());
 
-                                                sb2.Clear();
+                                                sb.Clear();
                                                 lockDeviceDatas.ForEach(x =>
                                                 {
-                                                    sb2.AppendFormat(
+                                                    sb.AppendFormat(
                                                         "OFLockProgExt Phi={0}, " +
                                                         "Sid={1}, Lid={2}, Version='{3}', " +
                                                         "Equipment='{4}', VersionCR='{5}', " +
@@ -1130,7 +1129,7 @@ namespace SmartIntego
                                                         x.SlaveAddr);
                                                 });
                                                 Logger.Log.Write(Verbosity.Trace,
-                                                    sb2.ToString());
+                                                    sb.ToString());
                                             }
 
                                             // lockDeviceDatas is passed by ref, so the native call
@@ -1153,10 +1152,10 @@ namespace SmartIntego
 
                                             if (Logger.Log.Verbosity >= Verbosity.Trace)
                                             {
-                                                StringBuilder sb2 = new StringBuilder();
+                                                StringBuilder sb = new StringBuilder();
                                                 lockDeviceDatas.ForEach(x =>
                                                 {
-                                                    sb2.AppendFormat(
+                                                    sb.AppendFormat(
                                                         "OFLockProgExt RESULT Phi={0}, " +
                                                         "Sid={1}, Lid={2}, Version='{3}', " +
                                                         "Equipment='{4}', VersionCR='{5}', " +
@@ -1166,7 +1165,7 @@ namespace SmartIntego
                                                         x.SlaveAddr);
                                                 });
                                                 Logger.Log.Write(Verbosity.Trace,
-                                                    sb2.ToString());
+                                                    sb.ToString());
                                             }
 
                                             // The device data returned by the native call replaces
@@ -1215,15 +1214,15 @@ namespace SmartIntego
                                                     "doorCode='{0}', exportId={1}",
                                                     doorCode, exportId);
 
-                                                StringBuilder sb2 = new StringBuilder();
+                                                StringBuilder sb = new StringBuilder();
                                                 phis.ForEach(x =>
                                                 {
-                                                    sb2.AppendFormat(" {0}", x);
+                                                    sb.AppendFormat(" {0}", x);
                                                 });
 
                                                 Logger.Log.Write(Verbosity.Trace,
                                                     "OFLockGetAccessList phis={0}, spwd2=*, startId={1}",
-                                                    sb2.ToString(), startId);
+                                                    sb.ToString(), startId);
                                             }
 
                                             retValue = NativeMethods.OFLockGetAccessList(
@@ -1232,10 +1231,10 @@ namespace SmartIntego
 
                                             if (Logger.Log.Verbosity >= Verbosity.Trace)
                                             {
-                                                StringBuilder sb2 = new StringBuilder();
+                                                StringBuilder sb = new StringBuilder();
                                                 accessListItems.ForEach(x =>
                                                 {
-                                                    sb2.AppendFormat(
+                                                    sb.AppendFormat(
                                                         "UtcPc={0}, UtcLock={1}, UtcEntry={2}, Tid={3}\r\n",
                                                         x.UtcPc, x.UtcLock, x.UtcEntry,
                                                         Utilities.ConvertToHexString(x.Tid));
@@ -1243,7 +1242,7 @@ namespace SmartIntego
 
                                                 Logger.Log.Write(Verbosity.Trace,
                                                     "OFLockGetAccessList RESULT accessList=\r\n{0}",
-                                                    sb2.ToString());
+                                                    sb.ToString());
                                             }
 
                                             Func<int, string> reasonConvert = GetAccessReason;
@@ -1277,7 +1276,7 @@ namespace SmartIntego
                                             break;
 
                                         case 3:
-                                            hasEmergeyncyOpenTask = true;
+                                            hasEmergencyOpenTask = true;
 
                                             Task.Factory.StartNew(() =>
                                                 progressView.ProgressStatus = "Execute Emergency Open From Lock task ...",
@@ -1475,11 +1474,11 @@ namespace SmartIntego
                             Logger.Log.Write(Verbosity.Info, "Close error window");
                         }
                     }
-                    catch (Exception y)
+                    catch (Exception ex)
                     {
                         Logger.Log.Write(Verbosity.Trace,
                             "Exception bei TryContinueWith: {0}",
-                            y.ToString());
+                            ex.ToString());
                         throw;
                     }
                 }, uiScheduler);
