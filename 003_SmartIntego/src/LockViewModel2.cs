@@ -822,7 +822,6 @@ namespace SmartIntego
                 // Only the two USB device types are chosen here. Any option other than SmartCdMp
                 // maps to VPlus.
                 NativeMethods.DeviceType2 deviceType =
-                    (NativeMethods.DeviceType2)
                     (ProgramDeviceOptions == ProgramDeviceOptions.SmartCdMp
                     ? NativeMethods.DeviceType2.UsbSmartCdMp
                     : NativeMethods.DeviceType2.UsbSmartCdVPlus);
@@ -898,12 +897,12 @@ namespace SmartIntego
                                 });
                         });
 
-                        // Extra card parameters are sent only when the card type is 3 and the
+                        // Extra card parameters are sent only when the card type is DESFire and the
                         // project is not limited to AX support. Otherwise an empty array is
                         // passed, never null.
                         List<NativeMethods.CardParam2> cardParamsDesfireOld2 =
                             new List<NativeMethods.CardParam2>();
-                        if (cardCfg2.Type == 3 &&
+                        if (cardCfg2.Type == CardCfg2.CardCfgType.DESFire &&
                             !_mainWindow.View.Project.Content.IsOnlyAxSupport2)
                         {
                             if (projectContent.CardCfgDesfireOld2 != null)
@@ -1245,7 +1244,6 @@ namespace SmartIntego
                                                     sb.ToString());
                                             }
 
-                                            Func<int, string> reasonConvert = GetAccessReason;
                                             // The access log is rebuilt from the returned items
                                             // before the return code is checked, so a failed read
                                             // still replaces the stored log with whatever came
@@ -1259,7 +1257,7 @@ namespace SmartIntego
                                                     UtcLockTime = DateTime.FromOADate(x.UtcLock),
                                                     UtcAccessTime = DateTime.FromOADate(x.UtcEntry),
                                                     CardId = Utilities.ConvertToHexString(x.Tid),
-                                                    Reason = reasonConvert(x.Reason)
+                                                    Reason = GetAccessReason(x.Reason)
                                                 }).ToList();
 
                                             // The check comes after the log has been stored, as
