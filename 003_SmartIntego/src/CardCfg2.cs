@@ -26,10 +26,10 @@ namespace SmartIntego
 		public override string ToString() => $"Id={Id}, Name=\"{Name}\", Type={Type}, Params.Count={Params.Count}, IsModified={IsModified}";
 		internal void Validate()
 		{
-			string todo = ToString();
+			string val = ToString();
 			// Zero counts as an unset Id.
-			if (Id == 0) throw new InvalidOperationException($"Id is not valid. {todo}");
-			if (string.IsNullOrEmpty(Name)) throw new InvalidOperationException($"Name is not valid. {todo}");
+			if (Id == 0) throw new InvalidOperationException($"Id is not valid. {val}");
+			if (string.IsNullOrEmpty(Name)) throw new InvalidOperationException($"Name is not valid. {val}");
 			Params.ForEach(x => x.Validate());
 		}
 		internal void Dump(string prefix, StringBuilder sb)
