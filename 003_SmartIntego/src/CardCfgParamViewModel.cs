@@ -26,12 +26,12 @@ namespace SmartIntego
         /// The value goes straight into the field, so no verification runs at construction;
         /// NameText still raises a change notification.
         /// </summary>
-        public CardCfgParamViewModel(int index, string name, string dispayName, string value, Func<CardCfgParamViewModel, string, string, string> verify)
+        public CardCfgParamViewModel(int index, string name, string displayName, string value, Func<CardCfgParamViewModel, string, string, string> verify)
             : this(verify)
         {
             _index = index;
             Name = name;
-            NameText = dispayName;
+            NameText = displayName;
             _value = value;
         }
 
