@@ -172,19 +172,19 @@ namespace SmartIntego
                         // Bits are tested in a fixed priority order: 2, 4, 8, 1, then 16. For a
                         // state of 6, bits 2 and 4 are both set, and Error wins over
                         // BatteryWarning.
-                        if ((x.State & 2) != 0)
+                        if ((x.State & (int)LockDeviceItemState2.Error) != 0)
                         {
                             return LockItemState2.Error;
                         }
-                        if ((x.State & 4) != 0)
+                        if ((x.State & (int)LockDeviceItemState2.BatteryWarning) != 0)
                         {
                             return LockItemState2.BatteryWarning;
                         }
-                        if ((x.State & 8) != 0)
+                        if ((x.State & (int)LockDeviceItemState2.Deactivated) != 0)
                         {
                             return LockItemState2.Deactivated;
                         }
-                        if ((x.State & 1) != 0)
+                        if ((x.State & (int)LockDeviceItemState2.Progammed) != 0)
                         {
                             // Bit 1 is tested after bits 2, 4 and 8. A state of 9 therefore yields
                             // Deactivated rather than Progammed.
@@ -193,7 +193,7 @@ namespace SmartIntego
                         // Bit 16 has the lowest priority. A state of 17 reports Progammed, and
                         // only a state with none of bits 1, 2, 4 or 8 set can report
                         // PermanentOpen.
-                        if ((x.State & 16) != 0)
+                        if ((x.State & (int)LockDeviceItemState2.PermanentOpen) != 0)
                         {
                             return LockItemState2.PermanentOpen;
                         }
