@@ -61,7 +61,7 @@ namespace SmartIntego
             {
                 // Every lock id must lie within 128..65408 inclusive; a single value outside that
                 // range rejects the whole sector and reports the index of the offending entry.
-                if (Locks[i] < 128 || Locks[i] > 65408)
+                if (Locks[i] < Lock.LidMin || Locks[i] > Lock.LidMax)
                 {
                     throw new InvalidOperationException(string.Format("Lock Id is not valid. Index={0}, {1}", i, s));
                 }
