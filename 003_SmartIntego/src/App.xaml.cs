@@ -190,13 +190,13 @@ namespace SmartIntego
 
 			if (w != null && w.IsVisible)
 			{
-				var main = new DialogWindowModel();
-				var vm = new MessageViewModel(main)
+				var dialog = new DialogWindowModel();
+				var vm = new MessageViewModel(dialog)
 				{
 					MessageType = MessageType.Error,
 					Message = message,
 				};
-				main.Show();
+				dialog.Show();
 
 				Logger.Log.Write(Verbosity.Info, "Close error window");
 			}
