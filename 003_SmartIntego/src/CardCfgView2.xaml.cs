@@ -14,14 +14,14 @@ namespace SmartIntego
         public CardCfgView2()
         {
             InitializeComponent();
-            paramsDataGrid.DataContextChanged += (s, a) =>
+            paramsDataGrid.DataContextChanged += (s, e) =>
             {
                 CommitNewOrEdit(paramsDataGrid.Items);
             };
-            paramsDataGrid.GotKeyboardFocus += (s, a) =>
+            paramsDataGrid.GotKeyboardFocus += (s, e) =>
             {
                 // Focus that moves within the grid, such as to a cell's editor, commits nothing.
-                if (!(a.OldFocus is System.Windows.Media.Visual oldFocus && paramsDataGrid.IsAncestorOf(oldFocus)))
+                if (!(e.OldFocus is System.Windows.Media.Visual oldFocus && paramsDataGrid.IsAncestorOf(oldFocus)))
                     CommitNewOrEdit(paramsDataGrid.Items);
             };
         }

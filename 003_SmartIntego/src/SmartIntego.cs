@@ -348,7 +348,7 @@ namespace SmartIntego
             // Runs on the UI thread once a second, so the text box can be set directly. The view
             // model is looked up on every tick because DataContext may be assigned or replaced
             // after construction, and ClockTimeDiff raises no change notification.
-            _timer.Tick += (s, a) =>
+            _timer.Tick += (s, e) =>
             {
                 var vm = this.DataContext as LockReadViewModel2;
                 if (vm != null)
@@ -359,8 +359,8 @@ namespace SmartIntego
             _timer.Interval = TimeSpan.FromSeconds(1);
             _timer.Start();
             // The timer ticks only while the view is shown, so a closed dialog is not kept alive.
-            this.Loaded += (s, a) => _timer.Start();
-            this.Unloaded += (s, a) => _timer.Stop();
+            this.Loaded += (s, e) => _timer.Start();
+            this.Unloaded += (s, e) => _timer.Stop();
         }
 
         void UpdateClockTime(TimeSpan? ts)
