@@ -295,9 +295,9 @@ namespace SmartIntego
 			return Application.Current != null;
 		}
 
-		private static Object ProcessAppEventsExitFrame(Object f)
+		private static Object ProcessAppEventsExitFrame(Object frame)
 		{
-			((DispatcherFrame) f).Continue = false;
+			((DispatcherFrame) frame).Continue = false;
 			return null;
 		}
 
