@@ -26,10 +26,10 @@ namespace SmartIntego
 		public override string ToString() => $"Id={Id}, Name=\"{Name}\", Type={Type}, Params.Count={Params.Count}, IsModified={IsModified}";
 		internal void Validate()
 		{
-			string val = ToString();
+			string s = ToString();
 			// Zero counts as an unset Id.
-			if (Id == 0) throw new InvalidOperationException($"Id is not valid. {val}");
-			if (string.IsNullOrEmpty(Name)) throw new InvalidOperationException($"Name is not valid. {val}");
+			if (Id == 0) throw new InvalidOperationException($"Id is not valid. {s}");
+			if (string.IsNullOrEmpty(Name)) throw new InvalidOperationException($"Name is not valid. {s}");
 			Params.ForEach(x => x.Validate());
 		}
 		internal void Dump(string prefix, StringBuilder sb)
