@@ -42,7 +42,7 @@ namespace SmartIntego
 
         /// <summary>File extension for a backup IKEY package template</summary>
         public const string ProjectPackageTemplateBackupFileExt = ".ikt.bak";
-        /// <summary>WinNetworkMananger executable filename</summary>
+        /// <summary>WaveNet manager executable filename</summary>
         public const string WnmFileName = "SmartIntegoManager.exe";
 
         /// <summary>TeamViewer executable filename</summary>
