@@ -557,23 +557,23 @@ namespace SmartIntego
                 if(projectFileName == null)
                 {
                     projectDirectory = EnsureProjectsDirectory();
-                    var mainWindow = new FolderBrowserWindowModel
+                    var folderBrowser = new FolderBrowserWindowModel
                     {
                         Title = Properties.Resources.ChooseProjectsFolderForOpenLabel,
                         NewFolderButtonVisible = false,
                         InitialDirectory = Environment.SpecialFolder.MyComputer,
                         Path = projectDirectory
                     };
-                    if(mainWindow.Show() != true)
+                    if(folderBrowser.Show() != true)
                         return;
 
-                    projectDirectory = mainWindow.Path;
+                    projectDirectory = folderBrowser.Path;
 
                     var window = new DialogWindowModel();
                     var view = new OpenProjectViewModel(window);
                     // Only files directly in the chosen folder are listed, each without its
                     // "-SIVCNConfig.xml" suffix. With no match, the preselected name is null.
-                    foreach(var path in Directory.GetFiles(mainWindow.Path, "*-SIVCNConfig.xml", SearchOption.TopDirectoryOnly))
+                    foreach(var path in Directory.GetFiles(folderBrowser.Path, "*-SIVCNConfig.xml", SearchOption.TopDirectoryOnly))
                         view.ProjectNames.Add(Path.GetFileName(path).Replace("-SIVCNConfig.xml", string.Empty));
 
                     // Select first item.
@@ -714,8 +714,8 @@ namespace SmartIntego
             {
                 var hasInputErrors = TreeNodeViewModel.Descendants(Items).Any(x =>
                 {
-                    var y = x.Tag as ViewModelBase;
-                    return y != null && !string.IsNullOrEmpty(y.Error);
+                    var viewModel = x.Tag as ViewModelBase;
+                    return viewModel != null && !string.IsNullOrEmpty(viewModel.Error);
                 });
                 if(hasInputErrors)
                     return true;
@@ -728,7 +728,7 @@ namespace SmartIntego
         /// Collects every node with an error, not only the last. Each entry is a blank line, the
         /// node text with a colon, then the error.
         /// </summary>
-        internal string GetLastInputError()
+        internal string GetInputErrors()
         {
             var sb = new StringBuilder();
             foreach(var item in TreeNodeViewModel.Descendants(Items))
@@ -757,7 +757,7 @@ namespace SmartIntego
                 var dialogWindow = new DialogWindowModel();
                 var errorView = new MessageViewModel(dialogWindow);
                 errorView.MessageType = MessageType.Warning;
-                errorView.Message = string.Format(Properties.Resources.PleaseFixInputErrors, GetLastInputError());
+                errorView.Message = string.Format(Properties.Resources.PleaseFixInputErrors, GetInputErrors());
                 dialogWindow.Show();
 
                 Logger.Log.Write(Verbosity.Info, "Close warning window");
@@ -953,9 +953,9 @@ namespace SmartIntego
                 {
                     case 0:
                         {
-                            var targetProjectDirectory = _projectDirectory + "\\" + _projectName;
+                            var targetPrefix = _projectDirectory + "\\" + _projectName;
                             var sourceKeyFileName = window.Path + "\\" + _projectName + "-SIVCNPublicKey2.xml";
-                            var targetKeyFileName = targetProjectDirectory + "-SIVCNPublicKey2.xml";
+                            var targetKeyFileName = targetPrefix + "-SIVCNPublicKey2.xml";
                             // Copying is skipped when the key file was picked from the project
                             // folder itself. This File.Copy overload does not overwrite, so an
                             // existing target key file ends in the error message.
@@ -963,7 +963,7 @@ namespace SmartIntego
                             {
                                 File.Copy(sourceKeyFileName, targetKeyFileName);
                             }
-                            _projectKeys.LoadPublicKey2(targetProjectDirectory);
+                            _projectKeys.LoadPublicKey2(targetPrefix);
 
                             hasChange = true;
 
@@ -972,14 +972,14 @@ namespace SmartIntego
                         }
                     case 1:
                         {
-                            var targetProjectDirectory = _projectDirectory + "\\" + _projectName;
+                            var targetPrefix = _projectDirectory + "\\" + _projectName;
                             var sourceKeyFileName = window.Path + "\\" + _projectName + "-SIVCNSecretKey2.xml";
-                            var targetKeyFileName = targetProjectDirectory + "-SIVCNSecretKey2.xml";
+                            var targetKeyFileName = targetPrefix + "-SIVCNSecretKey2.xml";
                             if(sourceKeyFileName != targetKeyFileName)
                             {
                                 File.Copy(sourceKeyFileName, targetKeyFileName);
                             }
-                            _projectKeys.LoadSecretKey2(targetProjectDirectory);
+                            _projectKeys.LoadSecretKey2(targetPrefix);
 
                             hasChange = true;
 
@@ -997,11 +997,11 @@ namespace SmartIntego
             // Prompt to show keys
             if(message != null)
             {
-                var window2 = new DialogWindowModel();
-                var view = new MessageViewModel(window2);
+                var messageWindow = new DialogWindowModel();
+                var view = new MessageViewModel(messageWindow);
                 view.MessageType = messageType;
                 view.Message = message;
-                window2.Show();
+                messageWindow.Show();
             }
 
             if(hasChange)
@@ -1096,11 +1096,11 @@ namespace SmartIntego
             // Prompt to show keys
             if(information != null)
             {
-                var window2 = new DialogWindowModel();
-                var view = new MessageViewModel(window2);
+                var messageWindow = new DialogWindowModel();
+                var view = new MessageViewModel(messageWindow);
                 view.MessageType = messageType;
                 view.Message = information;
-                window2.Show();
+                messageWindow.Show();
 
                 RefreshCommands();
             }
@@ -1134,11 +1134,11 @@ namespace SmartIntego
             }
             catch(Exception ex)
             {
-                var window2 = new DialogWindowModel();
-                var view = new MessageViewModel(window2);
+                var messageWindow = new DialogWindowModel();
+                var view = new MessageViewModel(messageWindow);
                 view.MessageType = MessageType.Error;
                 view.Message = ex.ToString();
-                window2.Show();
+                messageWindow.Show();
             }
         }
 

@@ -189,7 +189,7 @@ namespace VelviRio
             // Deserialize clears it to the same empty string before hashing, so both sides hash
             // identical bytes.
             var signature = new XAttribute("Signature", string.Empty);
-            var config2 = new XElement(
+            var siConfig = new XElement(
                 "SIConfig",
                 new XAttribute("ExportId", source.ExportId),
                 new XAttribute("ExportTime", source.ExportTime.ToUniversalTime()),
@@ -216,14 +216,14 @@ namespace VelviRio
                     // Signature included as an empty string. Deserialize saves with the same
                     // option; any change to options or element layout here must be mirrored there,
                     // or every signature fails to verify.
-                    config2.Save(ms, SaveOptions.DisableFormatting);
+                    siConfig.Save(ms, SaveOptions.DisableFormatting);
                     var hash = Encryptor.Compute256Hash(ms.ToArray());
                     // Setting the value after hashing changes only this attribute. The final Save
                     // below writes the signed value into the output.
                     signature.Value = Convert.ToBase64String(Encryptor.SignWithRsa(hash, privateRsaSignKey.Value));
                 }
             }
-            config2.Save(stream);
+            siConfig.Save(stream);
         }
 
         /// <summary>
@@ -400,15 +400,15 @@ namespace VelviRio
                 }
             }
 
-            var source = new AreaConfig2();
+            var areaConfig = new AreaConfig2();
 
-            source.ExportId = GetAttributeValueAsInt32(config, "ExportId", null);
-            source.ExportTime = GetAttributeValueAsDateTime(config, "ExportTime", null);
-            source.ExpiryTime = GetAttributeValueAsDateTime(config, "ExpiryTime", null);
-            source.LastChangedTime = GetAttributeValueAsDateTime(config, "LastChangedTime", null);
-            source.Operator = GetAttribute(config, "Operator", true).Value;
-            source.Description = GetAttribute(config, "Description", true).Value;
-            source.SignatureCreator = GetAttribute(config, "SignatureCreator", true).Value;
+            areaConfig.ExportId = GetAttributeValueAsInt32(config, "ExportId", null);
+            areaConfig.ExportTime = GetAttributeValueAsDateTime(config, "ExportTime", null);
+            areaConfig.ExpiryTime = GetAttributeValueAsDateTime(config, "ExpiryTime", null);
+            areaConfig.LastChangedTime = GetAttributeValueAsDateTime(config, "LastChangedTime", null);
+            areaConfig.Operator = GetAttribute(config, "Operator", true).Value;
+            areaConfig.Description = GetAttribute(config, "Description", true).Value;
+            areaConfig.SignatureCreator = GetAttribute(config, "SignatureCreator", true).Value;
 
             var areas = GetElement(config, "Areas");
 
@@ -438,42 +438,42 @@ namespace VelviRio
                 throw new XmlException("The content of 'Areas' element is encrypted, please specify 'aesKey' parameter for decryption.");
             }
 
-            foreach (var element1 in GetElements(areas, "Area"))
+            foreach (var areaElement in GetElements(areas, "Area"))
             {
-                var element2 = new AreaItem2();
+                var area = new AreaItem2();
 
-                element2.AreaId = GetAttributeValueAsInt32(element1, "AreaId", null);
-                element2.Name = GetAttribute(element1, "Name", true).Value;
+                area.AreaId = GetAttributeValueAsInt32(areaElement, "AreaId", null);
+                area.Name = GetAttribute(areaElement, "Name", true).Value;
 
-                var dlsConfig = GetElement(element1, "DLSConfig");
+                var dlsConfig = GetElement(areaElement, "DLSConfig");
                 if (dlsConfig != null)
                 {
-                    element2.TimeZone = GetAttribute(dlsConfig, "TimeZone", true).Value;
-                    element2.UseDls = GetAttributeValueAsBoolean(dlsConfig, "UseDLS", false);
-                    element2.IsCustomDls = GetAttributeValueAsBoolean(dlsConfig, "IsCustomDLS", false);
-                    element2.StandardBias = GetAttributeValueAsInt32(dlsConfig, "StandardBias", null);
-                    element2.StandardWeek = GetAttributeValueAsUInt16(dlsConfig, "StandardWeek", null);
-                    element2.StandardDayOfWeek = GetAttributeValueAsUInt16(dlsConfig, "StandardDayOfWeek", null);
-                    element2.StandardMonth = GetAttributeValueAsUInt16(dlsConfig, "StandardMonth", null);
-                    element2.DaylightBias = GetAttributeValueAsInt32(dlsConfig, "DaylightBias", null);
-                    element2.DaylightWeek = GetAttributeValueAsUInt16(dlsConfig, "DaylightWeek", null);
-                    element2.DaylightDayOfWeek = GetAttributeValueAsUInt16(dlsConfig, "DaylightDayOfWeek", null);
-                    element2.DaylightMonth = GetAttributeValueAsUInt16(dlsConfig, "DaylightMonth", null);
+                    area.TimeZone = GetAttribute(dlsConfig, "TimeZone", true).Value;
+                    area.UseDls = GetAttributeValueAsBoolean(dlsConfig, "UseDLS", false);
+                    area.IsCustomDls = GetAttributeValueAsBoolean(dlsConfig, "IsCustomDLS", false);
+                    area.StandardBias = GetAttributeValueAsInt32(dlsConfig, "StandardBias", null);
+                    area.StandardWeek = GetAttributeValueAsUInt16(dlsConfig, "StandardWeek", null);
+                    area.StandardDayOfWeek = GetAttributeValueAsUInt16(dlsConfig, "StandardDayOfWeek", null);
+                    area.StandardMonth = GetAttributeValueAsUInt16(dlsConfig, "StandardMonth", null);
+                    area.DaylightBias = GetAttributeValueAsInt32(dlsConfig, "DaylightBias", null);
+                    area.DaylightWeek = GetAttributeValueAsUInt16(dlsConfig, "DaylightWeek", null);
+                    area.DaylightDayOfWeek = GetAttributeValueAsUInt16(dlsConfig, "DaylightDayOfWeek", null);
+                    area.DaylightMonth = GetAttributeValueAsUInt16(dlsConfig, "DaylightMonth", null);
                 }
 
-                foreach (var element3 in GetElements(GetElement(element1, "Groups"), "Group"))
+                foreach (var groupElement in GetElements(GetElement(areaElement, "Groups"), "Group"))
                 {
-                    var element4 = new GroupItem2();
+                    var group = new GroupItem2();
 
-                    element4.GroupId = GetAttributeValueAsInt32(element3, "GroupId", null);
-                    element4.Name = GetAttribute(element3, "Name", true).Value;
+                    group.GroupId = GetAttributeValueAsInt32(groupElement, "GroupId", null);
+                    group.Name = GetAttribute(groupElement, "Name", true).Value;
 
-                    element2.Groups.Add(element4);
+                    area.Groups.Add(group);
                 }
 
-                foreach (var lockItem in GetElements(GetElement(element1, "Locks"), "Lock"))
+                foreach (var lockItem in GetElements(GetElement(areaElement, "Locks"), "Lock"))
                 {
-                    var config2 = GetElement(lockItem, "Config");
+                    var lockConfig = GetElement(lockItem, "Config");
                     var lockItem2 = new LockItem2();
 
                     lockItem2.DoorCode = GetAttribute(lockItem, "DoorCode", true).Value.Trim();
@@ -483,20 +483,20 @@ namespace VelviRio
                     // Config attributes have defaults, so files that lack newer settings still
                     // load. A missing attribute takes the value given here, for example
                     // EscapeAndReturnTimeout 120.
-                    lockItem2.Config.CouplingTime = GetAttributeValueAsInt32(config2, "CouplingTime", 5);
-                    lockItem2.Config.CouplingTimeLong = GetAttributeValueAsInt32(config2, "CouplingTimeLong", 10);
-                    lockItem2.Config.OfficeModeEnabled = GetAttributeValueAsBoolean(config2, "OfficeModeEnabled", false);
-                    lockItem2.Config.OfficeModeThreshold = GetAttributeValueAsInt32(config2, "OfficeModeThreshold", 2);
-                    lockItem2.Config.OfficeModeThresholdRelease = GetAttributeValueAsInt32(config2, "OfficeModeThresholdRelease", 2);
-                    lockItem2.Config.LogLevel = GetAttributeValueAsInt32(config2, "LogLevel", 0);
-                    lockItem2.Config.RecordAccessesEnabled = GetAttributeValueAsBoolean(config2, "RecordAccessesEnabled", false);
-                    lockItem2.Config.ToggleDoorStateTimeThreshold = GetAttributeValueAsInt32(config2, "ToggleDoorStateTimeThreshold", 5);
-                    lockItem2.Config.EscapeAndReturnEnabled = GetAttributeValueAsBoolean(config2, "EscapeAndReturnEnabled", false);
-                    lockItem2.Config.EscapeAndReturnSignalling = GetAttributeValueAsBoolean(config2, "EscapeAndReturnSignalling", true);
-                    lockItem2.Config.BeepingEnabled = GetAttributeValueAsBoolean(config2, "BeepingEnabled", true);
-                    lockItem2.Config.BatteryWarningEnabled = GetAttributeValueAsBoolean(config2, "BatteryWarningEnabled", true);
-                    lockItem2.Config.AccessAtAccessListFullEnabled = GetAttributeValueAsBoolean(config2, "AccessAtAccessListFullEnabled", true);
-                    lockItem2.Config.EscapeAndReturnTimeout = GetAttributeValueAsInt32(config2, "EscapeAndReturnTimeout", 120);
+                    lockItem2.Config.CouplingTime = GetAttributeValueAsInt32(lockConfig, "CouplingTime", 5);
+                    lockItem2.Config.CouplingTimeLong = GetAttributeValueAsInt32(lockConfig, "CouplingTimeLong", 10);
+                    lockItem2.Config.OfficeModeEnabled = GetAttributeValueAsBoolean(lockConfig, "OfficeModeEnabled", false);
+                    lockItem2.Config.OfficeModeThreshold = GetAttributeValueAsInt32(lockConfig, "OfficeModeThreshold", 2);
+                    lockItem2.Config.OfficeModeThresholdRelease = GetAttributeValueAsInt32(lockConfig, "OfficeModeThresholdRelease", 2);
+                    lockItem2.Config.LogLevel = GetAttributeValueAsInt32(lockConfig, "LogLevel", 0);
+                    lockItem2.Config.RecordAccessesEnabled = GetAttributeValueAsBoolean(lockConfig, "RecordAccessesEnabled", false);
+                    lockItem2.Config.ToggleDoorStateTimeThreshold = GetAttributeValueAsInt32(lockConfig, "ToggleDoorStateTimeThreshold", 5);
+                    lockItem2.Config.EscapeAndReturnEnabled = GetAttributeValueAsBoolean(lockConfig, "EscapeAndReturnEnabled", false);
+                    lockItem2.Config.EscapeAndReturnSignalling = GetAttributeValueAsBoolean(lockConfig, "EscapeAndReturnSignalling", true);
+                    lockItem2.Config.BeepingEnabled = GetAttributeValueAsBoolean(lockConfig, "BeepingEnabled", true);
+                    lockItem2.Config.BatteryWarningEnabled = GetAttributeValueAsBoolean(lockConfig, "BatteryWarningEnabled", true);
+                    lockItem2.Config.AccessAtAccessListFullEnabled = GetAttributeValueAsBoolean(lockConfig, "AccessAtAccessListFullEnabled", true);
+                    lockItem2.Config.EscapeAndReturnTimeout = GetAttributeValueAsInt32(lockConfig, "EscapeAndReturnTimeout", 120);
 
                     var groupProfile = GetElement(lockItem, "GroupProfile");
                     lockItem2.GroupProfile.Groups.AddRange(GetAttributeValueAsInt32Array(groupProfile, "Groups", Array.Empty<int>()));
@@ -579,10 +579,10 @@ namespace VelviRio
                         lockItem2.BlackList = items;
                     }
 
-                    element2.Locks.Add(lockItem2);
+                    area.Locks.Add(lockItem2);
                 }
 
-                source.Areas.Add(element2);
+                areaConfig.Areas.Add(area);
             }
 
             var projectFile = GetElement(config, "SIProjectFile");
@@ -591,13 +591,13 @@ namespace VelviRio
             // and LastChangeTime are ignored, and the Project object keeps its initial values.
             if (!string.IsNullOrEmpty(content))
             {
-                source.Project.FileName = GetAttribute(projectFile, "FileName", true).Value;
-                source.Project.Version = GetAttributeValueAsInt32(projectFile, "Version", null);
-                source.Project.LastChangeTime = GetAttributeValueAsDateTime(projectFile, "LastChangeTime", null);
-                source.Project.Content = Convert.FromBase64String(content);
+                areaConfig.Project.FileName = GetAttribute(projectFile, "FileName", true).Value;
+                areaConfig.Project.Version = GetAttributeValueAsInt32(projectFile, "Version", null);
+                areaConfig.Project.LastChangeTime = GetAttributeValueAsDateTime(projectFile, "LastChangeTime", null);
+                areaConfig.Project.Content = Convert.FromBase64String(content);
             }
 
-            return source;
+            return areaConfig;
         }
     }
 }

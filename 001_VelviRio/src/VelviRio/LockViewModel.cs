@@ -303,10 +303,10 @@ namespace VelviRio
                         var items = text.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
                         groups = new int[items.Length];
                         desc.Clear();
-                        for (int index1 = 0, count1 = items.Length; index1 < count1; ++index1)
+                        for (int index = 0, count = items.Length; index < count; ++index)
                         {
-                            var group = int.Parse(items[index1]);
-                            groups[index1] = group;
+                            var group = int.Parse(items[index]);
+                            groups[index] = group;
                             // IDs with no matching area group stay in the array but get no
                             // description line. RefreshValidate reports them separately.
                             var groupItem = AreaItem2.Groups.FirstOrDefault(x => x.GroupId.Equals(group));
@@ -647,12 +647,12 @@ namespace VelviRio
                     AccessAtAccessListFullEnabled = lock2.Config.AccessAtAccessListFullEnabled;
                     EscapeAndReturnTimeout = lock2.Config.EscapeAndReturnTimeout;
                     TaskViews.Clear();
-                    for (int index1 = 0; index1 < lock2.Tasks.Count; index1++)
+                    for (int index = 0; index < lock2.Tasks.Count; index++)
                     {
-                        var item = lock2.Tasks[index1];
+                        var item = lock2.Tasks[index];
                         var view = new LockTaskViewModel(this)
                         {
-                            Index = index1 + 1,
+                            Index = index + 1,
                             Action = item.Action,
                             ExecutionTime = (item.ExecutionTime.Year != 1) ? item.ExecutionTime.ToString() : "-",
                             Result = item.Result,
@@ -660,12 +660,12 @@ namespace VelviRio
                         TaskViews.Add(view);
                     }
                     DeviceDataViews.Clear();
-                    for (int index1 = 0; index1 < lock2.DeviceData.Count; ++index1)
+                    for (int index = 0; index < lock2.DeviceData.Count; ++index)
                     {
-                        var item = lock2.DeviceData[index1];
+                        var item = lock2.DeviceData[index];
                         var view = new LockDeviceDataViewModel
                         {
-                            Index = index1 + 1,
+                            Index = index + 1,
                             Phi = item.Phi,
                             SlaveAddress = item.SlaveAddress.ToString(),
                             LockEquipment = item.Equipment,
@@ -677,12 +677,12 @@ namespace VelviRio
                         DeviceDataViews.Add(view);
                     }
                     AccessListViews.Clear();
-                    for (int index1 = 0; index1 < lock2.AccessList.Count; ++index1)
+                    for (int index = 0; index < lock2.AccessList.Count; ++index)
                     {
-                        var item = lock2.AccessList[index1];
+                        var item = lock2.AccessList[index];
                         var view = new AccessListViewModel
                         {
-                            Index = index1 + 1,
+                            Index = index + 1,
                             CardId = item.CardId,
                             PcTime = item.UtcPcTime,
                             LockTime = item.UtcLockTime,
@@ -736,10 +736,10 @@ namespace VelviRio
             {
                 RefreshValidateLockId();
                 string error = null;
-                bool value = false;
+                bool isValid = false;
                 // The length limit of 30 is checked on the untrimmed text, so surrounding spaces
                 // count toward it.
-                if ((value = !string.IsNullOrEmpty(this.DoorCode.Trim())) == false)
+                if ((isValid = !string.IsNullOrEmpty(this.DoorCode.Trim())) == false)
                     error = Properties.Resources.DoorCodeCannotBeEmpty;
                 else if (this.DoorCode.Length > 30)
                     error = Properties.Resources.MaximumStringLengthIs30;
@@ -749,20 +749,20 @@ namespace VelviRio
                     if (_mainWindow.View.Project.Areas.SelectMany(x => x.Locks.Where(y => !object.Equals(y, target))).Any(x => string.Equals(x.DoorCode, this._doorCode.Trim(), StringComparison.InvariantCulture)))
                         error = Properties.Resources.DoorCodeMustBeUnique;
                 Errors["DoorCode"] = error;
-                value = (this.CouplingTime >= 1) && (this.CouplingTime <= 25);
-                Errors["CouplingTime"] = (!value) ? string.Format(Properties.Resources.ValueMustBeBetween, 1, 25) : null;
-                value = (this.CouplingTimeLong >= 1) && (this.CouplingTimeLong <= 25);
-                Errors["CouplingTimeLong"] = (!value) ? string.Format(Properties.Resources.ValueMustBeBetween, 1, 25) : null;
-                value = (this.OfficeModeThreshold >= 0 && this.OfficeModeThreshold <= 10);
-                Errors["OfficeModeThreshold"] = (!value) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 10) : null;
-                value = (this.OfficeModeThresholdRelease >= 0 && this.OfficeModeThresholdRelease <= 10);
-                Errors["OfficeModeThresholdRelease"] = (!value) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 10) : null;
-                value = (this.LogLevel >= 0 && this.LogLevel <= 3);
-                Errors["LogLevel"] = (!value) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 3) : null;
-                value = (this.ToggleDoorStateTimeThreshold >= 0 && this.ToggleDoorStateTimeThreshold <= 10);
-                Errors["ToggleDoorStateTimeThreshold"] = (!value) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 10) : null;
-                value = (this.EscapeAndReturnTimeout >= 1 && this.EscapeAndReturnTimeout <= 240);
-                Errors["EscapeAndReturnTimeout"] = (!value) ? string.Format(Properties.Resources.ValueMustBeBetween, 1, 240) : null;
+                isValid = (this.CouplingTime >= 1) && (this.CouplingTime <= 25);
+                Errors["CouplingTime"] = (!isValid) ? string.Format(Properties.Resources.ValueMustBeBetween, 1, 25) : null;
+                isValid = (this.CouplingTimeLong >= 1) && (this.CouplingTimeLong <= 25);
+                Errors["CouplingTimeLong"] = (!isValid) ? string.Format(Properties.Resources.ValueMustBeBetween, 1, 25) : null;
+                isValid = (this.OfficeModeThreshold >= 0 && this.OfficeModeThreshold <= 10);
+                Errors["OfficeModeThreshold"] = (!isValid) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 10) : null;
+                isValid = (this.OfficeModeThresholdRelease >= 0 && this.OfficeModeThresholdRelease <= 10);
+                Errors["OfficeModeThresholdRelease"] = (!isValid) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 10) : null;
+                isValid = (this.LogLevel >= 0 && this.LogLevel <= 3);
+                Errors["LogLevel"] = (!isValid) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 3) : null;
+                isValid = (this.ToggleDoorStateTimeThreshold >= 0 && this.ToggleDoorStateTimeThreshold <= 10);
+                Errors["ToggleDoorStateTimeThreshold"] = (!isValid) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 10) : null;
+                isValid = (this.EscapeAndReturnTimeout >= 1 && this.EscapeAndReturnTimeout <= 240);
+                Errors["EscapeAndReturnTimeout"] = (!isValid) ? string.Format(Properties.Resources.ValueMustBeBetween, 1, 240) : null;
                 error = null;
                 var groups = this.Groups;
                 // Checks run in this order: parse failure, then no area groups at all, then IDs
@@ -1016,9 +1016,9 @@ namespace VelviRio
             // the same position are removed, relying on their orders matching.
             if (result == true)
             {
-                var index1 = SelectedTaskViewsIndex;
-                TaskViews.Remove(TaskViews[index1]);
-                _target.Tasks.Remove(_target.Tasks[index1]);
+                var selectedIndex = SelectedTaskViewsIndex;
+                TaskViews.Remove(TaskViews[selectedIndex]);
+                _target.Tasks.Remove(_target.Tasks[selectedIndex]);
                 for (int index = 0; index < TaskViews.Count; ++index)
                     TaskViews[index].Index = index + 1;
                 _treeNodeView.IsTextBold = true;

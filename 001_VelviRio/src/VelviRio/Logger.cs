@@ -97,9 +97,9 @@ namespace VelviRio
 													: string.Empty);
 
 			MethodBase method = callerStack.GetFrame(0).GetMethod();
-			Type declaringJournalType = method.DeclaringType;
-			string declaringJournalName = declaringJournalType != null ? declaringJournalType.Name + "." : string.Empty;
-			message.AppendFormat(" ({0:d2}: {1})", callerStack.FrameCount, declaringJournalName + method.Name);
+			Type declaringType = method.DeclaringType;
+			string declaringTypeName = declaringType != null ? declaringType.Name + "." : string.Empty;
+			message.AppendFormat(" ({0:d2}: {1})", callerStack.FrameCount, declaringTypeName + method.Name);
 			message.AppendFormat(" {0}", verbosity);
 			message.AppendLine(": " + msg);
 			return message.ToString();
