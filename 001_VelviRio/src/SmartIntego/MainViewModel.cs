@@ -1149,9 +1149,7 @@ namespace SmartIntego
         {
             Logger.Log.Write(Verbosity.Info, "Exit application");
 
-            var application = Application.Current;
-            var mainWindow = application?.MainWindow;
-            mainWindow?.Close();
+            Application.Current?.MainWindow?.Close();
         }
 
         /// <summary>
@@ -1313,7 +1311,7 @@ namespace SmartIntego
                 var areaTreeNodeView = _selectedTreeNodeView;
 
                 // Remove from TreeNodeViewModel
-                ((TreeNodeViewModel)Items.First(x => Equals(x.Tag, AreasTag)))
+                Items.First(x => Equals(x.Tag, AreasTag))
                     .Children.Remove(areaTreeNodeView);
 
                 // Remove from project

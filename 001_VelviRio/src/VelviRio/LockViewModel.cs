@@ -983,8 +983,7 @@ namespace VelviRio
         private void OnAddTaskCommandExecuted(object parameter)
         {
             Logger.Log.Write(Verbosity.Info, "Add lock task");
-            var newTarget = new LockTaskItem2();
-            _target.Tasks.Add(newTarget);
+            _target.Tasks.Add(new LockTaskItem2());
             TaskViews.Add(new LockTaskViewModel(this));
             for (int index = 0; index < TaskViews.Count; ++index)
                 TaskViews[index].Index = index + 1;
