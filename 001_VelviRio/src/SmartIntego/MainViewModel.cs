@@ -1374,10 +1374,10 @@ namespace SmartIntego
         /// </summary>
         internal string GetLockDeviceDataStateImageUri(int lockDeviceItemState2)
         {
-            if((lockDeviceItemState2 & 2) != 0) return "pack://application:,,,/SmartIntego;component/Resources/Images/Error.png";
-            else if((lockDeviceItemState2 & 4) != 0) return "pack://application:,,,/SmartIntego;component/Resources/Images/BatteryWarning.png";
-            else if((lockDeviceItemState2 & 8) != 0) return "pack://application:,,,/SmartIntego;component/Resources/Images/Deactivated.png";
-            else if((lockDeviceItemState2 & 1) != 0) return "pack://application:,,,/SmartIntego;component/Resources/Images/Ok.png";
+            if((lockDeviceItemState2 & (int)LockDeviceItemState2.Error) != 0) return "pack://application:,,,/SmartIntego;component/Resources/Images/Error.png";
+            else if((lockDeviceItemState2 & (int)LockDeviceItemState2.BatteryWarning) != 0) return "pack://application:,,,/SmartIntego;component/Resources/Images/BatteryWarning.png";
+            else if((lockDeviceItemState2 & (int)LockDeviceItemState2.Deactivated) != 0) return "pack://application:,,,/SmartIntego;component/Resources/Images/Deactivated.png";
+            else if((lockDeviceItemState2 & (int)LockDeviceItemState2.Progammed) != 0) return "pack://application:,,,/SmartIntego;component/Resources/Images/Ok.png";
 
             return null;
         }
@@ -1407,20 +1407,20 @@ namespace SmartIntego
         internal string GetLockDeviceDataState(int lockDeviceItemState2)
         {
             var sb = new StringBuilder();
-            if((lockDeviceItemState2 & 2) != 0) sb.Append(Properties.Resources.Error);
-            if((lockDeviceItemState2 & 4) != 0)
+            if((lockDeviceItemState2 & (int)LockDeviceItemState2.Error) != 0) sb.Append(Properties.Resources.Error);
+            if((lockDeviceItemState2 & (int)LockDeviceItemState2.BatteryWarning) != 0)
             {
                 if(sb.Length > 0)
                     sb.Append(", ");
                 sb.Append(Properties.Resources.BatteryWarning);
             }
-            if((lockDeviceItemState2 & 8) != 0)
+            if((lockDeviceItemState2 & (int)LockDeviceItemState2.Deactivated) != 0)
             {
                 if(sb.Length > 0)
                     sb.Append(", ");
                 sb.Append(Properties.Resources.Deactivated);
             }
-            if((lockDeviceItemState2 & 1) != 0)
+            if((lockDeviceItemState2 & (int)LockDeviceItemState2.Progammed) != 0)
             {
                 if(sb.Length > 0)
                     sb.Append(", ");

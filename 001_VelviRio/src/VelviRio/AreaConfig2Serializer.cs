@@ -96,11 +96,11 @@ namespace VelviRio
                                 new XAttribute("PHI", deviceItem.Phi),
                                 new XAttribute("SlaveAddress", deviceItem.SlaveAddress),
                                 new XAttribute("Equipment", NormalizeValue(deviceItem.Equipment)),
-                                new XAttribute("IsProgammedState", (deviceItem.State & 0x01) != 0),
-                                new XAttribute("IsErrorState", (deviceItem.State & 0x02) != 0),
-                                new XAttribute("IsBatteryWarningState", (deviceItem.State & 0x04) != 0),
-                                new XAttribute("IsDeactivatedState", (deviceItem.State & 0x08) != 0),
-                                new XAttribute("IsPermanentOpenState", (deviceItem.State & 0x10) != 0),
+                                new XAttribute("IsProgammedState", (deviceItem.State & (int)LockDeviceItemState2.Progammed) != 0),
+                                new XAttribute("IsErrorState", (deviceItem.State & (int)LockDeviceItemState2.Error) != 0),
+                                new XAttribute("IsBatteryWarningState", (deviceItem.State & (int)LockDeviceItemState2.BatteryWarning) != 0),
+                                new XAttribute("IsDeactivatedState", (deviceItem.State & (int)LockDeviceItemState2.Deactivated) != 0),
+                                new XAttribute("IsPermanentOpenState", (deviceItem.State & (int)LockDeviceItemState2.PermanentOpen) != 0),
                                 new XAttribute("Version", NormalizeValue(deviceItem.Version)),
                                 new XAttribute("VersionCR", NormalizeValue(deviceItem.VersionCR))));
                     }
@@ -522,14 +522,14 @@ namespace VelviRio
                         deviceDataItem2.Equipment = GetAttribute(deviceDataItem, "Equipment", true).Value;
                         // Passing default here means null, so these state attributes are required,
                         // unlike IsPermanentOpenState below.
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsProgammedState", default) != false ? 0x01 : 0;
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsErrorState", default) ? 0x02 : 0;
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsBatteryWarningState", default) ? 0x04 : 0;
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsDeactivatedState", default) ? 0x08 : 0;
+                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsProgammedState", default) != false ? (int)LockDeviceItemState2.Progammed : 0;
+                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsErrorState", default) ? (int)LockDeviceItemState2.Error : 0;
+                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsBatteryWarningState", default) ? (int)LockDeviceItemState2.BatteryWarning : 0;
+                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsDeactivatedState", default) ? (int)LockDeviceItemState2.Deactivated : 0;
                         // Bits match Serialize: 0x01 programmed, 0x02 error, 0x04 battery warning,
                         // 0x08 deactivated, 0x10 permanent open. For example, error plus battery
                         // warning gives State 0x06.
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsPermanentOpenState", false) ? 0x10 : 0; // default false to be able to read old config
+                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsPermanentOpenState", false) ? (int)LockDeviceItemState2.PermanentOpen : 0; // default false to be able to read old config
                         deviceDataItem2.Version = GetAttribute(deviceDataItem, "Version", true).Value;
                         deviceDataItem2.VersionCR = GetAttribute(deviceDataItem, "VersionCR", true).Value;
 

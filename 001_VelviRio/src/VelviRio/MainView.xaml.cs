@@ -70,7 +70,7 @@ namespace VelviRio
                     Logger.Log.Write(Verbosity.Info, "Left shift key pressed: set extended options");
                     // Raises logging to level 4 for the running session; the code here does not
                     // save the change.
-                    Properties.Settings.Default.LogLevel = 4;
+                    Properties.Settings.Default.LogLevel = (int)Verbosity.Trace;
                 }
             };
         }

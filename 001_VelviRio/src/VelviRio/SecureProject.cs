@@ -54,19 +54,19 @@ namespace VelviRio
 				{
 					foreach (var item in this.DeviceData)
 					{
-						if ((item.State & 2) != 0)
+						if ((item.State & (int)LockDeviceItemState2.Error) != 0)
 							return LockItemState2.Error;
 
-						if ((item.State & 4) != 0)
+						if ((item.State & (int)LockDeviceItemState2.BatteryWarning) != 0)
 							return LockItemState2.BatteryWarning;
 
-						if ((item.State & 8) != 0)
+						if ((item.State & (int)LockDeviceItemState2.Deactivated) != 0)
 							return LockItemState2.Deactivated;
 
-						if ((item.State & 1) != 0)
+						if ((item.State & (int)LockDeviceItemState2.Progammed) != 0)
 							return LockItemState2.Progammed;
 
-						if ((item.State & 16) != 0)
+						if ((item.State & (int)LockDeviceItemState2.PermanentOpen) != 0)
 							return LockItemState2.PermanentOpen;
 					}
 
