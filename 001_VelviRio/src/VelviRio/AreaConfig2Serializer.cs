@@ -471,115 +471,115 @@ namespace VelviRio
                     area.Groups.Add(group);
                 }
 
-                foreach (var lockItem in GetElements(GetElement(areaElement, "Locks"), "Lock"))
+                foreach (var lockElement in GetElements(GetElement(areaElement, "Locks"), "Lock"))
                 {
-                    var lockConfig = GetElement(lockItem, "Config");
-                    var lockItem2 = new LockItem2();
+                    var lockConfig = GetElement(lockElement, "Config");
+                    var lockItem = new LockItem2();
 
-                    lockItem2.DoorCode = GetAttribute(lockItem, "DoorCode", true).Value.Trim();
-                    lockItem2.LockId = GetAttributeValueAsInt32(lockItem, "LockId", null);
-                    lockItem2.Name = GetAttribute(lockItem, "Name", true).Value;
+                    lockItem.DoorCode = GetAttribute(lockElement, "DoorCode", true).Value.Trim();
+                    lockItem.LockId = GetAttributeValueAsInt32(lockElement, "LockId", null);
+                    lockItem.Name = GetAttribute(lockElement, "Name", true).Value;
 
                     // Config attributes have defaults, so files that lack newer settings still
                     // load. A missing attribute takes the value given here, for example
                     // EscapeAndReturnTimeout 120.
-                    lockItem2.Config.CouplingTime = GetAttributeValueAsInt32(lockConfig, "CouplingTime", 5);
-                    lockItem2.Config.CouplingTimeLong = GetAttributeValueAsInt32(lockConfig, "CouplingTimeLong", 10);
-                    lockItem2.Config.OfficeModeEnabled = GetAttributeValueAsBoolean(lockConfig, "OfficeModeEnabled", false);
-                    lockItem2.Config.OfficeModeThreshold = GetAttributeValueAsInt32(lockConfig, "OfficeModeThreshold", 2);
-                    lockItem2.Config.OfficeModeThresholdRelease = GetAttributeValueAsInt32(lockConfig, "OfficeModeThresholdRelease", 2);
-                    lockItem2.Config.LogLevel = GetAttributeValueAsInt32(lockConfig, "LogLevel", 0);
-                    lockItem2.Config.RecordAccessesEnabled = GetAttributeValueAsBoolean(lockConfig, "RecordAccessesEnabled", false);
-                    lockItem2.Config.ToggleDoorStateTimeThreshold = GetAttributeValueAsInt32(lockConfig, "ToggleDoorStateTimeThreshold", 5);
-                    lockItem2.Config.EscapeAndReturnEnabled = GetAttributeValueAsBoolean(lockConfig, "EscapeAndReturnEnabled", false);
-                    lockItem2.Config.EscapeAndReturnSignalling = GetAttributeValueAsBoolean(lockConfig, "EscapeAndReturnSignalling", true);
-                    lockItem2.Config.BeepingEnabled = GetAttributeValueAsBoolean(lockConfig, "BeepingEnabled", true);
-                    lockItem2.Config.BatteryWarningEnabled = GetAttributeValueAsBoolean(lockConfig, "BatteryWarningEnabled", true);
-                    lockItem2.Config.AccessAtAccessListFullEnabled = GetAttributeValueAsBoolean(lockConfig, "AccessAtAccessListFullEnabled", true);
-                    lockItem2.Config.EscapeAndReturnTimeout = GetAttributeValueAsInt32(lockConfig, "EscapeAndReturnTimeout", 120);
+                    lockItem.Config.CouplingTime = GetAttributeValueAsInt32(lockConfig, "CouplingTime", 5);
+                    lockItem.Config.CouplingTimeLong = GetAttributeValueAsInt32(lockConfig, "CouplingTimeLong", 10);
+                    lockItem.Config.OfficeModeEnabled = GetAttributeValueAsBoolean(lockConfig, "OfficeModeEnabled", false);
+                    lockItem.Config.OfficeModeThreshold = GetAttributeValueAsInt32(lockConfig, "OfficeModeThreshold", 2);
+                    lockItem.Config.OfficeModeThresholdRelease = GetAttributeValueAsInt32(lockConfig, "OfficeModeThresholdRelease", 2);
+                    lockItem.Config.LogLevel = GetAttributeValueAsInt32(lockConfig, "LogLevel", 0);
+                    lockItem.Config.RecordAccessesEnabled = GetAttributeValueAsBoolean(lockConfig, "RecordAccessesEnabled", false);
+                    lockItem.Config.ToggleDoorStateTimeThreshold = GetAttributeValueAsInt32(lockConfig, "ToggleDoorStateTimeThreshold", 5);
+                    lockItem.Config.EscapeAndReturnEnabled = GetAttributeValueAsBoolean(lockConfig, "EscapeAndReturnEnabled", false);
+                    lockItem.Config.EscapeAndReturnSignalling = GetAttributeValueAsBoolean(lockConfig, "EscapeAndReturnSignalling", true);
+                    lockItem.Config.BeepingEnabled = GetAttributeValueAsBoolean(lockConfig, "BeepingEnabled", true);
+                    lockItem.Config.BatteryWarningEnabled = GetAttributeValueAsBoolean(lockConfig, "BatteryWarningEnabled", true);
+                    lockItem.Config.AccessAtAccessListFullEnabled = GetAttributeValueAsBoolean(lockConfig, "AccessAtAccessListFullEnabled", true);
+                    lockItem.Config.EscapeAndReturnTimeout = GetAttributeValueAsInt32(lockConfig, "EscapeAndReturnTimeout", 120);
 
-                    var groupProfile = GetElement(lockItem, "GroupProfile");
-                    lockItem2.GroupProfile.Groups.AddRange(GetAttributeValueAsInt32Array(groupProfile, "Groups", Array.Empty<int>()));
+                    var groupProfile = GetElement(lockElement, "GroupProfile");
+                    lockItem.GroupProfile.Groups.AddRange(GetAttributeValueAsInt32Array(groupProfile, "Groups", Array.Empty<int>()));
 
-                    foreach (var task in GetElements(GetElement(lockItem, "Tasks"), "Task"))
+                    foreach (var taskElement in GetElements(GetElement(lockElement, "Tasks"), "Task"))
                     {
-                        var task2 = new LockTaskItem2();
+                        var task = new LockTaskItem2();
 
-                        task2.Action = GetAttributeValueAsInt32(task, "Action", null);
+                        task.Action = GetAttributeValueAsInt32(taskElement, "Action", null);
                         // A task without ExecutionTime loads as DateTime.MinValue.
-                        task2.ExecutionTime = GetAttributeValueAsDateTime(task, "ExecutionTime", DateTime.MinValue);
-                        task2.Result = GetAttributeValueAsInt32(task, "Result", null);
+                        task.ExecutionTime = GetAttributeValueAsDateTime(taskElement, "ExecutionTime", DateTime.MinValue);
+                        task.Result = GetAttributeValueAsInt32(taskElement, "Result", null);
 
-                        lockItem2.Tasks.Add(task2);
+                        lockItem.Tasks.Add(task);
                     }
 
-                    foreach (var deviceDataItem in GetElements(GetElement(lockItem, "DeviceData"), "DeviceItem"))
+                    foreach (var deviceElement in GetElements(GetElement(lockElement, "DeviceData"), "DeviceItem"))
                     {
-                        var deviceDataItem2 = new LockDeviceItem2();
+                        var deviceItem = new LockDeviceItem2();
 
-                        deviceDataItem2.Phi = GetAttributeValueAsInt32(deviceDataItem, "PHI", null);
-                        deviceDataItem2.SlaveAddress = GetAttributeValueAsInt32(deviceDataItem, "SlaveAddress", null);
-                        deviceDataItem2.Equipment = GetAttribute(deviceDataItem, "Equipment", true).Value;
+                        deviceItem.Phi = GetAttributeValueAsInt32(deviceElement, "PHI", null);
+                        deviceItem.SlaveAddress = GetAttributeValueAsInt32(deviceElement, "SlaveAddress", null);
+                        deviceItem.Equipment = GetAttribute(deviceElement, "Equipment", true).Value;
                         // Passing default here means null, so these state attributes are required,
                         // unlike IsPermanentOpenState below.
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsProgammedState", default) != false ? (int)LockDeviceItemState2.Progammed : 0;
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsErrorState", default) ? (int)LockDeviceItemState2.Error : 0;
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsBatteryWarningState", default) ? (int)LockDeviceItemState2.BatteryWarning : 0;
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsDeactivatedState", default) ? (int)LockDeviceItemState2.Deactivated : 0;
+                        deviceItem.State |= GetAttributeValueAsBoolean(deviceElement, "IsProgammedState", default) != false ? (int)LockDeviceItemState2.Progammed : 0;
+                        deviceItem.State |= GetAttributeValueAsBoolean(deviceElement, "IsErrorState", default) ? (int)LockDeviceItemState2.Error : 0;
+                        deviceItem.State |= GetAttributeValueAsBoolean(deviceElement, "IsBatteryWarningState", default) ? (int)LockDeviceItemState2.BatteryWarning : 0;
+                        deviceItem.State |= GetAttributeValueAsBoolean(deviceElement, "IsDeactivatedState", default) ? (int)LockDeviceItemState2.Deactivated : 0;
                         // Bits match Serialize: 0x01 programmed, 0x02 error, 0x04 battery warning,
                         // 0x08 deactivated, 0x10 permanent open. For example, error plus battery
                         // warning gives State 0x06.
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsPermanentOpenState", false) ? (int)LockDeviceItemState2.PermanentOpen : 0; // default false to be able to read old config
-                        deviceDataItem2.Version = GetAttribute(deviceDataItem, "Version", true).Value;
-                        deviceDataItem2.VersionCR = GetAttribute(deviceDataItem, "VersionCR", true).Value;
+                        deviceItem.State |= GetAttributeValueAsBoolean(deviceElement, "IsPermanentOpenState", false) ? (int)LockDeviceItemState2.PermanentOpen : 0; // default false to be able to read old config
+                        deviceItem.Version = GetAttribute(deviceElement, "Version", true).Value;
+                        deviceItem.VersionCR = GetAttribute(deviceElement, "VersionCR", true).Value;
 
-                        lockItem2.DeviceData.Add(deviceDataItem2);
+                        lockItem.DeviceData.Add(deviceItem);
                     }
 
-                    foreach (var accessItem in GetElements(GetElement(lockItem, "AccessList"), "AccessItem"))
+                    foreach (var accessElement in GetElements(GetElement(lockElement, "AccessList"), "AccessItem"))
                     {
-                        var accessItem2 = new LockAccessListItem2();
+                        var accessItem = new LockAccessListItem2();
 
-                        accessItem2.UtcPcTime = GetAttributeValueAsDateTime(accessItem, "UtcPCTime", null);
-                        accessItem2.UtcLockTime = GetAttributeValueAsDateTime(accessItem, "UtcLockTime", null);
-                        accessItem2.UtcAccessTime = GetAttributeValueAsDateTime(accessItem, "UtcAccessTime", null);
-                        accessItem2.CardId = GetAttribute(accessItem, "CardId", true).Value;
+                        accessItem.UtcPcTime = GetAttributeValueAsDateTime(accessElement, "UtcPCTime", null);
+                        accessItem.UtcLockTime = GetAttributeValueAsDateTime(accessElement, "UtcLockTime", null);
+                        accessItem.UtcAccessTime = GetAttributeValueAsDateTime(accessElement, "UtcAccessTime", null);
+                        accessItem.CardId = GetAttribute(accessElement, "CardId", true).Value;
 
                         // Reason is optional. When it is absent, the item keeps whatever Reason a
                         // new LockAccessListItem2 starts with.
-                        var reason = GetAttribute(accessItem, "Reason", false); // != null to be compatible with older config versions
+                        var reason = GetAttribute(accessElement, "Reason", false); // != null to be compatible with older config versions
                         if (reason != null)
                         {
-                            accessItem2.Reason = reason.Value;
+                            accessItem.Reason = reason.Value;
                         }
 
-                        lockItem2.AccessList.Add(accessItem2);
+                        lockItem.AccessList.Add(accessItem);
                     }
 
                     // Stays null unless a BlackList element is present, keeping absent and empty
                     // lists distinct.
-                    lockItem2.BlackList = null;
-                    var blackList = lockItem.Element("BlackList");
+                    lockItem.BlackList = null;
+                    var blackList = lockElement.Element("BlackList");
                     if (blackList != null)
                     {
                         var items = new List<BlackListItem2>();
 
-                        foreach (var item in GetElements(blackList, "BlackListItem"))
+                        foreach (var itemElement in GetElements(blackList, "BlackListItem"))
                         {
-                            var item2 = new BlackListItem2();
+                            var item = new BlackListItem2();
 
                             // The card id is stored as a hex string; it is converted back with the
                             // matching helper in Utilities.
-                            item2.CardId = Utilities.ConvertFromHexString(GetAttribute(item, "CardId", true).Value);
-                            item2.ExpiryWeeks = GetAttributeValueAsInt32(item, "ExpiryWeeks", 0);
+                            item.CardId = Utilities.ConvertFromHexString(GetAttribute(itemElement, "CardId", true).Value);
+                            item.ExpiryWeeks = GetAttributeValueAsInt32(itemElement, "ExpiryWeeks", 0);
 
-                            items.Add(item2);
+                            items.Add(item);
                         }
 
-                        lockItem2.BlackList = items;
+                        lockItem.BlackList = items;
                     }
 
-                    area.Locks.Add(lockItem2);
+                    area.Locks.Add(lockItem);
                 }
 
                 areaConfig.Areas.Add(area);
