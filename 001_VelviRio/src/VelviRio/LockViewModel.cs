@@ -597,8 +597,8 @@ namespace VelviRio
             set
             {
                 _target = null;
-                var lock2 = value;
-                if (lock2 == null)
+                var lockItem = value;
+                if (lockItem == null)
                 {
                     Id = default(int);
                     Name = default(string);
@@ -626,30 +626,30 @@ namespace VelviRio
                 }
                 else
                 {
-                    Id = lock2.LockId;
-                    Name = lock2.Name;
-                    DoorCode = lock2.DoorCode;
-                    CouplingTime = lock2.Config.CouplingTime;
-                    CouplingTimeLong = lock2.Config.CouplingTimeLong;
-                    OfficeModeEnabled = lock2.Config.OfficeModeEnabled;
-                    OfficeModeThreshold = lock2.Config.OfficeModeThreshold;
-                    OfficeModeThresholdRelease = lock2.Config.OfficeModeThresholdRelease;
-                    LogLevel = lock2.Config.LogLevel;
-                    ToggleDoorStateTimeThreshold = lock2.Config.ToggleDoorStateTimeThreshold;
+                    Id = lockItem.LockId;
+                    Name = lockItem.Name;
+                    DoorCode = lockItem.DoorCode;
+                    CouplingTime = lockItem.Config.CouplingTime;
+                    CouplingTimeLong = lockItem.Config.CouplingTimeLong;
+                    OfficeModeEnabled = lockItem.Config.OfficeModeEnabled;
+                    OfficeModeThreshold = lockItem.Config.OfficeModeThreshold;
+                    OfficeModeThresholdRelease = lockItem.Config.OfficeModeThresholdRelease;
+                    LogLevel = lockItem.Config.LogLevel;
+                    ToggleDoorStateTimeThreshold = lockItem.Config.ToggleDoorStateTimeThreshold;
                     // The setter turns the list into GroupsText. The next Groups read then
                     // re-parses it and rebuilds GroupsDesc.
-                    Groups = lock2.GroupProfile.Groups.ToArray();
-                    RecordAccessesEnabled = lock2.Config.RecordAccessesEnabled;
-                    EscapeAndReturnEnabled = lock2.Config.EscapeAndReturnEnabled;
-                    EscapeAndReturnSignalling = lock2.Config.EscapeAndReturnSignalling;
-                    BeepingEnabled = lock2.Config.BeepingEnabled;
-                    BatteryWarningEnabled = lock2.Config.BatteryWarningEnabled;
-                    AccessAtAccessListFullEnabled = lock2.Config.AccessAtAccessListFullEnabled;
-                    EscapeAndReturnTimeout = lock2.Config.EscapeAndReturnTimeout;
+                    Groups = lockItem.GroupProfile.Groups.ToArray();
+                    RecordAccessesEnabled = lockItem.Config.RecordAccessesEnabled;
+                    EscapeAndReturnEnabled = lockItem.Config.EscapeAndReturnEnabled;
+                    EscapeAndReturnSignalling = lockItem.Config.EscapeAndReturnSignalling;
+                    BeepingEnabled = lockItem.Config.BeepingEnabled;
+                    BatteryWarningEnabled = lockItem.Config.BatteryWarningEnabled;
+                    AccessAtAccessListFullEnabled = lockItem.Config.AccessAtAccessListFullEnabled;
+                    EscapeAndReturnTimeout = lockItem.Config.EscapeAndReturnTimeout;
                     TaskViews.Clear();
-                    for (int index = 0; index < lock2.Tasks.Count; index++)
+                    for (int index = 0; index < lockItem.Tasks.Count; index++)
                     {
-                        var item = lock2.Tasks[index];
+                        var item = lockItem.Tasks[index];
                         var view = new LockTaskViewModel(this)
                         {
                             Index = index + 1,
@@ -660,9 +660,9 @@ namespace VelviRio
                         TaskViews.Add(view);
                     }
                     DeviceDataViews.Clear();
-                    for (int index = 0; index < lock2.DeviceData.Count; ++index)
+                    for (int index = 0; index < lockItem.DeviceData.Count; ++index)
                     {
-                        var item = lock2.DeviceData[index];
+                        var item = lockItem.DeviceData[index];
                         var view = new LockDeviceDataViewModel
                         {
                             Index = index + 1,
@@ -677,9 +677,9 @@ namespace VelviRio
                         DeviceDataViews.Add(view);
                     }
                     AccessListViews.Clear();
-                    for (int index = 0; index < lock2.AccessList.Count; ++index)
+                    for (int index = 0; index < lockItem.AccessList.Count; ++index)
                     {
-                        var item = lock2.AccessList[index];
+                        var item = lockItem.AccessList[index];
                         var view = new AccessListViewModel
                         {
                             Index = index + 1,
@@ -788,11 +788,11 @@ namespace VelviRio
 
         private void RefreshStatus()
         {
-            var lock2 = _target;
-            if (lock2 != null)
+            var lockItem = _target;
+            if (lockItem != null)
             {
-                Status = _mainWindow.View.GetLockState(lock2.State);
-                StatusImageUri = _mainWindow.View.GetLockStateImageUri(lock2.State);
+                Status = _mainWindow.View.GetLockState(lockItem.State);
+                StatusImageUri = _mainWindow.View.GetLockStateImageUri(lockItem.State);
                 _treeNodeView.ImageUri = StatusImageUri;
             }
         }
