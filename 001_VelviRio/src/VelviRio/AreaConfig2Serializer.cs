@@ -96,11 +96,11 @@ namespace VelviRio
                                 new XAttribute("PHI", deviceItem.Phi),
                                 new XAttribute("SlaveAddress", deviceItem.SlaveAddress),
                                 new XAttribute("Equipment", NormalizeValue(deviceItem.Equipment)),
-                                new XAttribute("IsProgammedState", (deviceItem.State & 0x01) != 0),
-                                new XAttribute("IsErrorState", (deviceItem.State & 0x02) != 0),
-                                new XAttribute("IsBatteryWarningState", (deviceItem.State & 0x04) != 0),
-                                new XAttribute("IsDeactivatedState", (deviceItem.State & 0x08) != 0),
-                                new XAttribute("IsPermanentOpenState", (deviceItem.State & 0x10) != 0),
+                                new XAttribute("IsProgammedState", (deviceItem.State & (int)LockDeviceItemState2.Progammed) != 0),
+                                new XAttribute("IsErrorState", (deviceItem.State & (int)LockDeviceItemState2.Error) != 0),
+                                new XAttribute("IsBatteryWarningState", (deviceItem.State & (int)LockDeviceItemState2.BatteryWarning) != 0),
+                                new XAttribute("IsDeactivatedState", (deviceItem.State & (int)LockDeviceItemState2.Deactivated) != 0),
+                                new XAttribute("IsPermanentOpenState", (deviceItem.State & (int)LockDeviceItemState2.PermanentOpen) != 0),
                                 new XAttribute("Version", NormalizeValue(deviceItem.Version)),
                                 new XAttribute("VersionCR", NormalizeValue(deviceItem.VersionCR))));
                     }
@@ -189,7 +189,7 @@ namespace VelviRio
             // Deserialize clears it to the same empty string before hashing, so both sides hash
             // identical bytes.
             var signature = new XAttribute("Signature", string.Empty);
-            var config2 = new XElement(
+            var siConfig = new XElement(
                 "SIConfig",
                 new XAttribute("ExportId", source.ExportId),
                 new XAttribute("ExportTime", source.ExportTime.ToUniversalTime()),
@@ -216,14 +216,14 @@ namespace VelviRio
                     // Signature included as an empty string. Deserialize saves with the same
                     // option; any change to options or element layout here must be mirrored there,
                     // or every signature fails to verify.
-                    config2.Save(ms, SaveOptions.DisableFormatting);
+                    siConfig.Save(ms, SaveOptions.DisableFormatting);
                     var hash = Encryptor.Compute256Hash(ms.ToArray());
                     // Setting the value after hashing changes only this attribute. The final Save
                     // below writes the signed value into the output.
                     signature.Value = Convert.ToBase64String(Encryptor.SignWithRsa(hash, privateRsaSignKey.Value));
                 }
             }
-            config2.Save(stream);
+            siConfig.Save(stream);
         }
 
         /// <summary>
@@ -400,15 +400,15 @@ namespace VelviRio
                 }
             }
 
-            var source = new AreaConfig2();
+            var areaConfig = new AreaConfig2();
 
-            source.ExportId = GetAttributeValueAsInt32(config, "ExportId", null);
-            source.ExportTime = GetAttributeValueAsDateTime(config, "ExportTime", null);
-            source.ExpiryTime = GetAttributeValueAsDateTime(config, "ExpiryTime", null);
-            source.LastChangedTime = GetAttributeValueAsDateTime(config, "LastChangedTime", null);
-            source.Operator = GetAttribute(config, "Operator", true).Value;
-            source.Description = GetAttribute(config, "Description", true).Value;
-            source.SignatureCreator = GetAttribute(config, "SignatureCreator", true).Value;
+            areaConfig.ExportId = GetAttributeValueAsInt32(config, "ExportId", null);
+            areaConfig.ExportTime = GetAttributeValueAsDateTime(config, "ExportTime", null);
+            areaConfig.ExpiryTime = GetAttributeValueAsDateTime(config, "ExpiryTime", null);
+            areaConfig.LastChangedTime = GetAttributeValueAsDateTime(config, "LastChangedTime", null);
+            areaConfig.Operator = GetAttribute(config, "Operator", true).Value;
+            areaConfig.Description = GetAttribute(config, "Description", true).Value;
+            areaConfig.SignatureCreator = GetAttribute(config, "SignatureCreator", true).Value;
 
             var areas = GetElement(config, "Areas");
 
@@ -438,151 +438,151 @@ namespace VelviRio
                 throw new XmlException("The content of 'Areas' element is encrypted, please specify 'aesKey' parameter for decryption.");
             }
 
-            foreach (var element1 in GetElements(areas, "Area"))
+            foreach (var areaElement in GetElements(areas, "Area"))
             {
-                var element2 = new AreaItem2();
+                var area = new AreaItem2();
 
-                element2.AreaId = GetAttributeValueAsInt32(element1, "AreaId", null);
-                element2.Name = GetAttribute(element1, "Name", true).Value;
+                area.AreaId = GetAttributeValueAsInt32(areaElement, "AreaId", null);
+                area.Name = GetAttribute(areaElement, "Name", true).Value;
 
-                var dlsConfig = GetElement(element1, "DLSConfig");
+                var dlsConfig = GetElement(areaElement, "DLSConfig");
                 if (dlsConfig != null)
                 {
-                    element2.TimeZone = GetAttribute(dlsConfig, "TimeZone", true).Value;
-                    element2.UseDls = GetAttributeValueAsBoolean(dlsConfig, "UseDLS", false);
-                    element2.IsCustomDls = GetAttributeValueAsBoolean(dlsConfig, "IsCustomDLS", false);
-                    element2.StandardBias = GetAttributeValueAsInt32(dlsConfig, "StandardBias", null);
-                    element2.StandardWeek = GetAttributeValueAsUInt16(dlsConfig, "StandardWeek", null);
-                    element2.StandardDayOfWeek = GetAttributeValueAsUInt16(dlsConfig, "StandardDayOfWeek", null);
-                    element2.StandardMonth = GetAttributeValueAsUInt16(dlsConfig, "StandardMonth", null);
-                    element2.DaylightBias = GetAttributeValueAsInt32(dlsConfig, "DaylightBias", null);
-                    element2.DaylightWeek = GetAttributeValueAsUInt16(dlsConfig, "DaylightWeek", null);
-                    element2.DaylightDayOfWeek = GetAttributeValueAsUInt16(dlsConfig, "DaylightDayOfWeek", null);
-                    element2.DaylightMonth = GetAttributeValueAsUInt16(dlsConfig, "DaylightMonth", null);
+                    area.TimeZone = GetAttribute(dlsConfig, "TimeZone", true).Value;
+                    area.UseDls = GetAttributeValueAsBoolean(dlsConfig, "UseDLS", false);
+                    area.IsCustomDls = GetAttributeValueAsBoolean(dlsConfig, "IsCustomDLS", false);
+                    area.StandardBias = GetAttributeValueAsInt32(dlsConfig, "StandardBias", null);
+                    area.StandardWeek = GetAttributeValueAsUInt16(dlsConfig, "StandardWeek", null);
+                    area.StandardDayOfWeek = GetAttributeValueAsUInt16(dlsConfig, "StandardDayOfWeek", null);
+                    area.StandardMonth = GetAttributeValueAsUInt16(dlsConfig, "StandardMonth", null);
+                    area.DaylightBias = GetAttributeValueAsInt32(dlsConfig, "DaylightBias", null);
+                    area.DaylightWeek = GetAttributeValueAsUInt16(dlsConfig, "DaylightWeek", null);
+                    area.DaylightDayOfWeek = GetAttributeValueAsUInt16(dlsConfig, "DaylightDayOfWeek", null);
+                    area.DaylightMonth = GetAttributeValueAsUInt16(dlsConfig, "DaylightMonth", null);
                 }
 
-                foreach (var element3 in GetElements(GetElement(element1, "Groups"), "Group"))
+                foreach (var groupElement in GetElements(GetElement(areaElement, "Groups"), "Group"))
                 {
-                    var element4 = new GroupItem2();
+                    var group = new GroupItem2();
 
-                    element4.GroupId = GetAttributeValueAsInt32(element3, "GroupId", null);
-                    element4.Name = GetAttribute(element3, "Name", true).Value;
+                    group.GroupId = GetAttributeValueAsInt32(groupElement, "GroupId", null);
+                    group.Name = GetAttribute(groupElement, "Name", true).Value;
 
-                    element2.Groups.Add(element4);
+                    area.Groups.Add(group);
                 }
 
-                foreach (var lockItem in GetElements(GetElement(element1, "Locks"), "Lock"))
+                foreach (var lockElement in GetElements(GetElement(areaElement, "Locks"), "Lock"))
                 {
-                    var config2 = GetElement(lockItem, "Config");
-                    var lockItem2 = new LockItem2();
+                    var lockConfig = GetElement(lockElement, "Config");
+                    var lockItem = new LockItem2();
 
-                    lockItem2.DoorCode = GetAttribute(lockItem, "DoorCode", true).Value.Trim();
-                    lockItem2.LockId = GetAttributeValueAsInt32(lockItem, "LockId", null);
-                    lockItem2.Name = GetAttribute(lockItem, "Name", true).Value;
+                    lockItem.DoorCode = GetAttribute(lockElement, "DoorCode", true).Value.Trim();
+                    lockItem.LockId = GetAttributeValueAsInt32(lockElement, "LockId", null);
+                    lockItem.Name = GetAttribute(lockElement, "Name", true).Value;
 
                     // Config attributes have defaults, so files that lack newer settings still
                     // load. A missing attribute takes the value given here, for example
                     // EscapeAndReturnTimeout 120.
-                    lockItem2.Config.CouplingTime = GetAttributeValueAsInt32(config2, "CouplingTime", 5);
-                    lockItem2.Config.CouplingTimeLong = GetAttributeValueAsInt32(config2, "CouplingTimeLong", 10);
-                    lockItem2.Config.OfficeModeEnabled = GetAttributeValueAsBoolean(config2, "OfficeModeEnabled", false);
-                    lockItem2.Config.OfficeModeThreshold = GetAttributeValueAsInt32(config2, "OfficeModeThreshold", 2);
-                    lockItem2.Config.OfficeModeThresholdRelease = GetAttributeValueAsInt32(config2, "OfficeModeThresholdRelease", 2);
-                    lockItem2.Config.LogLevel = GetAttributeValueAsInt32(config2, "LogLevel", 0);
-                    lockItem2.Config.RecordAccessesEnabled = GetAttributeValueAsBoolean(config2, "RecordAccessesEnabled", false);
-                    lockItem2.Config.ToggleDoorStateTimeThreshold = GetAttributeValueAsInt32(config2, "ToggleDoorStateTimeThreshold", 5);
-                    lockItem2.Config.EscapeAndReturnEnabled = GetAttributeValueAsBoolean(config2, "EscapeAndReturnEnabled", false);
-                    lockItem2.Config.EscapeAndReturnSignalling = GetAttributeValueAsBoolean(config2, "EscapeAndReturnSignalling", true);
-                    lockItem2.Config.BeepingEnabled = GetAttributeValueAsBoolean(config2, "BeepingEnabled", true);
-                    lockItem2.Config.BatteryWarningEnabled = GetAttributeValueAsBoolean(config2, "BatteryWarningEnabled", true);
-                    lockItem2.Config.AccessAtAccessListFullEnabled = GetAttributeValueAsBoolean(config2, "AccessAtAccessListFullEnabled", true);
-                    lockItem2.Config.EscapeAndReturnTimeout = GetAttributeValueAsInt32(config2, "EscapeAndReturnTimeout", 120);
+                    lockItem.Config.CouplingTime = GetAttributeValueAsInt32(lockConfig, "CouplingTime", 5);
+                    lockItem.Config.CouplingTimeLong = GetAttributeValueAsInt32(lockConfig, "CouplingTimeLong", 10);
+                    lockItem.Config.OfficeModeEnabled = GetAttributeValueAsBoolean(lockConfig, "OfficeModeEnabled", false);
+                    lockItem.Config.OfficeModeThreshold = GetAttributeValueAsInt32(lockConfig, "OfficeModeThreshold", 2);
+                    lockItem.Config.OfficeModeThresholdRelease = GetAttributeValueAsInt32(lockConfig, "OfficeModeThresholdRelease", 2);
+                    lockItem.Config.LogLevel = GetAttributeValueAsInt32(lockConfig, "LogLevel", 0);
+                    lockItem.Config.RecordAccessesEnabled = GetAttributeValueAsBoolean(lockConfig, "RecordAccessesEnabled", false);
+                    lockItem.Config.ToggleDoorStateTimeThreshold = GetAttributeValueAsInt32(lockConfig, "ToggleDoorStateTimeThreshold", 5);
+                    lockItem.Config.EscapeAndReturnEnabled = GetAttributeValueAsBoolean(lockConfig, "EscapeAndReturnEnabled", false);
+                    lockItem.Config.EscapeAndReturnSignalling = GetAttributeValueAsBoolean(lockConfig, "EscapeAndReturnSignalling", true);
+                    lockItem.Config.BeepingEnabled = GetAttributeValueAsBoolean(lockConfig, "BeepingEnabled", true);
+                    lockItem.Config.BatteryWarningEnabled = GetAttributeValueAsBoolean(lockConfig, "BatteryWarningEnabled", true);
+                    lockItem.Config.AccessAtAccessListFullEnabled = GetAttributeValueAsBoolean(lockConfig, "AccessAtAccessListFullEnabled", true);
+                    lockItem.Config.EscapeAndReturnTimeout = GetAttributeValueAsInt32(lockConfig, "EscapeAndReturnTimeout", 120);
 
-                    var groupProfile = GetElement(lockItem, "GroupProfile");
-                    lockItem2.GroupProfile.Groups.AddRange(GetAttributeValueAsInt32Array(groupProfile, "Groups", Array.Empty<int>()));
+                    var groupProfile = GetElement(lockElement, "GroupProfile");
+                    lockItem.GroupProfile.Groups.AddRange(GetAttributeValueAsInt32Array(groupProfile, "Groups", Array.Empty<int>()));
 
-                    foreach (var task in GetElements(GetElement(lockItem, "Tasks"), "Task"))
+                    foreach (var taskElement in GetElements(GetElement(lockElement, "Tasks"), "Task"))
                     {
-                        var task2 = new LockTaskItem2();
+                        var task = new LockTaskItem2();
 
-                        task2.Action = GetAttributeValueAsInt32(task, "Action", null);
+                        task.Action = GetAttributeValueAsInt32(taskElement, "Action", null);
                         // A task without ExecutionTime loads as DateTime.MinValue.
-                        task2.ExecutionTime = GetAttributeValueAsDateTime(task, "ExecutionTime", DateTime.MinValue);
-                        task2.Result = GetAttributeValueAsInt32(task, "Result", null);
+                        task.ExecutionTime = GetAttributeValueAsDateTime(taskElement, "ExecutionTime", DateTime.MinValue);
+                        task.Result = GetAttributeValueAsInt32(taskElement, "Result", null);
 
-                        lockItem2.Tasks.Add(task2);
+                        lockItem.Tasks.Add(task);
                     }
 
-                    foreach (var deviceDataItem in GetElements(GetElement(lockItem, "DeviceData"), "DeviceItem"))
+                    foreach (var deviceElement in GetElements(GetElement(lockElement, "DeviceData"), "DeviceItem"))
                     {
-                        var deviceDataItem2 = new LockDeviceItem2();
+                        var deviceItem = new LockDeviceItem2();
 
-                        deviceDataItem2.Phi = GetAttributeValueAsInt32(deviceDataItem, "PHI", null);
-                        deviceDataItem2.SlaveAddress = GetAttributeValueAsInt32(deviceDataItem, "SlaveAddress", null);
-                        deviceDataItem2.Equipment = GetAttribute(deviceDataItem, "Equipment", true).Value;
+                        deviceItem.Phi = GetAttributeValueAsInt32(deviceElement, "PHI", null);
+                        deviceItem.SlaveAddress = GetAttributeValueAsInt32(deviceElement, "SlaveAddress", null);
+                        deviceItem.Equipment = GetAttribute(deviceElement, "Equipment", true).Value;
                         // Passing default here means null, so these state attributes are required,
                         // unlike IsPermanentOpenState below.
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsProgammedState", default) != false ? 0x01 : 0;
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsErrorState", default) ? 0x02 : 0;
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsBatteryWarningState", default) ? 0x04 : 0;
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsDeactivatedState", default) ? 0x08 : 0;
+                        deviceItem.State |= GetAttributeValueAsBoolean(deviceElement, "IsProgammedState", default) != false ? (int)LockDeviceItemState2.Progammed : 0;
+                        deviceItem.State |= GetAttributeValueAsBoolean(deviceElement, "IsErrorState", default) ? (int)LockDeviceItemState2.Error : 0;
+                        deviceItem.State |= GetAttributeValueAsBoolean(deviceElement, "IsBatteryWarningState", default) ? (int)LockDeviceItemState2.BatteryWarning : 0;
+                        deviceItem.State |= GetAttributeValueAsBoolean(deviceElement, "IsDeactivatedState", default) ? (int)LockDeviceItemState2.Deactivated : 0;
                         // Bits match Serialize: 0x01 programmed, 0x02 error, 0x04 battery warning,
                         // 0x08 deactivated, 0x10 permanent open. For example, error plus battery
                         // warning gives State 0x06.
-                        deviceDataItem2.State |= GetAttributeValueAsBoolean(deviceDataItem, "IsPermanentOpenState", false) ? 0x10 : 0; // default false to be able to read old config
-                        deviceDataItem2.Version = GetAttribute(deviceDataItem, "Version", true).Value;
-                        deviceDataItem2.VersionCR = GetAttribute(deviceDataItem, "VersionCR", true).Value;
+                        deviceItem.State |= GetAttributeValueAsBoolean(deviceElement, "IsPermanentOpenState", false) ? (int)LockDeviceItemState2.PermanentOpen : 0; // default false to be able to read old config
+                        deviceItem.Version = GetAttribute(deviceElement, "Version", true).Value;
+                        deviceItem.VersionCR = GetAttribute(deviceElement, "VersionCR", true).Value;
 
-                        lockItem2.DeviceData.Add(deviceDataItem2);
+                        lockItem.DeviceData.Add(deviceItem);
                     }
 
-                    foreach (var accessItem in GetElements(GetElement(lockItem, "AccessList"), "AccessItem"))
+                    foreach (var accessElement in GetElements(GetElement(lockElement, "AccessList"), "AccessItem"))
                     {
-                        var accessItem2 = new LockAccessListItem2();
+                        var accessItem = new LockAccessListItem2();
 
-                        accessItem2.UtcPcTime = GetAttributeValueAsDateTime(accessItem, "UtcPCTime", null);
-                        accessItem2.UtcLockTime = GetAttributeValueAsDateTime(accessItem, "UtcLockTime", null);
-                        accessItem2.UtcAccessTime = GetAttributeValueAsDateTime(accessItem, "UtcAccessTime", null);
-                        accessItem2.CardId = GetAttribute(accessItem, "CardId", true).Value;
+                        accessItem.UtcPcTime = GetAttributeValueAsDateTime(accessElement, "UtcPCTime", null);
+                        accessItem.UtcLockTime = GetAttributeValueAsDateTime(accessElement, "UtcLockTime", null);
+                        accessItem.UtcAccessTime = GetAttributeValueAsDateTime(accessElement, "UtcAccessTime", null);
+                        accessItem.CardId = GetAttribute(accessElement, "CardId", true).Value;
 
                         // Reason is optional. When it is absent, the item keeps whatever Reason a
                         // new LockAccessListItem2 starts with.
-                        var reason = GetAttribute(accessItem, "Reason", false); // != null to be compatible with older config versions
+                        var reason = GetAttribute(accessElement, "Reason", false); // != null to be compatible with older config versions
                         if (reason != null)
                         {
-                            accessItem2.Reason = reason.Value;
+                            accessItem.Reason = reason.Value;
                         }
 
-                        lockItem2.AccessList.Add(accessItem2);
+                        lockItem.AccessList.Add(accessItem);
                     }
 
                     // Stays null unless a BlackList element is present, keeping absent and empty
                     // lists distinct.
-                    lockItem2.BlackList = null;
-                    var blackList = lockItem.Element("BlackList");
+                    lockItem.BlackList = null;
+                    var blackList = lockElement.Element("BlackList");
                     if (blackList != null)
                     {
                         var items = new List<BlackListItem2>();
 
-                        foreach (var item in GetElements(blackList, "BlackListItem"))
+                        foreach (var itemElement in GetElements(blackList, "BlackListItem"))
                         {
-                            var item2 = new BlackListItem2();
+                            var item = new BlackListItem2();
 
                             // The card id is stored as a hex string; it is converted back with the
                             // matching helper in Utilities.
-                            item2.CardId = Utilities.ConvertFromHexString(GetAttribute(item, "CardId", true).Value);
-                            item2.ExpiryWeeks = GetAttributeValueAsInt32(item, "ExpiryWeeks", 0);
+                            item.CardId = Utilities.ConvertFromHexString(GetAttribute(itemElement, "CardId", true).Value);
+                            item.ExpiryWeeks = GetAttributeValueAsInt32(itemElement, "ExpiryWeeks", 0);
 
-                            items.Add(item2);
+                            items.Add(item);
                         }
 
-                        lockItem2.BlackList = items;
+                        lockItem.BlackList = items;
                     }
 
-                    element2.Locks.Add(lockItem2);
+                    area.Locks.Add(lockItem);
                 }
 
-                source.Areas.Add(element2);
+                areaConfig.Areas.Add(area);
             }
 
             var projectFile = GetElement(config, "SIProjectFile");
@@ -591,13 +591,13 @@ namespace VelviRio
             // and LastChangeTime are ignored, and the Project object keeps its initial values.
             if (!string.IsNullOrEmpty(content))
             {
-                source.Project.FileName = GetAttribute(projectFile, "FileName", true).Value;
-                source.Project.Version = GetAttributeValueAsInt32(projectFile, "Version", null);
-                source.Project.LastChangeTime = GetAttributeValueAsDateTime(projectFile, "LastChangeTime", null);
-                source.Project.Content = Convert.FromBase64String(content);
+                areaConfig.Project.FileName = GetAttribute(projectFile, "FileName", true).Value;
+                areaConfig.Project.Version = GetAttributeValueAsInt32(projectFile, "Version", null);
+                areaConfig.Project.LastChangeTime = GetAttributeValueAsDateTime(projectFile, "LastChangeTime", null);
+                areaConfig.Project.Content = Convert.FromBase64String(content);
             }
 
-            return source;
+            return areaConfig;
         }
     }
 }

@@ -303,10 +303,10 @@ namespace VelviRio
                         var items = text.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
                         groups = new int[items.Length];
                         desc.Clear();
-                        for (int index1 = 0, count1 = items.Length; index1 < count1; ++index1)
+                        for (int index = 0, count = items.Length; index < count; ++index)
                         {
-                            var group = int.Parse(items[index1]);
-                            groups[index1] = group;
+                            var group = int.Parse(items[index]);
+                            groups[index] = group;
                             // IDs with no matching area group stay in the array but get no
                             // description line. RefreshValidate reports them separately.
                             var groupItem = AreaItem2.Groups.FirstOrDefault(x => x.GroupId.Equals(group));
@@ -597,8 +597,8 @@ namespace VelviRio
             set
             {
                 _target = null;
-                var lock2 = value;
-                if (lock2 == null)
+                var lockItem = value;
+                if (lockItem == null)
                 {
                     Id = default(int);
                     Name = default(string);
@@ -626,33 +626,33 @@ namespace VelviRio
                 }
                 else
                 {
-                    Id = lock2.LockId;
-                    Name = lock2.Name;
-                    DoorCode = lock2.DoorCode;
-                    CouplingTime = lock2.Config.CouplingTime;
-                    CouplingTimeLong = lock2.Config.CouplingTimeLong;
-                    OfficeModeEnabled = lock2.Config.OfficeModeEnabled;
-                    OfficeModeThreshold = lock2.Config.OfficeModeThreshold;
-                    OfficeModeThresholdRelease = lock2.Config.OfficeModeThresholdRelease;
-                    LogLevel = lock2.Config.LogLevel;
-                    ToggleDoorStateTimeThreshold = lock2.Config.ToggleDoorStateTimeThreshold;
+                    Id = lockItem.LockId;
+                    Name = lockItem.Name;
+                    DoorCode = lockItem.DoorCode;
+                    CouplingTime = lockItem.Config.CouplingTime;
+                    CouplingTimeLong = lockItem.Config.CouplingTimeLong;
+                    OfficeModeEnabled = lockItem.Config.OfficeModeEnabled;
+                    OfficeModeThreshold = lockItem.Config.OfficeModeThreshold;
+                    OfficeModeThresholdRelease = lockItem.Config.OfficeModeThresholdRelease;
+                    LogLevel = lockItem.Config.LogLevel;
+                    ToggleDoorStateTimeThreshold = lockItem.Config.ToggleDoorStateTimeThreshold;
                     // The setter turns the list into GroupsText. The next Groups read then
                     // re-parses it and rebuilds GroupsDesc.
-                    Groups = lock2.GroupProfile.Groups.ToArray();
-                    RecordAccessesEnabled = lock2.Config.RecordAccessesEnabled;
-                    EscapeAndReturnEnabled = lock2.Config.EscapeAndReturnEnabled;
-                    EscapeAndReturnSignalling = lock2.Config.EscapeAndReturnSignalling;
-                    BeepingEnabled = lock2.Config.BeepingEnabled;
-                    BatteryWarningEnabled = lock2.Config.BatteryWarningEnabled;
-                    AccessAtAccessListFullEnabled = lock2.Config.AccessAtAccessListFullEnabled;
-                    EscapeAndReturnTimeout = lock2.Config.EscapeAndReturnTimeout;
+                    Groups = lockItem.GroupProfile.Groups.ToArray();
+                    RecordAccessesEnabled = lockItem.Config.RecordAccessesEnabled;
+                    EscapeAndReturnEnabled = lockItem.Config.EscapeAndReturnEnabled;
+                    EscapeAndReturnSignalling = lockItem.Config.EscapeAndReturnSignalling;
+                    BeepingEnabled = lockItem.Config.BeepingEnabled;
+                    BatteryWarningEnabled = lockItem.Config.BatteryWarningEnabled;
+                    AccessAtAccessListFullEnabled = lockItem.Config.AccessAtAccessListFullEnabled;
+                    EscapeAndReturnTimeout = lockItem.Config.EscapeAndReturnTimeout;
                     TaskViews.Clear();
-                    for (int index1 = 0; index1 < lock2.Tasks.Count; index1++)
+                    for (int index = 0; index < lockItem.Tasks.Count; index++)
                     {
-                        var item = lock2.Tasks[index1];
+                        var item = lockItem.Tasks[index];
                         var view = new LockTaskViewModel(this)
                         {
-                            Index = index1 + 1,
+                            Index = index + 1,
                             Action = item.Action,
                             ExecutionTime = (item.ExecutionTime.Year != 1) ? item.ExecutionTime.ToString() : "-",
                             Result = item.Result,
@@ -660,12 +660,12 @@ namespace VelviRio
                         TaskViews.Add(view);
                     }
                     DeviceDataViews.Clear();
-                    for (int index1 = 0; index1 < lock2.DeviceData.Count; ++index1)
+                    for (int index = 0; index < lockItem.DeviceData.Count; ++index)
                     {
-                        var item = lock2.DeviceData[index1];
+                        var item = lockItem.DeviceData[index];
                         var view = new LockDeviceDataViewModel
                         {
-                            Index = index1 + 1,
+                            Index = index + 1,
                             Phi = item.Phi,
                             SlaveAddress = item.SlaveAddress.ToString(),
                             LockEquipment = item.Equipment,
@@ -677,12 +677,12 @@ namespace VelviRio
                         DeviceDataViews.Add(view);
                     }
                     AccessListViews.Clear();
-                    for (int index1 = 0; index1 < lock2.AccessList.Count; ++index1)
+                    for (int index = 0; index < lockItem.AccessList.Count; ++index)
                     {
-                        var item = lock2.AccessList[index1];
+                        var item = lockItem.AccessList[index];
                         var view = new AccessListViewModel
                         {
-                            Index = index1 + 1,
+                            Index = index + 1,
                             CardId = item.CardId,
                             PcTime = item.UtcPcTime,
                             LockTime = item.UtcLockTime,
@@ -736,10 +736,10 @@ namespace VelviRio
             {
                 RefreshValidateLockId();
                 string error = null;
-                bool value = false;
+                bool isValid = false;
                 // The length limit of 30 is checked on the untrimmed text, so surrounding spaces
                 // count toward it.
-                if ((value = !string.IsNullOrEmpty(this.DoorCode.Trim())) == false)
+                if ((isValid = !string.IsNullOrEmpty(this.DoorCode.Trim())) == false)
                     error = Properties.Resources.DoorCodeCannotBeEmpty;
                 else if (this.DoorCode.Length > 30)
                     error = Properties.Resources.MaximumStringLengthIs30;
@@ -749,20 +749,20 @@ namespace VelviRio
                     if (_mainWindow.View.Project.Areas.SelectMany(x => x.Locks.Where(y => !object.Equals(y, target))).Any(x => string.Equals(x.DoorCode, this._doorCode.Trim(), StringComparison.InvariantCulture)))
                         error = Properties.Resources.DoorCodeMustBeUnique;
                 Errors["DoorCode"] = error;
-                value = (this.CouplingTime >= 1) && (this.CouplingTime <= 25);
-                Errors["CouplingTime"] = (!value) ? string.Format(Properties.Resources.ValueMustBeBetween, 1, 25) : null;
-                value = (this.CouplingTimeLong >= 1) && (this.CouplingTimeLong <= 25);
-                Errors["CouplingTimeLong"] = (!value) ? string.Format(Properties.Resources.ValueMustBeBetween, 1, 25) : null;
-                value = (this.OfficeModeThreshold >= 0 && this.OfficeModeThreshold <= 10);
-                Errors["OfficeModeThreshold"] = (!value) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 10) : null;
-                value = (this.OfficeModeThresholdRelease >= 0 && this.OfficeModeThresholdRelease <= 10);
-                Errors["OfficeModeThresholdRelease"] = (!value) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 10) : null;
-                value = (this.LogLevel >= 0 && this.LogLevel <= 3);
-                Errors["LogLevel"] = (!value) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 3) : null;
-                value = (this.ToggleDoorStateTimeThreshold >= 0 && this.ToggleDoorStateTimeThreshold <= 10);
-                Errors["ToggleDoorStateTimeThreshold"] = (!value) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 10) : null;
-                value = (this.EscapeAndReturnTimeout >= 1 && this.EscapeAndReturnTimeout <= 240);
-                Errors["EscapeAndReturnTimeout"] = (!value) ? string.Format(Properties.Resources.ValueMustBeBetween, 1, 240) : null;
+                isValid = (this.CouplingTime >= 1) && (this.CouplingTime <= 25);
+                Errors["CouplingTime"] = (!isValid) ? string.Format(Properties.Resources.ValueMustBeBetween, 1, 25) : null;
+                isValid = (this.CouplingTimeLong >= 1) && (this.CouplingTimeLong <= 25);
+                Errors["CouplingTimeLong"] = (!isValid) ? string.Format(Properties.Resources.ValueMustBeBetween, 1, 25) : null;
+                isValid = (this.OfficeModeThreshold >= 0 && this.OfficeModeThreshold <= 10);
+                Errors["OfficeModeThreshold"] = (!isValid) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 10) : null;
+                isValid = (this.OfficeModeThresholdRelease >= 0 && this.OfficeModeThresholdRelease <= 10);
+                Errors["OfficeModeThresholdRelease"] = (!isValid) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 10) : null;
+                isValid = (this.LogLevel >= 0 && this.LogLevel <= 3);
+                Errors["LogLevel"] = (!isValid) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 3) : null;
+                isValid = (this.ToggleDoorStateTimeThreshold >= 0 && this.ToggleDoorStateTimeThreshold <= 10);
+                Errors["ToggleDoorStateTimeThreshold"] = (!isValid) ? string.Format(Properties.Resources.ValueMustBeBetween, 0, 10) : null;
+                isValid = (this.EscapeAndReturnTimeout >= 1 && this.EscapeAndReturnTimeout <= 240);
+                Errors["EscapeAndReturnTimeout"] = (!isValid) ? string.Format(Properties.Resources.ValueMustBeBetween, 1, 240) : null;
                 error = null;
                 var groups = this.Groups;
                 // Checks run in this order: parse failure, then no area groups at all, then IDs
@@ -788,11 +788,11 @@ namespace VelviRio
 
         private void RefreshStatus()
         {
-            var lock2 = _target;
-            if (lock2 != null)
+            var lockItem = _target;
+            if (lockItem != null)
             {
-                Status = _mainWindow.View.GetLockState(lock2.State);
-                StatusImageUri = _mainWindow.View.GetLockStateImageUri(lock2.State);
+                Status = _mainWindow.View.GetLockState(lockItem.State);
+                StatusImageUri = _mainWindow.View.GetLockStateImageUri(lockItem.State);
                 _treeNodeView.ImageUri = StatusImageUri;
             }
         }
@@ -983,8 +983,7 @@ namespace VelviRio
         private void OnAddTaskCommandExecuted(object parameter)
         {
             Logger.Log.Write(Verbosity.Info, "Add lock task");
-            var newTarget = new LockTaskItem2();
-            _target.Tasks.Add(newTarget);
+            _target.Tasks.Add(new LockTaskItem2());
             TaskViews.Add(new LockTaskViewModel(this));
             for (int index = 0; index < TaskViews.Count; ++index)
                 TaskViews[index].Index = index + 1;
@@ -1016,9 +1015,9 @@ namespace VelviRio
             // the same position are removed, relying on their orders matching.
             if (result == true)
             {
-                var index1 = SelectedTaskViewsIndex;
-                TaskViews.Remove(TaskViews[index1]);
-                _target.Tasks.Remove(_target.Tasks[index1]);
+                var selectedIndex = SelectedTaskViewsIndex;
+                TaskViews.Remove(TaskViews[selectedIndex]);
+                _target.Tasks.Remove(_target.Tasks[selectedIndex]);
                 for (int index = 0; index < TaskViews.Count; ++index)
                     TaskViews[index].Index = index + 1;
                 _treeNodeView.IsTextBold = true;
