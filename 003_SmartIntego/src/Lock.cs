@@ -226,7 +226,7 @@ namespace SmartIntego
         {
             // The password is shown only as "*" when set or "-" when null, so its bytes never
             // reach dumps or exception messages.
-            StringBuilder spwd = new StringBuilder(); if (Spwd != null) { spwd.Append("*"); } else { spwd.Append("-"); }
+            StringBuilder hasSpwd = new StringBuilder(); if (Spwd != null) { hasSpwd.Append("*"); } else { hasSpwd.Append("-"); }
 
             StringBuilder sb = new StringBuilder();
 
@@ -235,7 +235,7 @@ namespace SmartIntego
             sb.AppendFormat("State={0}, ", State);
             sb.AppendFormat("Sid={0}, ", Sid);
             sb.AppendFormat("SidExt={0}, ", SidExt);
-            sb.AppendFormat("Spwd={0}, ", spwd);
+            sb.AppendFormat("Spwd={0}, ", hasSpwd);
             sb.AppendFormat("Phi={0}, ", Phi);
             sb.AppendFormat("Version=\"{0}\", ", Version);
             sb.AppendFormat("IsOfficeMode={0}, ", IsOfficeMode);
