@@ -255,7 +255,7 @@ namespace SmartIntego
             // The locks branch is hidden for project templates and shown otherwise, including when
             // no project is loaded.
             _locksTreeNodeView.IsVisible =
-                _mainWindow.View.Project != null && _mainWindow.View.Project.IsProjectTemplate ? false : true;
+                _mainWindow.View.Project == null || !_mainWindow.View.Project.IsProjectTemplate;
 
             if (clear)
             {

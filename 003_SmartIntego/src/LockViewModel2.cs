@@ -1062,8 +1062,7 @@ namespace SmartIntego
                                                     SlaveAddr = x.SlaveAddress
                                                 }).ToArray();
 
-                                            NativeMethods.LockDls lockDls = null;
-                                            lockDls = new NativeMethods.LockDls();
+                                            NativeMethods.LockDls lockDls = new NativeMethods.LockDls();
                                             lockDls.StandardBias = _areaItem2.StandardBias;
                                             lockDls.StandardWeek = _areaItem2.StandardWeek;
                                             lockDls.StandardDayOfWeek = _areaItem2.StandardDayOfWeek;
