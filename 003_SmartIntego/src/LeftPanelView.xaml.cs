@@ -8,7 +8,7 @@ namespace SmartIntego
 {
     public partial class LeftPanelView
     {
-        private Point _startPostiion;
+        private Point _startPosition;
         private bool _isDragging;
 
         public LeftPanelView()
@@ -17,7 +17,7 @@ namespace SmartIntego
 
             treeView.PreviewMouseLeftButtonDown += (sender, args) =>
             {
-                _startPostiion = args.GetPosition(null);
+                _startPosition = args.GetPosition(null);
             };
             treeView.PreviewMouseMove += (sender, args) =>
             {
@@ -27,8 +27,8 @@ namespace SmartIntego
                     if (dataContext != null && dataContext.CanMoveNode())
                     {
                         var curPosition = args.GetPosition(null);
-                        if (Math.Abs(curPosition.X - _startPostiion.X) > SystemParameters.MinimumHorizontalDragDistance ||
-                            Math.Abs(curPosition.Y - _startPostiion.Y) > SystemParameters.MinimumVerticalDragDistance)
+                        if (Math.Abs(curPosition.X - _startPosition.X) > SystemParameters.MinimumHorizontalDragDistance ||
+                            Math.Abs(curPosition.Y - _startPosition.Y) > SystemParameters.MinimumVerticalDragDistance)
                         {
                             _isDragging = true;
                             var dataObject = new DataObject(DataFormats.StringFormat, "SmartIntego_MoveNode");
