@@ -10,40 +10,40 @@ namespace SmartIntego
         internal static void Serialize(Stream stream, ProjectContent projectItems, SecureString password)
         {
             if (projectItems == null) throw new System.ArgumentNullException("projectItems");
-            using (var encrypted = new MemoryStream())
+            using (var plain = new MemoryStream())
             {
                 var packet = System.BitConverter.GetBytes(ProjectContent.Signature); // 2
-                encrypted.Write(packet, 0, packet.Length);
+                plain.Write(packet, 0, packet.Length);
 
                 packet = System.BitConverter.GetBytes(ProjectContent.Version); // 2
-                encrypted.Write(packet, 0, packet.Length);
+                plain.Write(packet, 0, packet.Length);
 
                 var formatter = new BinaryFormatter();
-                formatter.Serialize(encrypted, projectItems);
+                formatter.Serialize(plain, projectItems);
 
-                encrypted.Position = 0;
-                Encryptor.EncryptWithAes(encrypted, stream, Utilities.ConvertToString(password));
+                plain.Position = 0;
+                Encryptor.EncryptWithAes(plain, stream, Utilities.ConvertToString(password));
             }
         }
 
         internal static ProjectContent Deserialize(Stream stream, SecureString password)
         {
-            using (var encrypted = new MemoryStream())
+            using (var plain = new MemoryStream())
             {
-                Encryptor.DecryptWithAes(stream, encrypted, Utilities.ConvertToString(password));
-                encrypted.Position = 0;
+                Encryptor.DecryptWithAes(stream, plain, Utilities.ConvertToString(password));
+                plain.Position = 0;
 
                 var buffer = new byte[2];
-                encrypted.Read(buffer, 0, buffer.Length);
+                plain.Read(buffer, 0, buffer.Length);
                 var signature = System.BitConverter.ToUInt16(buffer, 0);
                 if (signature != ProjectContent.Signature) throw new InvalidDataException("Signature does not match.");
 
-                encrypted.Read(buffer, 0, buffer.Length);
+                plain.Read(buffer, 0, buffer.Length);
                 var version = System.BitConverter.ToUInt16(buffer, 0);
                 if (version > ProjectContent.Version) throw new InvalidDataException("Version is higher then current.");
 
                 var formatter = new BinaryFormatter { Binder = new ProjectSerializationBinder() };
-                return ProjectConverter.Convert((ProjectContent)formatter.Deserialize(encrypted), version);
+                return ProjectConverter.Convert((ProjectContent)formatter.Deserialize(plain), version);
             }
         }
     }
