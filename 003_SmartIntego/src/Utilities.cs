@@ -320,7 +320,7 @@ namespace SmartIntego
 			{
 				if (innerException is Win32Exception)
 				{
-					message = (innerException as Win32Exception).Message;
+					message = innerException.Message;
 					break;
 				}
 				message = innerException.Message;
