@@ -696,9 +696,9 @@ namespace SmartIntego
                                 ids[i] = Int32.Parse(groups[i]);
                             }
                         }
-                        catch (Exception x)
+                        catch (Exception ex)
                         {
-                            Logger.Log.Write(Verbosity.Warning, x.ToString());
+                            Logger.Log.Write(Verbosity.Warning, ex.ToString());
                             ids = null;
                         }
 
@@ -1329,13 +1329,13 @@ namespace SmartIntego
                             }
                         }
                     }
-                    catch (Exception x)
+                    catch (Exception ex)
                     {
                         // The exception is logged and rethrown so the continuation sees the task
                         // as faulted.
                         Logger.Log.Write(Verbosity.Trace,
                             "Exception bei Task.Factory.StartNew: {0}",
-                            x.ToString());
+                            ex.ToString());
                         throw;
                     }
                 }),
