@@ -1486,14 +1486,14 @@ namespace SmartIntego
         /// The two flags decide which fragments fill the format. When both are set, a different
         /// password fragment is used than when only the password is missing.
         /// </summary>
-        private void ShowSidSpwdWarning(bool isSid, bool isSpwd)
+        private void ShowSidSpwdWarning(bool isSidMissing, bool isSpwdMissing)
         {
             Logger.Log.Write(Verbosity.Info, "Sid spwd warning");
 
             string message = String.Format(
                 Resources.InvalidSidSpwd,
-                isSid ? Resources.InvalidSidSpwd0 : "",
-                isSpwd ? (isSid ? Resources.InvalidSidSpwd1 : Resources.InvalidSidSpwd2) : "",
+                isSidMissing ? Resources.InvalidSidSpwd0 : "",
+                isSpwdMissing ? (isSidMissing ? Resources.InvalidSidSpwd1 : Resources.InvalidSidSpwd2) : "",
                 Resources.SetOfflinePasswordAndSid);
 
             DialogWindowModel dialogWindow = new DialogWindowModel();
