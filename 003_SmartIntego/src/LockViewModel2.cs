@@ -696,9 +696,9 @@ namespace SmartIntego
                                 ids[i] = Int32.Parse(groups[i]);
                             }
                         }
-                        catch (Exception x)
+                        catch (Exception ex)
                         {
-                            Logger.Log.Write(Verbosity.Warning, x.ToString());
+                            Logger.Log.Write(Verbosity.Warning, ex.ToString());
                             ids = null;
                         }
 
@@ -1329,13 +1329,13 @@ namespace SmartIntego
                             }
                         }
                     }
-                    catch (Exception x)
+                    catch (Exception ex)
                     {
                         // The exception is logged and rethrown so the continuation sees the task
                         // as faulted.
                         Logger.Log.Write(Verbosity.Trace,
                             "Exception bei Task.Factory.StartNew: {0}",
-                            x.ToString());
+                            ex.ToString());
                         throw;
                     }
                 }),
@@ -1486,14 +1486,14 @@ namespace SmartIntego
         /// The two flags decide which fragments fill the format. When both are set, a different
         /// password fragment is used than when only the password is missing.
         /// </summary>
-        private void ShowSidSpwdWarning(bool isSid, bool isSpwd)
+        private void ShowSidSpwdWarning(bool isSidMissing, bool isSpwdMissing)
         {
             Logger.Log.Write(Verbosity.Info, "Sid spwd warning");
 
             string message = String.Format(
                 Resources.InvalidSidSpwd,
-                isSid ? Resources.InvalidSidSpwd0 : "",
-                isSpwd ? (isSid ? Resources.InvalidSidSpwd1 : Resources.InvalidSidSpwd2) : "",
+                isSidMissing ? Resources.InvalidSidSpwd0 : "",
+                isSpwdMissing ? (isSidMissing ? Resources.InvalidSidSpwd1 : Resources.InvalidSidSpwd2) : "",
                 Resources.SetOfflinePasswordAndSid);
 
             DialogWindowModel dialogWindow = new DialogWindowModel();
