@@ -1863,7 +1863,7 @@ namespace SmartIntego
 
             LockNode lockNode = this._currentNodeView.Tag as LockNode;
             if (lockNode != null
-                && lockNode.State < 2
+                && lockNode.State < LockNode.ErrorState
                 && this.Errors["ScandFireModeTime"] == null)
             {
                 // Programming through either of these devices needs a known phi, because the lock
@@ -2296,7 +2296,7 @@ namespace SmartIntego
             LockNode lockNode = this._currentNodeView.Tag as LockNode;
             // Reset needs a node version, so the lock must have been read once.
             return lockNode != null
-                && lockNode.State < 2
+                && lockNode.State < LockNode.ErrorState
                 && this.LockNodeVersion != 0
                 && this.Errors["ScandFireModeTime"] == null;
         }
@@ -2865,7 +2865,7 @@ namespace SmartIntego
                 && this.LockNodeVersion != 0
                 && (this.ProgramDeviceOptions == ProgramDeviceOptions.SmartCdMp || this.ProgramDeviceOptions == ProgramDeviceOptions.BleStick))
             {
-                return lockNode.State < 2 && lockNode.Lock.State < Lock.ErrorState;
+                return lockNode.State < LockNode.ErrorState && lockNode.Lock.State < Lock.ErrorState;
             }
 
             return false;
