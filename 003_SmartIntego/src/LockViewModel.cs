@@ -2147,11 +2147,11 @@ namespace SmartIntego
                     // sent. Otherwise all card setups are sent.
                     CardCfgSetup[] setups = cardCfg.IsUniqueId && cardCfg.ShortUidSetup != null ?
                         new CardCfgSetup[] { cardCfg.ShortUidSetup } : cardCfg.Setups.ToArray();
-                    int uidTableIdx = CardCfg.Uids[cardCfg.UidIdx];
+                    int cardTmplId = CardCfg.Uids[cardCfg.UidIdx];
                     byte[] cardBlock = cardCfg.CardBlock != null ? cardCfg.CardBlock : new byte[0];
 
                     // Program lock
-                    this.DeviceService.ProgramLock(deviceType, address, lockNodeVersion, phi, sid, lid, uidTableIdx,
+                    this.DeviceService.ProgramLock(deviceType, address, lockNodeVersion, phi, sid, lid, cardTmplId,
                         cardCfg.Params.ToArray(), lockParams, setups, whiteList, spwd, doorMonCfg, doorMonCfgExt, ref cardBlock);
 
                     // The node's key becomes the key used for programming. After the branch above,

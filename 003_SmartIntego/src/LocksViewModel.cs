@@ -705,14 +705,14 @@ namespace SmartIntego
                                         : cardCfg.Setups.ToArray();
                                     // UidIdx indexes CardCfg.Uids directly, so it must lie within
                                     // that table.
-                                    var uidLGth = CardCfg.Uids[cardCfg.UidIdx];
+                                    var cardTmplId = CardCfg.Uids[cardCfg.UidIdx];
                                     // cardBlock is passed by ref and written back to the shared
                                     // card config below. Each lock in the run therefore receives
                                     // the block returned for the one before it. A null block is
                                     // sent as an empty array.
                                     var cardBlock = cardCfg.CardBlock != null ? cardCfg.CardBlock : new byte[0];
                                     DeviceService.ProgramLock(NativeMethods.DeviceType.LockNode, address,
-                                        lockNodeVersion, phi, sid, lid, uidLGth, cardCfg.Params.ToArray(), lockParams,
+                                        lockNodeVersion, phi, sid, lid, cardTmplId, cardCfg.Params.ToArray(), lockParams,
                                         cardCfgSetups, whiteList, spwd, doorMonCfgStruct, doorMonCfgStructExt,
                                         ref cardBlock);
 
