@@ -882,24 +882,24 @@ namespace SmartIntego
                             if (int.TryParse(lineCells[1].ToLower().Replace("0x", string.Empty), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out deviceAddress))
                             {
                                 int k = 0;
-                                var sb2 = new StringBuilder();
+                                var readerAddressesText = new StringBuilder();
                                 for (int j = 0; j < lockNode.Lock.VersionChrs.Length; j++)
                                 {
                                     string versionChr = lockNode.Lock.VersionChrs[j];
                                     if (k > 0)
                                     {
-                                        sb2.Append(",");
+                                        readerAddressesText.Append(",");
                                     }
 
                                     int intVersionChr = 0;
                                     if (int.TryParse(versionChr, out intVersionChr) && intVersionChr == 0)
                                     {
-                                        sb2.Append("0");
+                                        readerAddressesText.Append("0");
                                     }
                                     else
                                     {
-                                        sb2.Append("0x");
-                                        sb2.Append(deviceAddress.ToString("X8", CultureInfo.InvariantCulture));
+                                        readerAddressesText.Append("0x");
+                                        readerAddressesText.Append(deviceAddress.ToString("X8", CultureInfo.InvariantCulture));
 
                                         deviceAddress++;
                                     }
@@ -907,7 +907,7 @@ namespace SmartIntego
                                     k++;
                                 }
 
-                                insertCells[10] = sb2.ToString();
+                                insertCells[10] = readerAddressesText.ToString();
                             }
                         }
 
