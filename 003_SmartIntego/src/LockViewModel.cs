@@ -1863,7 +1863,7 @@ namespace SmartIntego
 
             LockNode lockNode = this._currentNodeView.Tag as LockNode;
             if (lockNode != null
-                && lockNode.State < 2
+                && lockNode.State < LockNode.ErrorState
                 && this.Errors["ScandFireModeTime"] == null)
             {
                 // Programming through either of these devices needs a known phi, because the lock
@@ -2147,11 +2147,11 @@ namespace SmartIntego
                     // sent. Otherwise all card setups are sent.
                     CardCfgSetup[] setups = cardCfg.IsUniqueId && cardCfg.ShortUidSetup != null ?
                         new CardCfgSetup[] { cardCfg.ShortUidSetup } : cardCfg.Setups.ToArray();
-                    int uidTableIdx = CardCfg.Uids[cardCfg.UidIdx];
+                    int cardTmplId = CardCfg.Uids[cardCfg.UidIdx];
                     byte[] cardBlock = cardCfg.CardBlock != null ? cardCfg.CardBlock : new byte[0];
 
                     // Program lock
-                    this.DeviceService.ProgramLock(deviceType, address, lockNodeVersion, phi, sid, lid, uidTableIdx,
+                    this.DeviceService.ProgramLock(deviceType, address, lockNodeVersion, phi, sid, lid, cardTmplId,
                         cardCfg.Params.ToArray(), lockParams, setups, whiteList, spwd, doorMonCfg, doorMonCfgExt, ref cardBlock);
 
                     // The node's key becomes the key used for programming. After the branch above,
@@ -2296,7 +2296,7 @@ namespace SmartIntego
             LockNode lockNode = this._currentNodeView.Tag as LockNode;
             // Reset needs a node version, so the lock must have been read once.
             return lockNode != null
-                && lockNode.State < 2
+                && lockNode.State < LockNode.ErrorState
                 && this.LockNodeVersion != 0
                 && this.Errors["ScandFireModeTime"] == null;
         }
@@ -2865,7 +2865,7 @@ namespace SmartIntego
                 && this.LockNodeVersion != 0
                 && (this.ProgramDeviceOptions == ProgramDeviceOptions.SmartCdMp || this.ProgramDeviceOptions == ProgramDeviceOptions.BleStick))
             {
-                return lockNode.State < 2 && lockNode.Lock.State < Lock.ErrorState;
+                return lockNode.State < LockNode.ErrorState && lockNode.Lock.State < Lock.ErrorState;
             }
 
             return false;
