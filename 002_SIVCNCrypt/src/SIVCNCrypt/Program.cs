@@ -141,7 +141,7 @@ namespace SIVCNCrypt
                             String.Format("Please use SmartIntego application to get secret key 2 " +
                             "('{0}-SIWOSecretKey2.xml' file).", project));
 
-                    // prepare secret key 1
+                    // prepare secret key 2
                     var rskeyKey1 = LoadRKeyProtected(directoryProject + "SIWOPublicKey1.dat");
                     var skey2Encrypted = LoadSKey(directoryProject + "SIWOSecretKey2.xml", "SKey2");
                     var skey2 = SmartIntego.Encryptor.DecryptWithRsa(rskeyKey1, skey2Encrypted);
